@@ -12,7 +12,6 @@ namespace WelriTia.Braterix
     using Microsoft.Phone.Controls;
     using Microsoft.Phone.Net.NetworkInformation;
     using Microsoft.Phone.Shell;
-    using WelriTia.Braterix.Api;
     using WelriTia.Braterix.Utility;
     using WelriTia.Braterix.ViewModels;
     using WelriTia.Utility;

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using WelriTia.Utility.Control;
 using Microsoft.Phone.Tasks;
 using System.Text;
-using WelriTia.Braterix.Resources;
 using WelriTia.Braterix.Utility;
 using System.ComponentModel;
 using Microsoft.Phone.Info;

@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using Microsoft.Phone;
 using Microsoft.Phone.Tasks;
 using WelriTia.Braterix.Control;
-using GB2312Lib;
 using WelriTia.Utility;
 
 namespace WelriTia.Braterix

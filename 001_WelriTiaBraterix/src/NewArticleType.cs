@@ -11,6 +11,7 @@ namespace WelriTia.Braterix
     {
         Reply,
         ComposeNew,
+        ReplyArticle = Reply,
     }
 
 }

@@ -7,7 +7,6 @@ using System.Windows.Navigation;
 using WelriTia.Braterix.Control;
 using WelriTia.Braterix.ViewModels;
 using WelriTia.Braterix.Utility;
-using WelriTia.Braterix.Model;
 using WelriTia.Utility;
 using WelriTia.Utility.Control;
 using Microsoft.Phone.Shell;

@@ -12,7 +12,6 @@ using System.IO;
 using WelriTia.Braterix.Control;
 using WelriTia.Braterix.WeiBo;
 using WelriTia.Braterix.ViewModels;
-using WelriTia.Braterix.Settings;
 using System.ComponentModel;
 using WelriTia.Utility;
 

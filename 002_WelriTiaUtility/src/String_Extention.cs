@@ -4,6 +4,11 @@ namespace WelriTia.Utility
 
     public static class String_Extention
     {
+        public static string ApplyRelativeurl(this string baseurl, string relativeUrl)
+        {
+            return Utilities.ApplyRelativeurl(baseurl, relativeUrl);
+        }
+
         public static string Substring(this string str, string startTag, string endTag)
         {
             return Substring(str, startTag, endTag, StringComparison.OrdinalIgnoreCase);

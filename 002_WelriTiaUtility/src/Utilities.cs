@@ -61,7 +61,7 @@ namespace WelriTia.Utility
         /// <summary>
         /// A null or empty key means no query key is ignored.
         /// </summary>
-        public static bool IsSameUrl(string url1, string url2, string queryKeyToIgnore)
+        public static bool IsSameUrl(string url1, string url2, string queryKeyToIgnore = null)
         {
             string [] queryKeys = null;
             if (string.IsNullOrEmpty(queryKeyToIgnore) == false)

@@ -6,7 +6,12 @@ namespace WelriTia.Utility
     public enum WebRequestPriority
     {
         Highest = 8,
+        High = 6,
         Medium = 4,
-        Low = 2
+        Low = 2,
+        Normal = Medium,
+        Middle = Medium,
+        Immediately = Highest,
+        Max = 16
     }
 }

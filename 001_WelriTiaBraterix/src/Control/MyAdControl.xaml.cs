@@ -7,6 +7,7 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Threading;
 using WelriTia.Braterix.Utility;
+using WelriTia.Utility;
 using System.Windows.Threading;
 using System.Globalization;
 
@@ -153,7 +154,7 @@ namespace WelriTia.Braterix.Control
 
                 lock (this)
                 {
-                    if (AdSettingManager.Settings.DefaultAd == AdSettingManager.AdSetting.MicrosoftAdvertising)
+                    if (AdSettingManager.Settings.DefaultAd == AdSetting.MicrosoftAdvertising)
                     {
                         string id = this.GetMSAdUnitID(this.AdUnitType);
 

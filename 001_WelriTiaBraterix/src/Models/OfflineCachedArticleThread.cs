@@ -114,7 +114,7 @@ namespace WelriTia.Braterix.Models
         {
             if (!pauseDownloading) return;
 
-            Lock.Try(WebRequestHelper.LockObject, 1000, () =>
+            WelriTia.Utility.Lock.Try(WebRequestHelper.LockObject, 1000, () =>
             {       
                 // Only the first missing page is requested; each completed download chains the
                 // next one from its callback.
@@ -151,7 +151,7 @@ namespace WelriTia.Braterix.Models
             ThreadUtilty.AsynStartDelegate("Save cached article thread", () => SaveContent(pageContent, pageNumber));
             this.ArticleSize += pageSize;
 
-            Lock.Try(WebRequestHelper.LockObject, 1000, () =>
+            WelriTia.Utility.Lock.Try(WebRequestHelper.LockObject, 1000, () =>
             {
                 ArticleParser articleParser = new ArticleParser(this.BrowsingMode, realUrl);
                 articleParser.Parse(pageContent);

@@ -7,7 +7,6 @@ using ImageTools.IO.Gif;
 using ImageTools.IO.Jpeg;
 using ImageTools.IO.Png;
 using WelriTia.Utility;
-using UtilityLib;
 
 namespace WelriTia.Braterix.Utility
 {

@@ -9,7 +9,11 @@ namespace WelriTia.Braterix.Utility
         Dengxian,
         Segoe,
         unknown1,
-        unknown2
+        unknown2,
+        Chinese = Dengxian,
+        DengXian = Dengxian,
+        YaHei = Dengxian,
+        Default = Dengxian
     }
     public enum MyFontSize
     {

@@ -11,7 +11,6 @@ namespace WelriTia.Braterix.Utility {
     using System.Windows.Media.Animation;
     using System.Xml.Serialization;
     using WelriTia.Utility;
-    using WelriTia.Braterix.Controls;
 
     /// <summary>
     /// Deserialized from the server XML and also stored in settings, so it needs a public
@@ -36,6 +35,11 @@ namespace WelriTia.Braterix.Utility {
         public int TimeToStopAfterClick { get; set; }
         
         private const int DefaultAdDisableTime = 7200;
+
+        /// <summary>
+        /// The DefaultAd value that selects the Microsoft ad; any other value selects AdMob.
+        /// </summary>
+        public const int MicrosoftAdvertising = 0;
     }
 
     public class AdSettingManager {
@@ -92,7 +96,7 @@ namespace WelriTia.Braterix.Utility {
         private static bool hasReadSettings = false;
         private static AdSetting _settings = null;
 
-        private static void GetDailySettings()  {
+        internal static void GetDailySettings()  {
             if (!hasReadSettings) {
                 DateTime now = DateTime.Now;
                 // A missing date defaults to 25 hours ago, so a first run always fetches from the

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Resources;
 
 using WelriTia.Utility;
-using WelriTia.Braterix.UserControls;
 
 namespace WelriTia.Braterix.Utility
 {

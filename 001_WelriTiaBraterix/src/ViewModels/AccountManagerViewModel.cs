@@ -7,8 +7,6 @@ using WelriTia.Utility;
 using System.Windows;
 using WelriTia.Braterix.Utility;
 using System.Net;
-using WelriTia.Braterix.Service;
-using GB2312Lib;
 using System.Windows.Resources;
 namespace WelriTia.Braterix.ViewModels
 {

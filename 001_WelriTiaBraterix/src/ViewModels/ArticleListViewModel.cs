@@ -124,7 +124,7 @@ namespace WelriTia.Braterix.ViewModels
 
                 HttpRequestData req = new HttpRequestData(link);
                 req.AllowRedirect = true;
-                WebRequestManager.Instance.QueueRequest(Callback, req);
+                WebRequestManager.Instance.QueueRequest(Callback, req, WebRequestPriority.High);
 
                 // Set after queueing; Callback reads this flag to decide whether to show a failure
                 // message.
@@ -154,7 +154,7 @@ namespace WelriTia.Braterix.ViewModels
 
                     HttpRequestData req = new HttpRequestData(request);
                     req.AllowRedirect = true;
-                    WebRequestManager.Instance.QueueRequest(Callback, req);
+                    WebRequestManager.Instance.QueueRequest(Callback, req, WebRequestPriority.High);
 
                     NavStack.RemoveRange(NavStack.Count - 2, 2);
 

@@ -15,7 +15,8 @@ namespace WelriTia.Braterix.ViewModels
     public enum ArticleBrowseMode
     {
         FullThread,
-        OriginalAuthorOnly
+        OriginalAuthorOnly,
+        AllReplies = FullThread
     }
 
     public enum WeiboComposeType

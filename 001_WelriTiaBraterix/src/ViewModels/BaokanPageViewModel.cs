@@ -31,6 +31,8 @@ namespace WelriTia.Braterix.ViewModels
         Entertainment,
         Finance,
         Emotion,
+        MainPage = Main,
+        None = Main,
     }
     #endregion // Enums
 

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using WelriTia.Braterix.Controls;
 using WelriTia.Braterix.Models;
 using WelriTia.Utility;
 using WelriTia.Braterix.Parsers;

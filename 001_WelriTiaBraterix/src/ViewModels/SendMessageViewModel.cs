@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using WelriTia.Utility;
-using WelriTia.Braterix.Resources;
 using WelriTia.Braterix.Models;
 using WelriTia.Braterix.Parsers;
 using System.Windows;

@@ -1,4 +1,3 @@
-using WelriTia.Braterix.GB;
 using WelriTia.Braterix.WeiBo;
 using WelriTia.Utility;
 using System;

@@ -6,7 +6,6 @@ namespace WelriTia.Braterix.ViewModels
     using System.Text;
     using System.Windows;
     using WelriTia.Braterix;
-    using WelriTia.Braterix.Api;
     using WelriTia.Braterix.Models;
     using WelriTia.Utility;
     using WelriTia.Utility.Control;

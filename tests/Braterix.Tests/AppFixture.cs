@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Net;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Braterix.Tests
+{
+    /// <summary>
+    /// The server stand-in, started once for all tests; the app reaches it as its HTTP proxy.
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public BraterixServer.Server Server { get; private set; }
+
+        public ServerFixture()
+        {
+            Server = BraterixServer.Server.Start(0);
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Server.Port);
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+        }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+
+    public static class Store
+    {
+        public static void Write(string file, string text)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamWriter writer = new StreamWriter(store.OpenFile(file, FileMode.Create, FileAccess.Write)))
+            {
+                writer.Write(text);
+            }
+        }
+
+        public static string Read(string file)
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                if (!store.FileExists(file))
+                {
+                    return null;
+                }
+                using (StreamReader reader = new StreamReader(store.OpenFile(file, FileMode.Open, FileAccess.Read)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
+    }
+}
