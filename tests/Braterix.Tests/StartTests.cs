@@ -34,8 +34,6 @@ namespace Braterix.Tests
             {
             }
             Store.Write("favoriateboard.xml", "#Name\t#Link\n杂谈\thttp://3g.braterix.cn/bbs/list.jsp?item=free\n旅游\thttp://3g.braterix.cn/bbs/list.jsp?item=travel\n");
-            // A new start is a new process on the phone: the board list is read from the file again.
-            WelriTia.Braterix.ViewModels.FavoriateBoardViewModel.SharedInstance = null;
             using (PhoneDriver phone = PhoneDriver.Start(false))
             {
                 string screen = phone.Show();
