@@ -232,16 +232,15 @@ namespace WelriTia.Braterix.Utility
             {
                 if (!_enableChineseIME.HasValue)
                 {
-                    // The stored key is "DisChineseIME" but the property returns it unchanged, not
-                    // inverted; UpdateSettings also deletes this key when it migrates.
-                    _enableChineseIME = TryGetSetting<bool>("DisChineseIME", false);
+                    // The stored key says "disabled", so it is inverted both ways.
+                    _enableChineseIME = !TryGetSetting<bool>("DisChineseIME", false);
                 }
                 return _enableChineseIME.Value;
             }
             set
             {
                 _enableChineseIME = value;
-                StoreSetting<bool>("DisChineseIME", value);
+                StoreSetting<bool>("DisChineseIME", !value);
             }
         }
 

@@ -14,6 +14,7 @@ namespace WelriTia.Braterix.Utility
         private static bool _FontSizeUpdated = false;
         private static bool _ThemeUpdated = false;
         private static ResourceDictionary customColorsDict = null;
+        private static ResourceDictionary sizeDict = null;
         public static bool DarkTheme = false;
 
         /// <summary>
@@ -32,8 +33,8 @@ namespace WelriTia.Braterix.Utility
             }
         }
         /// <summary>
-        /// Night mode overrides the chosen theme. Unknown styles follow the phone's own dark or
-        /// light setting.
+        /// Night mode overrides the chosen theme. System and unknown styles follow the phone's own
+        /// dark or light setting.
         /// </summary>
         public static void ApplyCustomColorTheme(bool forceUpdate)
         {
@@ -53,7 +54,7 @@ namespace WelriTia.Braterix.Utility
                 {
                     DarkTheme = true;
                 }
-                else if (SettingManager.Theme == ThemeStyle.System || SettingManager.Theme == ThemeStyle.DarkGray ||
+                else if (SettingManager.Theme == ThemeStyle.Dark || SettingManager.Theme == ThemeStyle.DarkGray ||
                         SettingManager.Theme == ThemeStyle.DarkBlue)
                 {
                     DarkTheme = true;
@@ -127,7 +128,7 @@ namespace WelriTia.Braterix.Utility
                 {
                     customColorsDict.Source = new Uri("/Braterix;component/Themes/DarkTheme.xaml", UriKind.RelativeOrAbsolute);
                 }
-                else if (SettingManager.Theme == ThemeStyle.System)
+                else if (SettingManager.Theme == ThemeStyle.Dark)
                 {
                     customColorsDict.Source = new Uri("/Braterix;component/Themes/DarkTheme.xaml", UriKind.RelativeOrAbsolute);
                 }
@@ -159,8 +160,8 @@ namespace WelriTia.Braterix.Utility
             }
         }
         /// <summary>
-        /// Each call without the guard adds another font dictionary to the merged list; later
-        /// merged dictionaries take precedence in lookup, so the newest size wins.
+        /// The previous font dictionary is removed first, so each call leaves one in the merged
+        /// list.
         /// </summary>
         public static void ApplyFontSettings(bool forceUpdate)
         {
@@ -170,7 +171,11 @@ namespace WelriTia.Braterix.Utility
                 {
                     return;
                 }
-                ResourceDictionary sizeDict = new ResourceDictionary();
+                if (sizeDict != null)
+                {
+                    Application.Current.Resources.MergedDictionaries.Remove(sizeDict);
+                }
+                sizeDict = new ResourceDictionary();
                 // Sizes outside Small, Medium and Large add an empty dictionary and leave fonts
                 // unchanged.
                 switch (SettingManager.FontSize)

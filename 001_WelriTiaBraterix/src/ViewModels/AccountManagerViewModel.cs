@@ -96,7 +96,7 @@ namespace WelriTia.Braterix.ViewModels
         /// </summary>
         public bool HasLoggedIn()
         {
-           return LoggedIn_ID!="0"&&LoggedIn_Key!="0"&&LoggedIn_CHK!="";
+           return LoadingStatus.IsDataLoaded&&LoggedIn_ID!="0"&&LoggedIn_Key!="0"&&LoggedIn_CHK!="";
         }
         public void Login(bool forceRefresh)
         {
@@ -135,13 +135,11 @@ namespace WelriTia.Braterix.ViewModels
             else if (!shouldResubmit && LoggedIn_ID != "0" && LoggedIn_CHK != "")
             {
                 Logger.Log("Loaded login status from cache");
-                LoadingStatus.IsDataLoaded = true;
-                LoadingStatus.IsLoading = false;
+                SetLoadingStatus(false, true);
             }
             else
             {
-                LoadingStatus.IsDataLoaded = false;
-                LoadingStatus.IsLoading = false;
+                SetLoadingStatus(false, false);
             }
         }
         private void SaveLogIn()
@@ -158,6 +156,7 @@ namespace WelriTia.Braterix.ViewModels
             if (string.IsNullOrEmpty(UserName) || string.IsNullOrEmpty(Password))
             {
                 Utilities.ShowMessage(" ", "请输入用户名和密码", "确认");
+                LoadingStatus.IsLoading = false;
                 return;
             }
             string strRequestBody = string.Format("b=null&user_name={0}&user_passwd={1}&is_auto=1&act={2}",
@@ -180,6 +179,7 @@ namespace WelriTia.Braterix.ViewModels
                 }
                 byte[] buffer = request.ResponseData.Response.ToArray();
                 string loginResult = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                bool loggedIn = false;
                 if (loginResult.Contains("已成功登录,页面自动跳转回登录前的页面"))
                 {
                     CookieCollection cookies = WebRequestHelper.CookieContainer.GetCookies(new Uri("http://3g.braterix.cn"));
@@ -196,11 +196,12 @@ namespace WelriTia.Braterix.ViewModels
                                 loginExpireTime = cookie.Expires;
                                 Deployment.Current.Dispatcher.BeginInvoke(() => { SetLoadingStatus(false, true); });
                                 SaveLogIn();
+                                loggedIn = true;
                             }
                         }
                     }
                 }
-                else
+                if (!loggedIn)
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() => { SetLoadingStatus(false, false); });
                     Utilities.ShowMessage(" ", "登录失败，请确认用户名和密码正确", "确认");

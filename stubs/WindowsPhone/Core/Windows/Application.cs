@@ -10,7 +10,8 @@ namespace System.Windows
 {
     public class Application
     {
-        private static readonly ResourceDictionary systemTheme = SystemTheme.Create();
+        // Per application, as each start is a new process on the phone (the app may change these brushes in place).
+        private readonly ResourceDictionary systemTheme = SystemTheme.Create();
         private UIElement rootVisual;
         private ResourceDictionary resources;
 
