@@ -185,10 +185,10 @@ namespace WelriTia.Braterix
                 // Runs on every navigation, not only after a restore.
                 vm.AfterSerialization();
 
-                // Query values arrive URL-encoded. A missing key yields null.
-                vm.ArticleThrd.Title = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleTitle", null));
-                vm.ArticleThrd.Link = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleLink", null));
-                vm.ArticleFirstPageLink = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleFirstPageLink", null));
+                // Query values arrive already decoded. A missing key yields null.
+                vm.ArticleThrd.Title = Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleTitle", null);
+                vm.ArticleThrd.Link = Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleLink", null);
+                vm.ArticleFirstPageLink = Utilities.GetValue<string>(NavigationContext.QueryString, @"ArticleFirstPageLink", null);
                 vm.IsFromFavoriateView = Utilities.GetValue<string>(NavigationContext.QueryString, @"FromFavoriateView", "0") == "1";
 
                 // The mere presence of the key switches on offline mode and manual image loading,

@@ -292,7 +292,7 @@ namespace WelriTia.Braterix
                 // The help page is loaded from isolated storage, so the packaged copy is written
                 // there first on every click to replace any older copy.
                 SaveFilesToIsoStore();
-                NavigationService.Navigate(new Uri("/Control/EmBrowser.xaml?url=help.html&showUrl=0", UriKind.Relative));
+                NavigationService.Navigate(new Uri("/GalsaTo/EmBrowser.xaml?url=help.html&showUrl=0", UriKind.Relative));
             }
             catch (Exception)
             {

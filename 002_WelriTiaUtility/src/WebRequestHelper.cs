@@ -85,7 +85,9 @@ namespace WelriTia.Utility
 
                     if (this.Response != null)
                     {
-                        this.Response.Close();
+                        // Not closed: callbacks read OriginalResponse.ResponseUri after this, which the
+                        // phone's closed response still gives but .NET's throws for. Closing the stream
+                        // above releases the connection.
                         this.Response = null;
                     }
                 }

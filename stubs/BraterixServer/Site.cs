@@ -88,11 +88,17 @@ namespace BraterixServer
                     case "olime.baidu.com":
                         return Pinyin(r);
                     case "img.braterix.cn":
+                        string referer;
+                        if (!r.Headers.TryGetValue("Referer", out referer) || !referer.Contains("braterix.cn"))
+                        {
+                            // Like the forum's picture host: pictures only for the forum's own pages.
+                            return Response.Html(403, "<html><body>403</body></html>");
+                        }
                         if (r.Path == "/orig.jsp")
                         {
-                            return Page("原图", "<img src=\"/big/" + E(r.Q("id")) + ".gif\"/>");
+                            return Page("原图", "<img src=\"/big/" + E(r.Q("id")) + ".png\"/>");
                         }
-                        return Response.Bytes("image/gif", Gif());
+                        return r.Path.EndsWith(".png") ? Response.Bytes("image/png", Png()) : Response.Bytes("image/gif", Gif());
                 }
                 return NotFound();
             }
@@ -190,6 +196,16 @@ namespace BraterixServer
             return gif.ToArray();
         }
 
+        /// <summary>A blank 1x1 PNG (the large pictures): signature, IHDR (1x1, 8-bit grey), IDAT (one white pixel), IEND.</summary>
+        private static byte[] Png()
+        {
+            List<byte> png = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            png.AddRange(new byte[] { 0, 0, 0, 0x0D, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 1, 0, 0, 0, 1, 8, 0, 0, 0, 0, 0x3A, 0x7E, 0x9B, 0x55 });
+            png.AddRange(new byte[] { 0, 0, 0, 0x0A, 0x49, 0x44, 0x41, 0x54, 0x78, 0x9C, 0x63, 0xF8, 0x0F, 0, 1, 1, 1, 0, 0xB1, 0x38, 0xF6, 0x14 });
+            png.AddRange(new byte[] { 0, 0, 0, 0, 0x49, 0x45, 0x4E, 0x44, 0xAE, 0x42, 0x60, 0x82 });
+            return png.ToArray();
+        }
+
         // ---- helpers ----
 
         private static Response Page(string title, string body)
@@ -244,9 +260,11 @@ namespace BraterixServer
             return sb.Append("<a href=\"" + link(pages) + "\">末页</a></div>").ToString();
         }
 
+        /// <summary>Post text as the forum shows it: line breaks as &lt;br/&gt;, web addresses as links.</summary>
         private static string Multiline(string text)
         {
-            return E(text).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br/>");
+            string html = E(text).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br/>");
+            return System.Text.RegularExpressions.Regex.Replace(html, "https?://[A-Za-z0-9./?=&;:%_#~+-]+", m => "<a href=\"" + m.Value + "\">" + m.Value + "</a>");
         }
     }
 }

@@ -170,7 +170,7 @@ namespace WelriTia.Braterix.Control
                 {
                     // The link is URL-encoded because it travels as a query value inside the page
                     // URI.
-                    string navLink = "/Control/EmBrowser.xaml?url=" + HttpUtility.UrlEncode(link);
+                    string navLink = "/GalsaTo/EmBrowser.xaml?url=" + HttpUtility.UrlEncode(link);
 
                     PhoneApplicationFrame rootFrame;
                     rootFrame = Application.Current.RootVisual as PhoneApplicationFrame;

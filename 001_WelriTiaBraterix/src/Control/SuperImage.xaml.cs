@@ -349,6 +349,7 @@ namespace WelriTia.Braterix.Control
             }
             HttpRequestData requestData = new HttpRequestData(ImageUrl2);
             requestData.AppendAuthenticateParametersToUrl = false;
+            requestData.Url = ImageUrl2;
             // Falls back to the site host as the referer when none was given.
             requestData.Referer = string.IsNullOrEmpty(RefererUrl) ? "www.braterix.cn" : RefererUrl;
             requestData.AllowRedirect = true;

@@ -164,9 +164,7 @@ namespace GalsaTo
 		{
 			try
 			{
-				// Only historyIndex < Count is checked here, so on the last entry the +1 index is
-				// out of range, and the exception is swallowed.
-				if (historyIndex < history.Count)
+				if (historyIndex < history.Count - 1)
 				{
 
 					webBrowser1.Navigate(history[historyIndex + 1]);
@@ -250,9 +248,8 @@ namespace GalsaTo
 				{
 					if (!szUrl.Equals(""))
 					{
-						// The url query value arrives URL-encoded and is decoded before it is
-						// stored.
-						URL = HttpUtility.UrlDecode(szUrl);
+						// The url query value arrives already decoded.
+						URL = szUrl;
 					}
 				}
 
@@ -304,7 +301,7 @@ namespace GalsaTo
 				if (e.Key == System.Windows.Input.Key.Enter)
 				{
 					string url = UrlTextBox.Text;
-					if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+					if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 					{
 						url = "http://" + url;
 						UrlTextBox.Text = url;

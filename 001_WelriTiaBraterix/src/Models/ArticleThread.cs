@@ -124,6 +124,8 @@ namespace WelriTia.Braterix.Models
             DeferredUpdateArticleList(at);
             TotalPages = at.TotalPages;
             CurPageNumber = at.CurPageNumber;
+            ReadCount = at.ReadCount;
+            ReplyCount = at.ReplyCount;
             // Raised once with the page numbers and again after the mode and stored text change,
             // since the getter depends on both.
             NotifyPropertyChanged("PageNumInfo");

@@ -402,7 +402,7 @@ namespace WelriTia.Braterix.ViewModels
                 {
                     // Cancels the previous request, including a running prefetch, so only the
                     // newest page arrives.
-                    this.RequestHelper.Cancel();
+                    WebRequestManager.Instance.CancelRequest(this.RequestHelper);
                 }
 
                 // Download the article
@@ -499,7 +499,7 @@ namespace WelriTia.Braterix.ViewModels
                 {
                     if (at.ArticleList == null || at.ArticleList.Count == 0)
                     {
-                        App.SharedInstance.NotificationControl.Display("", "提示：当前页没有楼主的回复，请翻到下一页或选择查看所有", null);
+                        Deployment.Current.Dispatcher.BeginInvoke(() => App.SharedInstance.NotificationControl.Display("", "提示：当前页没有楼主的回复，请翻到下一页或选择查看所有", null));
                     }
                 }
 
@@ -610,7 +610,7 @@ namespace WelriTia.Braterix.ViewModels
             // pending.
             if (this.RequestHelper != null)
             {
-                this.RequestHelper.Cancel();
+                WebRequestManager.Instance.CancelRequest(this.RequestHelper);
             }
 
             // Download the article

@@ -1,4 +1,4 @@
-// Stand-in for Silverlight's System.Windows.Controls Border, TextBlock, TextBox, Image and ScrollViewer (values kept; nothing drawn or measured).
+// Stand-in for Silverlight's System.Windows.Controls Border, TextBlock, TextBox, Image and ScrollViewer (values kept; nothing drawn; only a TextBlock's height is measured, plainly).
 using System.Collections.Generic;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -115,6 +115,29 @@ namespace System.Windows.Controls
         {
             get { return (TextTrimming)GetValue(TextTrimmingProperty); }
             set { SetValue(TextTrimmingProperty, value); }
+        }
+
+        /// <summary>
+        /// The plainest measure that lets the app page long text (FullTextViewModel.GetPageRange): every
+        /// character is FontSize wide, a wrapped line holds Width / FontSize characters, each line break
+        /// starts a line, and a line is LineHeight high (FontSize when none is set).
+        /// </summary>
+        public override double ActualHeight
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Text))
+                {
+                    return 0;
+                }
+                int perLine = TextWrapping == TextWrapping.Wrap && Width > 0 ? Math.Max(1, (int)(Width / FontSize)) : int.MaxValue;
+                int lines = 0;
+                foreach (string paragraph in Text.Replace("\r\n", "\n").Split('\n', '\r'))
+                {
+                    lines += paragraph.Length == 0 ? 1 : (paragraph.Length - 1) / perLine + 1;
+                }
+                return lines * (LineHeight > 0 ? LineHeight : FontSize);
+            }
         }
     }
 

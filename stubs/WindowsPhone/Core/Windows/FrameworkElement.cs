@@ -75,7 +75,7 @@ namespace System.Windows
             get { return 0; }
         }
 
-        public double ActualHeight
+        public virtual double ActualHeight
         {
             get { return 0; }
         }
