@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using Microsoft.Phone.Controls;
 using Phone;
 using BraterixServer;
+using WelriTia.Braterix.Models;
 using WelriTia.Braterix.Utility;
 using WelriTia.Braterix.ViewModels;
 using Xunit;
@@ -24,7 +27,7 @@ namespace Braterix.Tests
 
         private static string Open(string board, int id)
         {
-            return "start /ArticleView.xaml?ArticleTitle=" + Uri.EscapeDataString("帖子")
+            return "start /ArticleView.xaml?ArticleTitle=" + Uri.EscapeDataString("周末+出游")
                 + "&ArticleLink=" + Uri.EscapeDataString("http://3g.braterix.cn/bbs/art.jsp?item=" + board + "&id=" + id + "&p=1");
         }
 
@@ -60,6 +63,7 @@ namespace Braterix.Tests
             using (PhoneDriver phone = Start())
             {
                 string screen = Until(phone, Open("free", 100), "\"1/3\"", "ArticleItems: list, 5 items");
+                Assert.Contains("TitleBlock: \"周末+出游\"", screen);
                 Assert.Contains("[0] 楼主: | alice | 2012-05-01 09:10 | ... | 周末大家一般去哪儿玩？ 我先说：去公园散步。", screen);
                 Assert.Contains("[1] 作者: | bob | 2012-05-01 10:11 | ... | 我喜欢去爬山。", screen);
                 Assert.Contains("\"回复\"\n\"12\"", screen);
@@ -100,6 +104,177 @@ namespace Braterix.Tests
                 // Page 2 comes from the page fetched in advance; only page 3 is fetched now.
                 Until(phone, "tap 下一页", "\"2/3\"", "ArticleItems: list, 5 items");
                 Assert.Equal(reads + 4, thread.Reads);
+            }
+        }
+
+        [Fact]
+        public void AuthorOnlyModeNeedsLoginAndPagesThroughTheAuthorsPosts()
+        {
+            AccountManagerViewModel.SharedInstance = null;
+            using (PhoneDriver phone = Start())
+            {
+                Until(phone, Open("free", 100), "\"1/3\"", "ArticleItems: list, 5 items");
+                string screen = phone.Execute("tap 只看楼主的回帖");
+                Assert.Contains("[message box] 提示: 必须登录后才能使用只看楼主功能", screen);
+                Assert.Contains("\"1/3\"", screen);
+
+                AccountManagerViewModel account = AccountManagerViewModel.SharedInstance;
+                try
+                {
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        account.UserName = "tester";
+                        account.Password = "test123";
+                        account.Login(true);
+                    });
+                    phone.Execute("wait");
+                    Assert.True(account.HasLoggedIn());
+
+                    screen = Until(phone, "tap 只看楼主的回帖", "\"第1页/共2页\"", "ArticleItems: list, 5 items", "| 查看所有回帖 |");
+                    Assert.DoesNotContain("| bob |", screen);
+                    Until(phone, "tap 下一页", "\"第2页/共2页\"", "[0] 楼主: | alice | 2012-05-03 09:20 | ... | 照片发在一楼了。");
+                    phone.Execute("tap 跳页");
+                    phone.Execute("type pageNumInput 1");
+                    Until(phone, "tap jumpButton", "\"第1页/共2页\"", "ArticleItems: list, 5 items");
+                    Until(phone, "tap 查看所有回帖", "\"1/3\"", "[1] 作者: | bob |", "| 只看楼主的回帖 |");
+                }
+                finally
+                {
+                    AccountManagerViewModel.SharedInstance = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void PicturesLoadWithThePageAsRefererAndOpenFullScreen()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                try
+                {
+                    SettingManager.LoadImageManually = true;
+                    Until(phone, Open("free", 100), "ArticleItems: list, 5 items", "去公园散步。 | 点击这里加载图像");
+                    // The picture host answers only requests from the forum's pages (Referer).
+                    Until(phone, "tap ArticleItems 0 点击这里加载图像", "去公园散步。 | 原图");
+                    string cached = "temp/ImageCache/" + WelriTia.Utility.Utilities.GetSHAHashString("http://img.braterix.cn/pic/p100a.gif") + ".gif";
+                    Assert.StartsWith("GIF89a", Store.Read(cached));
+
+                    Assert.DoesNotContain("去公园散步。 | 原图", Until(phone, "tap ArticleItems 0 原图", "去公园散步。\n"));
+                    Until(phone, "tap ArticleItems 0 imagePanel", "scrollView: ScrollViewer\nimage\n", "saveImageBtn: button");
+                    Assert.Contains("[phone] save picture: Image", phone.Execute("tap saveImageBtn"));
+                    Assert.Contains("fullImageControl: (collapsed)", phone.Execute("back"));
+                }
+                finally
+                {
+                    SettingManager.LoadImageManually = false;
+                }
+            }
+        }
+
+        [Fact]
+        public void LongPostsArePagedInTheFullTextReader()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                try
+                {
+                    string screen = Until(phone, Open("travel", 200), "ArticleItems: list, 2 items", "结束十天的愉快旅程。");
+                    Assert.DoesNotContain("字)...", screen);
+
+                    SettingManager.FullTextReading = false;
+                    FullTextViewModel.SharedInstance = null;
+                    screen = Until(phone, "tap 刷新", "ArticleItems: list, 2 items", "字)...");
+                    Assert.DoesNotContain("结束十天", screen);
+                    string more = Regex.Match(screen, @"\(剩\d+字\)\.\.\.").Value;
+                    screen = Until(phone, "tap ArticleItems 0 " + more, "pageNumberBlock: \"第1/2页\"", "textBlock1: \"大理、丽江");
+                    Assert.DoesNotContain("第10天", Regex.Match(screen, "textBlock1: .*").Value);
+                    Assert.Contains("app bar: (hidden)", screen);
+                    screen = Until(phone, "tap nextPageBtn", "pageNumberBlock: \"第2/2页\"");
+                    Assert.Contains("结束十天的愉快旅程。", Regex.Match(screen, "textBlock1: .*").Value);
+                    Assert.Contains("nextPageBtn: button \"下页\" (disabled)", screen);
+                    Until(phone, "flick right", "pageNumberBlock: \"第1/2页\"");
+                    Assert.Contains("app bar: 收藏", phone.Execute("tap 关闭"));
+                }
+                finally
+                {
+                    SettingManager.FullTextReading = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void LinksInPostsOpenTheBuiltInBrowser()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                Until(phone, Open("travel", 200), "ArticleItems: list, 2 items");
+                string screen = phone.Execute("tap ArticleItems 0 http://travel.example.com/yunnan");
+                Assert.Contains("page: EmBrowser  /GalsaTo/EmBrowser.xaml?url=http%3A%2F%2Ftravel.example.com%2Fyunnan", screen);
+                Assert.Contains("webBrowser1: web browser http://travel.example.com/yunnan\n", screen);
+
+                phone.Execute("type UrlTextBox www.example.org/a");
+                screen = phone.Execute("enter UrlTextBox");
+                Assert.Contains("web browser http://www.example.org/a\n", screen);
+                Assert.Contains("app bar: 刷新 | 后退 | 前进 (disabled)", screen);
+                phone.Execute("type UrlTextBox https://secure.example.org/b");
+                Assert.Contains("web browser https://secure.example.org/b\n", phone.Execute("enter UrlTextBox"));
+                Assert.Contains("web browser http://www.example.org/a\n", phone.Execute("tap 后退"));
+                Assert.Contains("web browser https://secure.example.org/b\n", phone.Execute("tap 前进"));
+                Assert.Contains("web browser https://secure.example.org/b\n", phone.Execute("tap 刷新"));
+                Assert.Contains("web browser http://www.example.org/a\n", phone.Execute("back"));
+            }
+        }
+
+        [Fact]
+        public void NightModeShareReplyAndMessageFromAThread()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                bool night = SettingManager.EnableNightMode;
+                Until(phone, Open("free", 100), "ArticleItems: list, 5 items");
+                Assert.Contains("notice: 提示 | 部分页面内容可能不会及时更新显示颜色", phone.Execute("tap 夜间模式"));
+                Assert.Equal(!night, SettingManager.EnableNightMode);
+                phone.Execute("tap 夜间模式");
+                Assert.Equal(night, SettingManager.EnableNightMode);
+
+                Assert.Contains("[1] 作者: | bob | 2012-05-01 10:11 | ... | 回复 | 短消息 | 分享 |", phone.Execute("tap ArticleItems 1 ..."));
+                Assert.Contains("[phone] e-mail: to= subject=周末+出游 body=原文链接: http://3g.braterix.cn/bbs/art.jsp?item=free&id=100&p=1&idwriter=0&key=0&chk=0\\n\\n"
+                    + "标题: 周末+出游\\n作者: bob\\n时间: 2012-05-01 10:11\\n\\n我喜欢去爬山。", phone.Execute("tap ArticleItems 1 分享"));
+
+                // The reply and message pages are not in the build: the navigation the app asks for is recorded.
+                List<string> requested = new List<string>();
+                PhoneApplicationFrame frame = (PhoneApplicationFrame)phone.App.RootVisual;
+                Deployment.Current.Dispatcher.Invoke(() => frame.Navigating += (sender, e) =>
+                {
+                    requested.Add(e.Uri.OriginalString);
+                    e.Cancel = true;
+                });
+                phone.Execute("tap ArticleItems 1 回复");
+                phone.Execute("tap ArticleItems 1 短消息");
+                Assert.Equal(new[]
+                {
+                    "/PostNewArticle.xaml?type=reply&link=" + HttpUtility.UrlEncode("http://3g.braterix.cn/bbs/reply.jsp?item=free&id=100&f=2&idwriter=0&key=0&chk="),
+                    "/SendNewMessage.xaml?sendTo=bob",
+                }, requested);
+            }
+        }
+
+        [Fact]
+        public void ThreadsReadGoIntoHistoryAndReopenAtTheLastPageRead()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                HistoricalArticleManager.SharedInstance.RecentArticles = null;
+                Until(phone, Open("free", 100), "ArticleItems: list, 5 items");
+                Until(phone, "tap 下一页", "\"2/3\"", "ArticleItems: list, 5 items");
+            }
+            // A new start of the app reads the history saved when it closed.
+            HistoricalArticleManager.SharedInstance.RecentArticles = null;
+            using (PhoneDriver phone = PhoneDriver.Start(false))
+            {
+                phone.Execute("tap Main_Menus_List_Box 4");
+                Until(phone, "pivot pivot 2", "listBox_recent: list, 1 item\n    [0] 周末+出游\n");
+                Until(phone, "tap listBox_recent 0", "\"2/3\"", "[0] 作者: | bob | 2012-05-02 09:15 | ... | 可以早点去，人少。");
             }
         }
     }
