@@ -44,12 +44,14 @@ namespace WelriTia.Braterix.Control
             // Sized once from the root visual at construction, so the size is fixed for the life
             // of the control and is not updated later. The app's first page (a start from a link
             // or a resume after tombstoning) is built before the root visual is set.
-            if (Application.Current.RootVisual != null) {
+            if (Application.Current.RootVisual == null)
+            {
+                return;
+            }
             this.screenWidth = Application.Current.RootVisual.RenderSize.Width;
             this.screenHeight = Application.Current.RootVisual.RenderSize.Height;
             this.Width = screenWidth;
             this.Height = screenHeight;
-            }
         }
 
         /// <summary>
