@@ -42,6 +42,12 @@ namespace BraterixServer
             return new Server(port, Data.Load(seedFile));
         }
 
+        /// <summary>Starts again from the seed file beside the assembly (tests: each from the same data).</summary>
+        public void Reload()
+        {
+            Site = new Site(Data.Load(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+        }
+
         public void Stop()
         {
             listener.Stop();

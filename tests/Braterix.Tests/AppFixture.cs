@@ -21,6 +21,12 @@ namespace Braterix.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Server.Port);
         }
 
+        /// <summary>Each test starts from the seed data.</summary>
+        public void Reset()
+        {
+            Server.Reload();
+        }
+
         public void Dispose()
         {
             Server.Stop();

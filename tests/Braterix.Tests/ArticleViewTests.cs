@@ -23,6 +23,7 @@ namespace Braterix.Tests
         public ArticleViewTests(ServerFixture server)
         {
             this.server = server;
+            server.Reset();
         }
 
         private static string Open(string board, int id)

@@ -30,6 +30,7 @@ namespace Braterix.Tests
         public ServerParserTests(ServerFixture server)
         {
             this.server = server;
+            server.Reset();
             LogOut();
             phone = PhoneDriver.Start(true);
         }
