@@ -90,8 +90,8 @@ namespace WelriTia.Braterix
 
                 // Both query values are optional; a missing "board" gives the all-boards title,
                 // and a null boardItemId is passed on to the article and author searches.
-                this.boardItemId = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, "item", null));
-                this.boardName = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, "board", null));
+                this.boardItemId = Utilities.GetValue<string>(NavigationContext.QueryString, "item", null);
+                this.boardName = Utilities.GetValue<string>(NavigationContext.QueryString, "board", null);
 
                 if (!String.IsNullOrEmpty(boardName))
                 {

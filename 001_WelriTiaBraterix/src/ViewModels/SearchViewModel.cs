@@ -39,9 +39,7 @@ namespace WelriTia.Braterix.ViewModels {
 		/// </summary>
 		public void SearchBoard(LoadDataUICallback callBack) {
 			try {
-				// KeyWords goes into the query unescaped. With KeyWords "abc" the link ends in
-				// "&k=abc&t=0".
-				var link = string.Format("{0}&k={1}&t={2}", BoardSearchLink, KeyWords, 0);
+				var link = string.Format("{0}&k={1}&t={2}", BoardSearchLink, HttpUtility.UrlEncode(KeyWords), 0);
 				Deployment.Current.Dispatcher.BeginInvoke(() => this.BoardList.Clear());
 				HttpRequestData data = new HttpRequestData(link);
 				data.AllowRedirect = true;
@@ -70,7 +68,7 @@ namespace WelriTia.Braterix.ViewModels {
 		/// </summary>
 		private void Search(string item, string type) {
 			try {
-				var link = string.Format("{0}?k={1}&t={2}", SearchLink, KeyWords, type);
+				var link = string.Format("{0}?k={1}&t={2}", SearchLink, HttpUtility.UrlEncode(KeyWords), type);
 
 				if (!string.IsNullOrEmpty(item)) {
 					link = link + "&item=" + item;

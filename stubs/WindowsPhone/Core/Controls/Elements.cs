@@ -138,7 +138,7 @@ namespace System.Windows.Controls
 
         public string Text
         {
-            get { return (string)GetValue(TextProperty); }
+            get { return (string)GetValue(TextProperty) ?? ""; }
             set { SetValue(TextProperty, value ?? ""); }
         }
 
