@@ -410,6 +410,7 @@ namespace WelriTia.Braterix
         private void menuItemSwitchMessageBox_Click(object sender, EventArgs e)
         {
             this.vm.SwitchMessageBox(LoadMessageDataUICallBack);
+            UpdateAppMenu();
         }
 
         private void menuItemNewMessage_Click(object sender, EventArgs e)
@@ -449,7 +450,7 @@ namespace WelriTia.Braterix
             // Items with no delete link cannot be removed, so the menu item does nothing for them.
             if (article != null && article.LinkToDelete != null)
             {
-                vm.DeleteBookmark(article.LinkToDelete, null);
+                vm.DeleteBookmark(article.LinkToDelete, LoadDataUICallBack);
             }
         }
         #endregion

@@ -78,9 +78,9 @@ namespace WelriTia.Braterix
                 {
                     vm = new SendMessageViewModel();
                 }
-                // Always overwrites the restored recipient with the "sendTo" query value,
-                // URL-decoded, which is null when the query value is missing.
-                vm.SendToId = System.Net.HttpUtility.UrlDecode(NavigationContext.QueryString.GetValue<String>("sendTo", null));
+                // Always overwrites the restored recipient with the "sendTo" query value (the
+                // phone has decoded it already), which is null when the query value is missing.
+                vm.SendToId = NavigationContext.QueryString.GetValue<String>("sendTo", null);
 
                 base.OnNavigatedTo(e);
             }

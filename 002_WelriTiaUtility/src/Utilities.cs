@@ -20,7 +20,7 @@ namespace WelriTia.Utility
     /// Static helpers only; no instance state is kept, and every member opens the application's
     /// isolated store afresh.
     /// </summary>
-    public class Utilities
+    public static class Utilities
     {
         public static void ShowMessage(string title, string message, string buttonContent)
         {
@@ -361,7 +361,7 @@ namespace WelriTia.Utility
         /// <summary>
         /// Remove then Add overwrites an existing key.
         /// </summary>
-        public static void SaveState(IDictionary<string, object> state, string key, object value)
+        public static void SaveState(this IDictionary<string, object> state, string key, object value)
         {
             if (state.ContainsKey(key))
             {
@@ -401,7 +401,7 @@ namespace WelriTia.Utility
             return offset;
         }
 
-        public static T GetValue<T>(IDictionary<string, object> dict, string key, T defaultValue)
+        public static T GetValue<T>(this IDictionary<string, object> dict, string key, T defaultValue)
         {
             if (dict.ContainsKey(key))
             {
@@ -415,7 +415,7 @@ namespace WelriTia.Utility
             }
         }
 
-        public static T GetValue<T>(IDictionary<string, T> dict, string key, T defaultValue)
+        public static T GetValue<T>(this IDictionary<string, T> dict, string key, T defaultValue)
         {
             if (dict.ContainsKey(key))
             {

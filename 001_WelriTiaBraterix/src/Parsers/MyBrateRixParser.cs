@@ -52,7 +52,7 @@ namespace WelriTia.Braterix.Parsers
                         // then its action link.
                         if(arts != null && arts.Length == 2)
                         {
-                            string title = arts[0].InnerText;
+                            string title = HttpUtility.HtmlDecode(arts[0].InnerText);
                             string url = arts[0].Attributes["href"].Value;
                             url = Utilities.ApplyRelativeurl(_curUrl, HttpUtility.HtmlDecode(url));
                             string opr = arts[1].InnerText;
@@ -105,9 +105,9 @@ namespace WelriTia.Braterix.Parsers
                         // nodes are ignored.
                         if (node != null && node.Length >= 3) // Author, PostDate, Content
                         {
-                            string author = node[0].InnerText;
-                            string postDate = node[1].InnerText;
-                            string content2 = node[2].InnerText;
+                            string author = HttpUtility.HtmlDecode(node[0].InnerText);
+                            string postDate = HttpUtility.HtmlDecode(node[1].InnerText);
+                            string content2 = HttpUtility.HtmlDecode(node[2].InnerText);
                             BraterixMessage message = new BraterixMessage
                             {
                                 Author = author,

@@ -75,6 +75,7 @@ namespace WelriTia.Braterix.ViewModels
                 return;
             }
 
+            this.callBack = callBack;
             HttpRequestData requestData = new HttpRequestData(url);
             requestData.AllowRedirect = true;
 
@@ -214,9 +215,8 @@ namespace WelriTia.Braterix.ViewModels
             {
                 if (request.ResponseData.Response == null)
                 {
-                    // This path updates the bookmark list status, not
-                    // LoadingStatus_DeleteBookmark, which this class never resets after a delete.
                     SetLoadingStatus(LoadingStatus_BookmarkedArticles, false, false);
+                    SetLoadingStatus(LoadingStatus_DeleteBookmark, false, false);
                     if (ShowNetworkError)
                     {
                         Utilities.ShowMessage(" ", "删除收藏失败, 请检查网络连接是否正常", "确认");
@@ -247,6 +247,7 @@ namespace WelriTia.Braterix.ViewModels
                     this.NavLinks = parser.NavLinks;
 
                     SetLoadingStatus(LoadingStatus_BookmarkedArticles, true, false);
+                    SetLoadingStatus(LoadingStatus_DeleteBookmark, true, false);
                     if (callBack != null)
                     {
                         Deployment.Current.Dispatcher.BeginInvoke(delegate { callBack(parser.NavLinks); callBack = null; });
@@ -257,6 +258,7 @@ namespace WelriTia.Braterix.ViewModels
             {
                 Logger.Log(exc.ToString());
                 SetLoadingStatus(LoadingStatus_BookmarkedArticles, false, false);
+                SetLoadingStatus(LoadingStatus_DeleteBookmark, false, false);
                 if (ShowNetworkError)
                 {
                     Utilities.ShowMessage(" ", "加载页面失败, 请稍候重试", "确认");

@@ -78,14 +78,12 @@ namespace WelriTia.Braterix.ViewModels
                 content = content.Replace("\r", "\r\n");
 
                 // Submit to server
-                string postBody = string.Format("user_name={0}&content={1}", this.sendToId, System.Net.HttpUtility.UrlEncode(content));
+                string postBody = string.Format("user_name={0}&content={1}", System.Net.HttpUtility.UrlEncode(this.sendToId), System.Net.HttpUtility.UrlEncode(content));
                 HttpRequestData hrd = new HttpRequestData(Url_SendMessages_FormAction, postBody, "POST");
                 hrd.ContentType = "application/x-www-form-urlencoded";
                 hrd.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows Phone OS 7.5; Trident/3.1; IEMobile/7.0)";
                 hrd.AllowRedirect = true;
 
-                // The recipient id goes into the body without URL encoding; only the content is
-                // encoded.
                 WebRequestManager.Instance.QueueRequest(SubmitCallback, hrd, WebRequestPriority.Low);
             }
             catch (Exception ex)

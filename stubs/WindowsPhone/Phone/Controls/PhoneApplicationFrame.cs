@@ -28,7 +28,7 @@ namespace Microsoft.Phone.Controls
             return false;
         }
 
-        /// <summary>Stand-in extra: the app is left (closing, or deactivated): the page's OnNavigatedFrom.</summary>
+        /// <summary>Stand-in extra: the app is left (closing, or deactivated): the page's OnNavigatingFrom and OnNavigatedFrom.</summary>
         public void LeaveApp()
         {
             NavigationService.Leave();

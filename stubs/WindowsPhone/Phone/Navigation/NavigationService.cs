@@ -141,11 +141,12 @@ namespace System.Windows.Navigation
             frame.Content = page;
         }
 
-        /// <summary>The app is left (Start, a launcher, or back from the first page): the page's OnNavigatedFrom.</summary>
+        /// <summary>The app is left (Start, a launcher, or back from the first page): the page's OnNavigatingFrom (not cancelable) and OnNavigatedFrom.</summary>
         internal void Leave()
         {
             if (CurrentPage != null)
             {
+                CurrentPage.NavigatingFrom(new NavigatingCancelEventArgs(new Uri("app://external/"), NavigationMode.New));
                 CurrentPage.NavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/"), NavigationMode.New));
             }
         }
