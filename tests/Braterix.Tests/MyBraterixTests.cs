@@ -104,7 +104,7 @@ namespace Braterix.Tests
 
                 Uri requested = null;
                 PhoneApplicationFrame frame = (PhoneApplicationFrame)phone.App.RootVisual;
-                NavigatingCancelEventHandler navigating = (sender, e) => requested = e.Uri;
+                NavigatingCancelEventHandler navigating = (sender, e) => { requested = e.Uri; e.Cancel = true; };
                 frame.Navigating += navigating;
                 phone.Execute("tap listBox_BookmarkedArticles 0");
                 frame.Navigating -= navigating;
