@@ -105,6 +105,8 @@ namespace WelriTia.Braterix
                 if (this.NavigationContext.QueryString.ContainsKey("fromTile") && !showHomeButton)
                 {
                     AccountManagerViewModel.SharedInstance.Login(false);
+                    // The main page that loads the saved boards is skipped; 收藏版块 checks and rewrites them.
+                    FavoriateBoardViewModel.SharedInstance.LoadData();
                     AddHomeButton();
                 }
 
@@ -312,8 +314,7 @@ namespace WelriTia.Braterix
                 try
                 {
                     string itemId = vm.GetCurrentDiscussionBoardItemId();
-                    // The board name is put into the query without encoding, unlike the item id.
-                    string navUri = string.Format("/SearchView.xaml?item={0}&{1}={2}", HttpUtility.UrlEncode(itemId), "board", board.Name);
+                    string navUri = string.Format("/SearchView.xaml?item={0}&{1}={2}", HttpUtility.UrlEncode(itemId), "board", HttpUtility.UrlEncode(board.Name));
                     Uri uri = new Uri(navUri, UriKind.Relative);
                     this.NavigationService.Navigate(uri);
                 }

@@ -181,6 +181,8 @@ namespace WelriTia.Braterix
 					return;
 				}
 
+				// The first item can load before the page's Loaded has set vm.
+				if (vm == null) BrateRixFocus_Loaded(this, null);
 				FocusCategory requestedCategory = GetCurrentDisplayedCategory(item);
 				SetPivotItemVisibility(item, Visibility.Visible);
 				// false asks for data without forcing a reload; the refresh button passes true.

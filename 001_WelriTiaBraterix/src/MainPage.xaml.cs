@@ -103,7 +103,7 @@ namespace WelriTia.Braterix
                     NavigationService.Navigate(new Uri(urlPath, UriKind.Relative));
                     break;
                 case 1:
-                    urlPath = "/BrateRixReBang.xaml";
+                    urlPath = "/BrateRixRebang.xaml";
                     NavigationService.Navigate(new Uri(urlPath, UriKind.Relative));
                     break;
                 case 2:

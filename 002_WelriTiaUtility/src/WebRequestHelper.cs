@@ -70,8 +70,8 @@ namespace WelriTia.Utility
             }
 
             /// <summary>
-            /// Stream is closed before the response that owns it. Errors are swallowed because this
-            /// may run after Abort has already torn the connection down.
+            /// Only the stream is closed; the response stays readable. Errors are swallowed because
+            /// this may run after Abort has already torn the connection down.
             /// </summary>
             public void Cleanup()
             {
@@ -85,7 +85,8 @@ namespace WelriTia.Utility
 
                     if (this.Response != null)
                     {
-                        this.Response.Close();
+                        // Not closed: callbacks read OriginalResponse.ResponseUri and Headers after
+                        // this, which a closed response refuses on .NET; the stream above frees it.
                         this.Response = null;
                     }
                 }
@@ -194,6 +195,11 @@ namespace WelriTia.Utility
                     // Start the http request
                     this.StartWebRequest();
                 }
+                else
+                {
+                    // Cancelled while queued: report it, or it would hold its queue slot.
+                    ThreadPool.QueueUserWorkItem(state => this.ProcessCurrentRequestFailure());
+                }
             });
         }
 
@@ -244,8 +250,8 @@ namespace WelriTia.Utility
         }
 
         /// <summary>
-        /// Returns true only for a started non-POST request; a started POST returns false. All
-        /// exceptions are logged and swallowed.
+        /// Returns true only for a started non-POST request; a started POST returns false. An
+        /// exception is logged and reported as a failure.
         /// </summary>
         private bool StartWebRequest()
         {
@@ -336,6 +342,9 @@ namespace WelriTia.Utility
             catch (Exception e)
             {
                 Logger.Log(e.ToString());
+                // A request that cannot start (e.g. a relative URL) fails like a network error
+                // instead of holding its queue slot for ever.
+                ThreadPool.QueueUserWorkItem(state => this.ProcessCurrentRequestFailure());
             }
 
             return requestStarted;

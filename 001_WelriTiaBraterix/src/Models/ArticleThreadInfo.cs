@@ -36,17 +36,13 @@ namespace WelriTia.Braterix.Models
                 this.NotifyPropertyChanged("Link");
             }
         }
-        /// <summary>
-        /// The change event is raised as "Author", not "OriginalAuthor", so bindings to
-        /// OriginalAuthor do not update when it is set.
-        /// </summary>
         public string OriginalAuthor
         {
             get { return _author; }
             set
             {
                 _author = value;
-                this.NotifyPropertyChanged("Author");
+                this.NotifyPropertyChanged("OriginalAuthor");
             }
         }
         public int ReadCount

@@ -181,7 +181,7 @@ namespace WelriTia.Braterix.Parsers
                     foreach (var ha in divLinkNodes)
                     {
                         MainPageArticleListItem article = new MainPageArticleListItem(
-                            ha.InnerText, ha.Attributes["href"].Value, "热点推荐");
+                            ha.InnerText, Utilities.ApplyRelativeurl(_curUrl, ha.Attributes["href"].Value), "热点推荐");
                         hots.Add(article);
                     }
                     hots.Key = "热点推荐";
