@@ -195,6 +195,11 @@ namespace WelriTia.Utility
                     // Start the http request
                     this.StartWebRequest();
                 }
+                else
+                {
+                    // Cancelled while queued: report it, or it would hold its queue slot.
+                    ThreadPool.QueueUserWorkItem(state => this.ProcessCurrentRequestFailure());
+                }
             });
         }
 
@@ -245,8 +250,8 @@ namespace WelriTia.Utility
         }
 
         /// <summary>
-        /// Returns true only for a started non-POST request; a started POST returns false. All
-        /// exceptions are logged and swallowed.
+        /// Returns true only for a started non-POST request; a started POST returns false. An
+        /// exception is logged and reported as a failure.
         /// </summary>
         private bool StartWebRequest()
         {
@@ -337,6 +342,9 @@ namespace WelriTia.Utility
             catch (Exception e)
             {
                 Logger.Log(e.ToString());
+                // A request that cannot start (e.g. a relative URL) fails like a network error
+                // instead of holding its queue slot for ever.
+                ThreadPool.QueueUserWorkItem(state => this.ProcessCurrentRequestFailure());
             }
 
             return requestStarted;
