@@ -77,10 +77,10 @@ namespace WelriTia.Braterix
                 if (vm == null)
                 {
                     vm = new SendMessageViewModel();
+                    // A new message takes its recipient from the "sendTo" query value (the phone
+                    // has decoded it already); a restored one keeps the recipient it had.
+                    vm.SendToId = NavigationContext.QueryString.GetValue<String>("sendTo", null);
                 }
-                // Always overwrites the restored recipient with the "sendTo" query value (the
-                // phone has decoded it already), which is null when the query value is missing.
-                vm.SendToId = NavigationContext.QueryString.GetValue<String>("sendTo", null);
 
                 base.OnNavigatedTo(e);
             }

@@ -20,8 +20,13 @@ namespace Microsoft.Advertising.Mobile.UI
 {
     public class AdControl : Control
     {
+        private readonly string adUnitId;
+
+        /// <summary>Like the SDK's control, it asks for its first ad once it is on the page.</summary>
         public AdControl(string applicationId, string adUnitId, bool isAutoRefreshEnabled)
         {
+            this.adUnitId = adUnitId;
+            Loaded += (sender, e) => Refresh();
         }
 
         public event EventHandler AdRefreshed;
@@ -39,6 +44,7 @@ namespace Microsoft.Advertising.Mobile.UI
         /// </summary>
         public void Refresh()
         {
+            Microsoft.Phone.Tasks.PhoneOutput.Write("ad requested for unit " + adUnitId + ": no ad");
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (ErrorOccurred != null)

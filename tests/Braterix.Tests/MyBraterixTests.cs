@@ -177,6 +177,8 @@ namespace Braterix.Tests
                 string screen = phone.Execute("tap 发送");
                 Assert.Contains("发送消息成功", screen);
                 Assert.Contains("page: MyBraterix", screen);
+                // The list page behind was made again after the tombstone: it starts on its first pivot.
+                phone.Execute("pivot pivot 1");
                 screen = phone.Execute("tap 发件箱");
                 Assert.Matches(@"\[0\] li\+li \| [-0-9: ]+ \| 周六 & 周日 \+1 \| 回复\n", screen);
 

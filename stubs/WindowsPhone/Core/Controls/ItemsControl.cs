@@ -16,6 +16,7 @@ namespace System.Windows.Controls
 
         private readonly ItemCollection items;
         private readonly List<UIElement> containers = new List<UIElement>();
+        private bool laidOut;
 
         public ItemsControl()
         {
@@ -74,6 +75,25 @@ namespace System.Windows.Controls
         internal override IEnumerable<UIElement> GetUntemplatedChildren()
         {
             return containers;
+        }
+
+        // Silverlight makes the item templates in the control's first layout pass, after the page's OnNavigatedTo:
+        // those realised before the control was first loaded are made again then.
+        internal override void OnLoading()
+        {
+            base.OnLoading();
+            if (!laidOut)
+            {
+                laidOut = true;
+                for (int i = 0; i < items.Count; i++)
+                {
+                    if (!IsItemItsOwnContainerOverride(items[i]))
+                    {
+                        RemoveContainer(i);
+                        InsertContainer(items[i], i);
+                    }
+                }
+            }
         }
 
         internal override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

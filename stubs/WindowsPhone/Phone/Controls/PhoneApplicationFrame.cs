@@ -34,13 +34,19 @@ namespace Microsoft.Phone.Controls
             NavigationService.Leave();
         }
 
-        /// <summary>
-        /// Stand-in extra: the app comes back to the foreground: the current page is navigated to again
-        /// (NavigationMode.Back); after tombstoning (instancePreserved false) as a new instance keeping its State.
-        /// </summary>
-        public void ReturnToApp(bool instancePreserved)
+        /// <summary>Stand-in extra: what the phone keeps of a tombstoned app's frame: each page's URI and State, the current page last.</summary>
+        public List<KeyValuePair<Uri, IDictionary<string, object>>> Journal()
         {
-            NavigationService.Return(instancePreserved);
+            return NavigationService.Journal();
+        }
+
+        /// <summary>
+        /// Stand-in extra: the app's new frame after a tombstone takes the journal back; the pages are made again
+        /// from their URIs with their State when navigated to, the current one now (NavigationMode.Back).
+        /// </summary>
+        public void Restore(List<KeyValuePair<Uri, IDictionary<string, object>>> journal)
+        {
+            NavigationService.Restore(journal);
         }
 
         /// <summary>Stand-in extra: the URIs of the back stack, most recent first.</summary>

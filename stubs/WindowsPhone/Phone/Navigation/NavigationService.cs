@@ -12,7 +12,7 @@ namespace System.Windows.Navigation
     /// <summary>
     /// Navigate and GoBack return at once; the navigation runs in a following UI dispatcher item, as on the phone:
     /// Navigating (cancellable) and the old page's OnNavigatingFrom, the new page created from the XAML resource of
-    /// its path in the application's assembly (or the previous page instance when going back), the old page's
+    /// its path in the application's assembly (or the previous page instance when going back, made again after a tombstone), the old page's
     /// OnNavigatedFrom, the frame's Navigated, the new page's OnNavigatedTo, and last the frame's Content, so the
     /// page's Loaded comes after OnNavigatedTo.
     /// </summary>
@@ -20,6 +20,9 @@ namespace System.Windows.Navigation
     {
         private readonly Frame frame;
         private readonly List<KeyValuePair<Uri, Page>> backStack = new List<KeyValuePair<Uri, Page>>();
+
+        /// <summary>The State of back-stack pages not made again yet since a tombstone (their entries hold no page).</summary>
+        private readonly Dictionary<int, IDictionary<string, object>> tombstonedStates = new Dictionary<int, IDictionary<string, object>>();
 
         internal NavigationService(Frame frame)
         {
@@ -114,6 +117,15 @@ namespace System.Windows.Navigation
                 }
                 target.NavigationContext = NavigationContext.FromUri(uri);
                 target.NavigationService = this;
+                IDictionary<string, object> kept;
+                if (mode == NavigationMode.Back && tombstonedStates.TryGetValue(backStack.Count - 1, out kept))
+                {
+                    tombstonedStates.Remove(backStack.Count - 1);
+                    if (target is PhoneApplicationPage)
+                    {
+                        ((PhoneApplicationPage)target).KeepState(kept);
+                    }
+                }
             }
 
             NavigationEventArgs args = new NavigationEventArgs(target, uri, mode);
@@ -151,31 +163,39 @@ namespace System.Windows.Navigation
             }
         }
 
-        /// <summary>
-        /// The app comes back: the current page (a new instance from its URI with the old State, when the app was
-        /// tombstoned) is navigated to again with NavigationMode.Back.
-        /// </summary>
-        internal void Return(bool instancePreserved)
+        /// <summary>The URI and State of each page, oldest first, the current page last: what the phone keeps of a tombstoned app.</summary>
+        internal List<KeyValuePair<Uri, IDictionary<string, object>>> Journal()
         {
-            Page page = CurrentPage;
-            if (page == null)
+            List<KeyValuePair<Uri, IDictionary<string, object>>> journal = new List<KeyValuePair<Uri, IDictionary<string, object>>>();
+            for (int i = 0; i < backStack.Count; i++)
             {
-                return;
+                journal.Add(new KeyValuePair<Uri, IDictionary<string, object>>(backStack[i].Key, backStack[i].Value == null ? tombstonedStates[i] : StateOf(backStack[i].Value)));
             }
-            if (!instancePreserved)
+            if (CurrentPage != null)
             {
-                Page fresh = CreatePage(CurrentSource);
-                fresh.NavigationContext = NavigationContext.FromUri(CurrentSource);
-                fresh.NavigationService = this;
-                PhoneApplicationPage oldPhonePage = page as PhoneApplicationPage;
-                PhoneApplicationPage freshPhonePage = fresh as PhoneApplicationPage;
-                if (oldPhonePage != null && freshPhonePage != null)
-                {
-                    freshPhonePage.KeepState(oldPhonePage.State);
-                }
-                page = fresh;
+                journal.Add(new KeyValuePair<Uri, IDictionary<string, object>>(CurrentSource, StateOf(CurrentPage)));
             }
-            Show(page, CurrentSource, new NavigationEventArgs(page, CurrentSource, NavigationMode.Back));
+            return journal;
+        }
+
+        /// <summary>
+        /// A new frame after a tombstone takes the journal back: each page is made again from its URI, with its
+        /// State, when it is navigated to; the last one now, with NavigationMode.Back.
+        /// </summary>
+        internal void Restore(List<KeyValuePair<Uri, IDictionary<string, object>>> journal)
+        {
+            foreach (KeyValuePair<Uri, IDictionary<string, object>> entry in journal)
+            {
+                tombstonedStates[backStack.Count] = entry.Value;
+                backStack.Add(new KeyValuePair<Uri, Page>(entry.Key, null));
+            }
+            Deployment.Current.Dispatcher.BeginInvoke(() => Run(null, NavigationMode.Back));
+        }
+
+        private static IDictionary<string, object> StateOf(Page page)
+        {
+            PhoneApplicationPage phonePage = page as PhoneApplicationPage;
+            return new Dictionary<string, object>(phonePage != null ? phonePage.State : new Dictionary<string, object>());
         }
 
         /// <summary>"/Page.xaml?k=v" → the page whose XAML resource is "Page.xaml" in the application's assembly.</summary>
