@@ -65,14 +65,14 @@ namespace WelriTia.Braterix {
             idx = ((idx >= 0) && idx < this.panorama.Items.Count) ? idx : 0;
             this.panorama.DefaultItem = this.panorama.Items[idx];
             if (idx==0) {
-                WBGuangChangViewModel.Instance.LoadData();
+                WBGuangChangViewModel.Instance.LoadData(false);
             }
 
             UpdateTheme();
             // Checking showHomeButton stops a second home button being inserted when the page is
             // revisited from a tile-started session.
             if (NavigationContext.QueryString.ContainsKey("fromTile") && showHomeButton==false) {
-                AccountManagerViewModel.SharedInstance.Login();
+                AccountManagerViewModel.SharedInstance.Login(false);
                 AddHomeButton();
             }
             if (showHomeButton) {
@@ -117,7 +117,7 @@ namespace WelriTia.Braterix {
             // Assumes exactly one item is added per panorama change. Refresh and new-post buttons
             // are enabled only on the feed item.
             if (e.AddedItems[0] == this.panoramaItem_Guangchang) {
-                WBGuangChangViewModel.Instance.LoadData();
+                WBGuangChangViewModel.Instance.LoadData(false);
                 refreshButton.IsEnabled = true;
                 newWeiboButton.IsEnabled = true;
                 return;

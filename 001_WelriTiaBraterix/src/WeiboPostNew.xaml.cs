@@ -49,7 +49,7 @@ namespace WelriTia.Braterix {
                     this.inputBoxLabel.Text = "写下你的评论";
                     this.forwardCheckBox.Visibility = Visibility.Visible;
                 } else if(typeName=="forward"){
-                    composeType = WeiboComposeType.Review;
+                    composeType = WeiboComposeType.Forward;
                     this.PageTitle.Text = "微博转发";
                     this.inputBoxLabel.Text = "转发理由可为空";
                 } else {
@@ -63,7 +63,7 @@ namespace WelriTia.Braterix {
                 }
                 // A new post has nothing to preload, and its link is used only at submit time.
                 if (composeType != WeiboComposeType.New) {
-                    vm.LoadData(newWeiboLink, composeType);
+                    vm.LoadData(newWeiboLink, composeType, false);
                 }
                 base.OnNavigatedTo(e);
             } catch (Exception) {

@@ -44,7 +44,7 @@ namespace WelriTia.Utility
         /// Returns the index of the pressed button, or null when the box is dismissed without a
         /// choice; unlike the overload above, exceptions reach the caller.
         /// </summary>
-        public static int? ShowMessage(string title, string message, string[] buttonContents)
+        public static int? ShowMessage(string title, string message, params string[] buttonContents)
         {
             IAsyncResult result = Guide.BeginShowMessageBox(title, message, buttonContents, 0, MessageBoxIcon.None, null, null);
             return Guide.EndShowMessageBox(result);

@@ -70,7 +70,7 @@ namespace WelriTia.Utility
             }
 
             /// <summary>
-            /// Stream is closed before the response that owns it. Errors are swallowed because this
+            /// Only the stream is closed; the response stays readable. Errors are swallowed because this
             /// may run after Abort has already torn the connection down.
             /// </summary>
             public void Cleanup()
@@ -85,7 +85,8 @@ namespace WelriTia.Utility
 
                     if (this.Response != null)
                     {
-                        this.Response.Close();
+                        // Not closed: callbacks read OriginalResponse.ResponseUri and Headers after
+                        // this, which a closed response refuses on .NET; the stream above frees it.
                         this.Response = null;
                     }
                 }
