@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -47,7 +48,8 @@ namespace WelriTia.Braterix.Control
         }
 
         /// <summary>
-        /// Static, so one value is shared by every instance.
+        /// Static, so one value is shared by every instance: the micro-blog page last loaded,
+        /// sent as the pictures' referer.
         /// </summary>
         public static string Referer
         {
@@ -156,24 +158,37 @@ namespace WelriTia.Braterix.Control
         }
 
         /// <summary>
-        /// Each change of ContentText appends another TextBlock to contentPanel; blocks from
-        /// earlier values stay. Text and pictures appear in the order their properties are set.
+        /// Each change of ContentText replaces the TextBlock at the top of contentPanel, so a
+        /// reused container shows only its new post's text, above the pictures.
         /// </summary>
         void UpdateContentText()
         {
+            foreach (var block in contentPanel.Children.OfType<TextBlock>().ToList())
+            {
+                contentPanel.Children.Remove(block);
+            }
             AddTextBlock(ContentText);
         }
 
         /// <summary>
-        /// Appends one SuperImage per entry, after whatever is already in the panel. The last
+        /// Replaces the pictures with one SuperImage per entry, after the text. The last
         /// argument is true when the user has turned big-image loading off.
         /// </summary>
         void UpdateImages()
         {
             SuperImage superImage = null;
+            foreach (var image in contentPanel.Children.OfType<SuperImage>().ToList())
+            {
+                image.UnLoad();
+                contentPanel.Children.Remove(image);
+            }
+            if (this.Images == null)
+            {
+                return;
+            }
             foreach (var link in this.Images)
             {
-                superImage = NewImageWrapper2.AddImage(link.Link, link.OriginalLink, ArticleContentViewer.Referer, !SettingManager.LoadBigImage);
+                superImage = NewImageWrapper2.AddImage(link.Link, link.OriginalLink, Referer, !SettingManager.LoadBigImage);
                 contentPanel.Children.Add(superImage);
             }
         }
@@ -181,7 +196,7 @@ namespace WelriTia.Braterix.Control
         private TextBlock CreateTextBlock(string text)
         {
             TextBlock ret = new TextBlock();
-            this.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            ret.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             ret.FontSize = (double)Application.Current.Resources["WeiboTextFont"];
             // Only the YaHei choice sets the zh-CN language on the block; other fonts keep the
             // inherited language.
@@ -209,7 +224,7 @@ namespace WelriTia.Braterix.Control
                 // NaN width lets the block stretch to the panel so the text wraps at the panel
                 // edge.
                 block.Width = double.NaN;
-                contentPanel.Children.Add(block);
+                contentPanel.Children.Insert(0, block);
             }
             catch (Exception ex)
             {

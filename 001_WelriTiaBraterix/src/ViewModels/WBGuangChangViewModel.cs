@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Collections.ObjectModel;
 using WelriTia.Braterix.WeiBo;
+using WelriTia.Braterix.Control;
 using System.Windows.Threading;
 using System.Windows;
 using WelriTia.Utility;
@@ -162,6 +163,7 @@ namespace WelriTia.Braterix.ViewModels
                 // Uses the final response URI, not the requested one, so relative links resolve
                 // against the page after redirects.
                 WeiBoGuangChangParser p = new WeiBoGuangChangParser(request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri);
+                WeiboContentViewer.Referer = request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri;
                 p.Parse(html);
 
                 if (p.WeiBoDocumentList != null)

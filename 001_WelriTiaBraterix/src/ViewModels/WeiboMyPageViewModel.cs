@@ -1,4 +1,5 @@
 using WelriTia.Braterix.WeiBo;
+using WelriTia.Braterix.Control;
 using WelriTia.Utility;
 using System;
 using System.Collections.Generic;
@@ -206,9 +207,9 @@ namespace WelriTia.Braterix.ViewModels
                     });
 
 
-                    // Links are restored from the popped-to entry, so later refreshes and paging
-                    // start from that page.
-                    this.MyHomePageLinks = HomePageNavHistory[HomePageNavHistory.Count - 1].NavLinks;
+                    // Links are copied from the popped-to entry, so later refreshes and paging
+                    // start from that page and the entry keeps its own links.
+                    this.MyHomePageLinks.Copy(HomePageNavHistory[HomePageNavHistory.Count - 1].NavLinks);
 
                     SetLoadingStatus(this.LoadingStatus_HomePage, true, false);
                 }
@@ -354,6 +355,7 @@ namespace WelriTia.Braterix.ViewModels
 
 
                 var parser = new WeiboMyPageParser(respondedUrl);
+                WeiboContentViewer.Referer = respondedUrl;
                 parser.Parse(content);
 
                 if (parser.WeiBoDocumentList != null)
@@ -444,6 +446,7 @@ namespace WelriTia.Braterix.ViewModels
 
 
                 var parser = new WeiboMyPageParser(request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri);
+                WeiboContentViewer.Referer = request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri;
                 parser.Parse(content);
 
                 if (parser.WeiBoDocumentList != null)

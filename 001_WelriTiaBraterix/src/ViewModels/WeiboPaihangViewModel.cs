@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 
 using WelriTia.Braterix.Utility;
 using WelriTia.Braterix.WeiBo;
+using WelriTia.Braterix.Control;
 using System.Text;
 using System.Windows.Threading;
 using System.Windows;
@@ -166,8 +167,8 @@ namespace WelriTia.Braterix.ViewModels
                 }
                 
                 
-                // Returns early when data is shown and no refresh is asked for.
-                if (_loadingStatus.IsDataLoaded && _observableDocs.Count > 0 && forceRefresh == false)
+                // Returns early when data is shown or loading and no refresh is asked for.
+                if ((_loadingStatus.IsLoading || (_loadingStatus.IsDataLoaded && _observableDocs.Count > 0)) && forceRefresh == false)
                 {
                     return;
                 }
@@ -287,6 +288,7 @@ namespace WelriTia.Braterix.ViewModels
                 var result = Encoding.UTF8.GetString(returnedBytes, 0, returnedBytes.Length);
                 // The final URI after redirects is given to the parser.
                 WeiBoPaihangParser parser = new WeiBoPaihangParser(request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri);
+                WeiboContentViewer.Referer = request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri;
 
                 parser.Parse(result);
 

@@ -127,6 +127,7 @@ namespace WelriTia.Braterix.ViewModels
                 reqData.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows Phone OS 7.5; Trident/3.1; IEMobile/7.0)";
                 reqData.AllowRedirect = true;
                 WebRequestManager.Instance.QueueRequest(SubmitCallback, reqData, WebRequestPriority.High);
+                ShowNetworkError = true;
                 SetLoadingStatus(this.PageLoadingStatus, false, true);
             }
             catch (Exception) { }
