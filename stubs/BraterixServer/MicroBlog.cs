@@ -58,6 +58,11 @@ namespace BraterixServer
             int pages;
             List<Weibo> shown = PageOf(select(Newest()), ref n, out pages);
             string body = string.Concat(shown.Select(w => WeiboBlock(r, w))) + Pager("pg", i => L(r, "/tw/" + page + "?page=" + i), n, pages);
+            if (page == "my_home.jsp" && n > 1)
+            {
+                // My home's 上一页 is the browser's back (javascript:history.back()), as on the site.
+                body = body.Replace("<a href=\"" + L(r, "/tw/my_home.jsp?page=" + (n - 1)) + "\">上一页</a>", "<a href=\"javascript:history.back()\">上一页</a>");
+            }
             return Page("微博", body);
         }
 
