@@ -125,6 +125,7 @@ namespace WelriTia.Braterix.Control
             // The Unloaded handler is attached before the visual tree is built; it only runs
             // later, so this order does not matter to it.
             this.Unloaded += new RoutedEventHandler(WeiboContentViewer_Unloaded);
+            this.Loaded += new RoutedEventHandler(WeiboContentViewer_Loaded);
             InitializeComponent();
             // Must come after InitializeComponent, because the change callback writes to
             // forwardButton and reviewButton, which are null until then. The bool default is
@@ -154,6 +155,19 @@ namespace WelriTia.Braterix.Control
             }
             catch (Exception ex)
             {
+            }
+        }
+
+        /// <summary>
+        /// Unloaded empties the panel, so a viewer put back into the tree (its page shown again
+        /// after back) shows its post again.
+        /// </summary>
+        void WeiboContentViewer_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (contentPanel.Children.Count == 0)
+            {
+                UpdateContentText();
+                UpdateImages();
             }
         }
 
