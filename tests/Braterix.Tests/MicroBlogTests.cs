@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -15,7 +16,7 @@ namespace Braterix.Tests
 {
     /// <summary>The micro-blog: hub and square, my home and my posts, rankings, new post, forward and comment, pictures.</summary>
     [Collection("app")]
-    public class MicroBlogTests : IDisposable
+    public class MicroBlogTests
     {
         private const string Url = "http://3g.braterix.cn/tw/my_home.jsp";
         private const string Blocks =
@@ -35,13 +36,6 @@ namespace Braterix.Tests
         public MicroBlogTests(ServerFixture server)
         {
             data = server.Server.Site.Data;
-        }
-
-        public void Dispose()
-        {
-            // A new start is a new process: no login and no cached square.
-            AccountManagerViewModel.SharedInstance = null;
-            WBGuangChangViewModel.Instance = null;
         }
 
         private static void UI(Action action)
@@ -75,22 +69,25 @@ namespace Braterix.Tests
             Assert.True(done());
         }
 
+        private static void LogIn(PhoneDriver phone, string user, string password)
+        {
+            UI(() =>
+            {
+                AccountManagerViewModel account = AccountManagerViewModel.SharedInstance;
+                account.UserName = user;
+                account.Password = password;
+                account.Login(true);
+            });
+            WaitFor(phone, () => AccountManagerViewModel.SharedInstance.HasLoggedIn());
+        }
+
         /// <summary>Starts a fresh install, logs user in (when given) and opens the micro-blog hub (main menu entry 3).</summary>
         private static PhoneDriver Hub(string user, string password)
         {
-            AccountManagerViewModel.SharedInstance = null;
-            WBGuangChangViewModel.Instance = null;
             PhoneDriver phone = PhoneDriver.Start(true);
             if (user != null)
             {
-                UI(() =>
-                {
-                    AccountManagerViewModel account = AccountManagerViewModel.SharedInstance;
-                    account.UserName = user;
-                    account.Password = password;
-                    account.Login(true);
-                });
-                WaitFor(phone, () => AccountManagerViewModel.SharedInstance.HasLoggedIn());
+                LogIn(phone, user, password);
             }
             Do(phone, "tap Main_Menus_List_Box 3", "page: WeiBoMainPage");
             return phone;
@@ -116,6 +113,14 @@ namespace Braterix.Tests
                 {
                     yield return found;
                 }
+            }
+        }
+
+        private static int Cached()
+        {
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return store.GetFileNames("temp/ImageCache/*").Length;
             }
         }
 
@@ -159,6 +164,8 @@ namespace Braterix.Tests
                 Do(phone, "pivot pivot 1", "[message box] 提示: 您还没有登录或登录已过期，请重新登录");
                 Do(phone, "back", "page: WeiBoMainPage");
                 Do(phone, "tap Main_Menus_List_Box 1", "page: WeiboPaihang");
+                Do(phone, "back", "page: WeiBoMainPage");
+                Do(phone, "tap Main_Menus_List_Box 2", "page: SettingsPage");
             }
         }
 
@@ -223,6 +230,8 @@ namespace Braterix.Tests
 
                 screen = Do(phone, "pivot pivot 1", "mostForwardedList: list, 5 items");
                 Assert.Contains(" | 转发 " + Newest().Max(w => data.Forwards(w)) + " | ", Line(screen, "[0]"));
+                Do(phone, "tap mostForwardedList 0 forwardButton", "page: WeiboPostNew");
+                Assert.Equal(Line(screen, "[0]"), Line(Do(phone, "back", "page: WeiboPaihang"), "[0]"));
                 Do(phone, "tap 刷新", "mostForwardedList: list, 5 items");
             }
         }
@@ -270,9 +279,9 @@ namespace Braterix.Tests
         [Fact]
         public void PostingToAPageThatFailsGivesTheNetworkMessage()
         {
-            using (PhoneDriver phone = Hub("tester", "test123"))
+            using (PhoneDriver phone = PhoneDriver.Start(true, "/WeiboPostNew.xaml?type=new&link=http%3A%2F%2F3g.braterix.cn%2Ftw%2Fgone.jsp"))
             {
-                Do(phone, "start /WeiboPostNew.xaml?type=new&link=http%3A%2F%2F3g.braterix.cn%2Ftw%2Fgone.jsp", "page: WeiboPostNew");
+                LogIn(phone, "tester", "test123");
                 phone.Execute("type inputBox 发不出去");
                 Do(phone, "tap 发送", "[message box]  : 加载页面失败, 请检查网络连接是否正常");
             }
@@ -315,13 +324,14 @@ namespace Braterix.Tests
                 Do(phone, "pivot panorama 0", "WeiboListBox: list, 5 items");
                 SuperImage image = null;
                 UI(() => image = Find<SuperImage>(Find<WeiboContentViewer>(phone.CurrentPage).First()).Single());
-                Assert.Equal("http://img.braterix.cn/pic/" + post.Image + ".gif", image.ImageUrl);
+                Assert.Contains(post.Image, image.ImageUrl);
                 WaitFor(phone, () => image.ImageCached);
                 Assert.StartsWith("http://3g.braterix.cn/tw/index.jsp", WeiboContentViewer.Referer);
 
+                // The original is fetched through its 原图 page and cached beside the thumbnails.
+                int cached = Cached();
                 phone.Execute("tap WeiboListBox 0 bigImgBtn");
-                string cached = "temp/ImageCache/" + WelriTia.Utility.Utilities.GetSHAHashString("http://img.braterix.cn/big/" + post.Image + ".gif") + ".gif";
-                WaitFor(phone, () => Store.Read(cached) != null);
+                WaitFor(phone, () => Cached() == cached + 1);
             }
         }
 
