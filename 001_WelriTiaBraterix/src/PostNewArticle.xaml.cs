@@ -92,10 +92,10 @@ namespace WelriTia.Braterix
                     vm = new PostArticleViewModel();
                 }
 
-                newArticleLink = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, "link", null));
+                newArticleLink = Utilities.GetValue<string>(NavigationContext.QueryString, "link", null);
                 // A missing "type" parameter counts as a reply; any value other than "reply" opens
                 // the compose form.
-                string actType = HttpUtility.UrlDecode(Utilities.GetValue<string>(NavigationContext.QueryString, "type", "reply"));
+                string actType = Utilities.GetValue<string>(NavigationContext.QueryString, "type", "reply");
                 if (actType == "reply")
                 {
                     newArticleType = NewArticleType.Reply;

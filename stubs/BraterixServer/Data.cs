@@ -86,6 +86,9 @@ namespace BraterixServer
         public string Version;
         public bool WapOnly;
         public int PageSize = 5;
+        /// <summary>A user's next new thread within this many seconds of the last is refused as flooding.</summary>
+        public int FloodSeconds;
+        public Dictionary<string, DateTime> LastThread = new Dictionary<string, DateTime>();
         public Dictionary<string, string> Ad = new Dictionary<string, string>();
         public List<User> Users = new List<User>();
         public List<Category> Categories = new List<Category>();

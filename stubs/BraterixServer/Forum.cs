@@ -401,6 +401,12 @@ namespace BraterixServer
             {
                 return Page("发帖", "<div>发帖失败：标题和内容不能为空</div>");
             }
+            DateTime last;
+            if (Data.LastThread.TryGetValue(r.User.Name, out last) && DateTime.Now < last.AddSeconds(Data.FloodSeconds))
+            {
+                return Page("发帖", "<div>不能连续发新帖，请" + Data.FloodSeconds + "秒后再试</div>");
+            }
+            Data.LastThread[r.User.Name] = DateTime.Now;
             Topic t = new Topic { Id = Data.Threads.Max(x => x.Id) + 1, Board = board.Id, Title = title };
             t.Posts.Add(new Post { Author = r.User.Name, Time = Data.Now(), Text = text });
             Data.Threads.Add(t);

@@ -39,6 +39,11 @@ namespace Phone
                 screen.Line(0, "title: " + title);
             }
             screen.Walk(page, 0);
+            foreach (Popup popup in Popup.Roots)
+            {
+                screen.Line(0, "popup:");
+                screen.Walk(popup, 1);
+            }
             List<string> notices = FrameTexts(frame, page);
             if (notices.Count > 0)
             {

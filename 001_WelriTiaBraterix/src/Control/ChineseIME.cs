@@ -83,9 +83,23 @@ namespace WelriTia.Braterix.Control
 
         public static void OnGotFocus(TextBox textBox)
         {
+            if (Utility.SettingManager.EnableChineseIME)
+            {
+                ShowInputBar(textBox);
+            }
         }
         public static void OnLostFocus(TextBox textBox)
         {
+            // A tap on the bar takes the focus first; the bar then sets KeepInputBar and gives the
+            // focus back, so the bar is closed only after that tap has been handled.
+            Deployment.Current.Dispatcher.BeginInvoke(delegate
+            {
+                if (!KeepInputBar)
+                {
+                    DismissInputBar();
+                }
+                KeepInputBar = false;
+            });
         }
 
 

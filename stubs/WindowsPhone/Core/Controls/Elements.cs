@@ -1,6 +1,7 @@
 // Stand-in for Silverlight's System.Windows.Controls Border, TextBlock, TextBox, Image and ScrollViewer (values kept; nothing drawn; only a TextBlock's height is measured, plainly).
 using System.Collections.Generic;
 using System.Windows.Markup;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace System.Windows.Controls
@@ -214,6 +215,16 @@ namespace System.Windows.Controls
             {
                 SelectionStart = selectionStart;
             }
+        }
+
+        // Stand-in extra: one key of the on-screen keyboard: KeyDown, the character replaces the selection, KeyUp.
+        public void TypeCharacter(char c)
+        {
+            char letter = char.ToUpperInvariant(c);
+            Key key = letter >= 'A' && letter <= 'Z' ? Key.A + (letter - 'A') : c >= '0' && c <= '9' ? Key.D0 + (c - '0') : c == ' ' ? Key.Space : Key.Unknown;
+            RaiseKeyEvent(KeyDownEvent, key);
+            SelectedText = c.ToString();
+            RaiseKeyEvent(KeyUpEvent, key);
         }
     }
 

@@ -40,6 +40,9 @@ namespace System.Windows.Controls.Primitives
             set { SetValue(VerticalOffsetProperty, value); }
         }
 
+        // Stand-in extra: the open popups that are in no element tree, in the order they opened.
+        public static readonly List<Popup> Roots = new List<Popup>();
+
         public event EventHandler Opened;
         public event EventHandler Closed;
 
@@ -69,6 +72,16 @@ namespace System.Windows.Controls.Primitives
             }
             else if (e.Property == IsOpenProperty)
             {
+                // A popup in no tree shows over the whole app while it is open.
+                Roots.Remove(this);
+                if (logicalParent == null && visualParent == null)
+                {
+                    if (IsOpen)
+                    {
+                        Roots.Add(this);
+                    }
+                    SetLoaded(IsOpen);
+                }
                 if (Child != null)
                 {
                     Child.SetLoaded(IsLoaded && IsOpen);

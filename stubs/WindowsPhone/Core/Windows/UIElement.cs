@@ -124,7 +124,7 @@ namespace System.Windows
             }
         }
 
-        private void RaiseKeyEvent(RoutedEvent routedEvent, Key key)
+        internal void RaiseKeyEvent(RoutedEvent routedEvent, Key key)
         {
             KeyEventArgs e = new KeyEventArgs(key);
             e.OriginalSource = this;
