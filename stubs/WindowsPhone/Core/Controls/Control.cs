@@ -83,7 +83,8 @@ namespace System.Windows.Controls
             }
             Control previous = focused;
             focused = this;
-            if (previous != null)
+            // An element that has left the screen (its page closed or navigated away) gets no LostFocus.
+            if (previous != null && previous.IsLoaded)
             {
                 previous.RaiseLostFocus();
             }
