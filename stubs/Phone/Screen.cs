@@ -48,12 +48,16 @@ namespace Phone
             return screen.text.ToString();
         }
 
-        /// <summary>The texts an element shows: its visible TextBlocks, in tree order.</summary>
+        /// <summary>The texts an element shows: its visible TextBlocks (and check boxes within it, as [x] or [ ]), in tree order.</summary>
         public static List<string> Texts(DependencyObject root)
         {
             List<string> texts = new List<string>();
             foreach (DependencyObject node in Visible(root))
             {
+                if (node is CheckBox && node != root)
+                {
+                    texts.Add(((CheckBox)node).IsChecked == true ? "[x]" : "[ ]");
+                }
                 TextBlock block = node as TextBlock;
                 if (block != null && !string.IsNullOrWhiteSpace(block.Text))
                 {

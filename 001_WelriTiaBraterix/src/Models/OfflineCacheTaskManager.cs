@@ -84,16 +84,6 @@ namespace WelriTia.Braterix.Models
             try
             {
                 string url = request.RequestData.Tag as string;
-                // A failed response returns before the task is removed, so that slot stays taken
-                // and the queued pages behind it never start.
-                if (request.ResponseData.Response == null)
-                {
-                    return;
-                }
-
-                byte[] pageContent = request.ResponseData.Response.ToArray();
-                string allPageContent = System.Text.Encoding.UTF8.GetString(pageContent, 0, pageContent.Length);
-                long pageSize = pageContent.Length;
 
                 if (QueueInDownloading.ContainsKey(url))
                 {
@@ -111,6 +101,17 @@ namespace WelriTia.Braterix.Models
                         QueueToDownload.RemoveAt(0);
                         CachePage(kvp.Key, kvp.Value.Callback, kvp.Value.PageNumber);
                     }
+
+                    // A failed page gives its slot up like the others and is handed on without content.
+                    if (request.ResponseData.Response == null)
+                    {
+                        callback(null, 0, task.PageNumber, null);
+                        return;
+                    }
+
+                    byte[] pageContent = request.ResponseData.Response.ToArray();
+                    string allPageContent = System.Text.Encoding.UTF8.GetString(pageContent, 0, pageContent.Length);
+                    long pageSize = pageContent.Length;
                     
                     // The final URL from the response is passed on, so the callback gets the
                     // address after redirects rather than the requested one.

@@ -142,9 +142,15 @@ namespace WelriTia.Braterix.Models
 
         void ArticlePageDownloadedCallback(string pageContent, Int64 pageSize, int pageNumber, string realUrl)
         {
-            // A download that lands after a pause is dropped without being saved or counted, so
-            // that page is fetched again on resume.
-            if (pauseDownloading) return;
+            // A download that lands after a pause, or a page that failed (which pauses the thread),
+            // is dropped without being saved or counted, so that page is fetched again on resume.
+            if (pauseDownloading || pageContent == null)
+            {
+                PagesInDownloading.RemoveAll(GetPageNumberRange(pageNumber).Contains);
+                pauseDownloading = true;
+                UpdateCachedPercentage();
+                return;
+            }
 
             // The file is written on another thread, so the page counts as cached before its file
             // exists.
@@ -280,7 +286,7 @@ namespace WelriTia.Braterix.Models
         string GetFileName(int pageNumber)
         {
             string fileName = "";
-            if (this.BrowsingMode == ArticleBrowseMode.OriginalAuthorOnly)
+            if (this.BrowsingMode == ArticleBrowseMode.FullThread)
             {
                 fileName = pageNumber.ToString() + ".txt";
             }
@@ -311,7 +317,7 @@ namespace WelriTia.Braterix.Models
                     if (fileName.Length > ".txt".Length)
                     {
                         string str = fileName.Substring(0, fileName.Length - ".txt".Length);
-                        if (this.BrowsingMode == ArticleBrowseMode.OriginalAuthorOnly)
+                        if (this.BrowsingMode == ArticleBrowseMode.FullThread)
                         {
                             int pageNo = 0;
                             if (int.TryParse(str, out pageNo))
@@ -344,7 +350,7 @@ namespace WelriTia.Braterix.Models
         int[] GetPageNumberRange(int pageNumber)
         {
             List<int> pgNos = new List<int>();
-            if (this.BrowsingMode == ArticleBrowseMode.OriginalAuthorOnly)
+            if (this.BrowsingMode == ArticleBrowseMode.FullThread)
             {
                 pgNos.Add(pageNumber);
             }
