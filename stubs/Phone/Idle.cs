@@ -9,7 +9,8 @@ namespace Phone
 {
     /// <summary>
     /// Idle: the UI dispatcher has no pending work, no HTTP request is in flight (counted from the
-    /// "HttpHandlerDiagnosticListener" events that HttpWebRequest/HttpClient write), and the process used little CPU,
+    /// "HttpHandlerDiagnosticListener" events that HttpWebRequest/HttpClient write), no pool work is waiting
+    /// to run (a web callback queued between two steps of a request), and the process used little CPU,
     /// all over a quiet period (so work on pool threads between a response and its UI update is waited for).
     /// </summary>
     internal static class Idle
@@ -37,7 +38,7 @@ namespace Phone
             TimeSpan cpuAtQuietStart = TimeSpan.Zero;
             while (total.Elapsed < timeout)
             {
-                bool busy = Deployment.Current.Dispatcher.PendingCount > 0 || RequestsInFlight > 0;
+                bool busy = Deployment.Current.Dispatcher.PendingCount > 0 || RequestsInFlight > 0 || ThreadPool.PendingWorkItemCount > 0;
                 if (busy)
                 {
                     quiet = null;

@@ -38,6 +38,25 @@ namespace Braterix.Tests
     {
     }
 
+    public static class Screens
+    {
+        /// <summary>Runs the command, then waits until the screen shows every text (some lists fill in steps, e.g. posts are added by a timer).</summary>
+        public static string Until(Phone.PhoneDriver phone, string command, params string[] texts)
+        {
+            string screen = phone.Execute(command);
+            for (int i = 0; i < 100 && !Array.TrueForAll(texts, screen.Contains); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                screen = phone.Execute("wait");
+            }
+            foreach (string text in texts)
+            {
+                Assert.Contains(text, screen);
+            }
+            return screen;
+        }
+    }
+
     public static class Store
     {
         public static void Write(string file, string text)

@@ -12,6 +12,8 @@ using WelriTia.Braterix.Utility;
 using WelriTia.Braterix.ViewModels;
 using Xunit;
 
+using static Braterix.Tests.Screens;
+
 namespace Braterix.Tests
 {
     /// <summary>Reading a thread on ArticleView: each job through the phone against the server stand-in.</summary>
@@ -32,21 +34,6 @@ namespace Braterix.Tests
                 + "&ArticleLink=" + Uri.EscapeDataString("http://3g.braterix.cn/bbs/art.jsp?item=" + board + "&id=" + id + "&p=1");
         }
 
-        /// <summary>Runs the command, then waits until the screen shows every text (posts are added one by one by a timer).</summary>
-        private static string Until(PhoneDriver phone, string command, params string[] texts)
-        {
-            string screen = phone.Execute(command);
-            for (int i = 0; i < 100 && !Array.TrueForAll(texts, screen.Contains); i++)
-            {
-                Thread.Sleep(100);
-                screen = phone.Execute("wait");
-            }
-            foreach (string text in texts)
-            {
-                Assert.Contains(text, screen);
-            }
-            return screen;
-        }
 
         private static PhoneDriver Start()
         {

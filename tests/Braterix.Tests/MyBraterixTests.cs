@@ -68,7 +68,7 @@ namespace Braterix.Tests
             phone.Execute("tap Main_Menus_List_Box 6");
             phone.Execute("type userNameBox bob");
             phone.Execute("type passwordBox bob123");
-            Assert.Contains("退出登录", phone.Execute("tap loginBtn"));
+            Screens.Until(phone, "tap loginBtn", "退出登录");
             phone.Execute("back");
         }
 

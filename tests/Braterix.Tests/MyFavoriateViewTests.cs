@@ -11,6 +11,8 @@ using WelriTia.Braterix.ViewModels;
 using WelriTia.Utility;
 using Xunit;
 
+using static Braterix.Tests.Screens;
+
 namespace Braterix.Tests
 {
     /// <summary>Favourite threads, reading history and offline reading (MyFavoriateView): each job through the phone, and the rules they rest on.</summary>
@@ -33,21 +35,6 @@ namespace Braterix.Tests
                 + "&ArticleLink=" + Uri.EscapeDataString("http://3g.braterix.cn/bbs/art.jsp?item=" + board + "&id=" + id + "&p=1");
         }
 
-        /// <summary>Runs the command, then waits until the screen shows every text (posts are added one by one by a timer).</summary>
-        private static string Until(PhoneDriver phone, string command, params string[] texts)
-        {
-            string screen = phone.Execute(command);
-            for (int i = 0; i < 100 && !Array.TrueForAll(texts, screen.Contains); i++)
-            {
-                Thread.Sleep(100);
-                screen = phone.Execute("wait");
-            }
-            foreach (string text in texts)
-            {
-                Assert.Contains(text, screen);
-            }
-            return screen;
-        }
 
         /// <summary>Closes the app, starts it again and opens MyFavoriateView from the main page's menu.</summary>
         private static string Restart(PhoneDriver phone)

@@ -11,6 +11,8 @@ using WelriTia.Braterix.Parsers;
 using WelriTia.Braterix.ViewModels;
 using Xunit;
 
+using static Braterix.Tests.Screens;
+
 namespace Braterix.Tests
 {
     /// <summary>Replying and posting new threads on PostNewArticle, with the pinyin input bar, as tester.</summary>
@@ -41,7 +43,7 @@ namespace Braterix.Tests
             phone.Execute("tap Main_Menus_List_Box 6");
             phone.Execute("type userNameBox tester");
             phone.Execute("type passwordBox test123");
-            Assert.Contains("退出登录", phone.Execute("tap loginBtn"));
+            Until(phone, "tap loginBtn", "退出登录");
         }
 
         /// <summary>Logged in, on the compose page of the board 杂谈, opened from the board's pinned tile and its menu.</summary>
@@ -54,17 +56,6 @@ namespace Braterix.Tests
             return phone;
         }
 
-        private static string Until(PhoneDriver phone, string command, string text)
-        {
-            string screen = phone.Execute(command);
-            for (int i = 0; i < 50 && !screen.Contains(text); i++)
-            {
-                Thread.Sleep(100);
-                screen = phone.Execute("wait");
-            }
-            Assert.Contains(text, screen);
-            return screen;
-        }
 
         [Fact]
         public void ReplyFromAThreadIsPostedAndShowsInItOnRefresh()
