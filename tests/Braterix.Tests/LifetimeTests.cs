@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BraterixServer;
@@ -33,19 +32,6 @@ namespace Braterix.Tests
             server.Reset();
         }
 
-        /// <summary>Runs the command, then waits until the screen shows every text.</summary>
-        private static string Until(PhoneDriver phone, string command, params string[] texts)
-        {
-            string screen = phone.Execute(command);
-            for (int i = 0; i < 50 && !texts.All(screen.Contains); i++)
-            {
-                Thread.Sleep(100);
-                screen = phone.Execute("wait");
-            }
-            Assert.All(texts, text => Assert.Contains(text, screen));
-            return screen;
-        }
-
         private static bool Eventually(Func<bool> condition)
         {
             for (int i = 0; i < 50 && !condition(); i++)
@@ -65,9 +51,9 @@ namespace Braterix.Tests
                 phone.Execute("type passwordBox bob123");
                 Assert.Contains("退出登录", phone.Execute("tap loginBtn"));
                 phone.Execute("back");
-                Until(phone, "tap Main_Menus_List_Box 1", "[0] 晒晒我家的猫");
+                Screens.Until(phone, "tap Main_Menus_List_Box 1", "[0] 晒晒我家的猫");
                 phone.Execute("back");
-                Until(phone, "tap Main_Menus_List_Box 0", "-- 社会民生 --");
+                Screens.Until(phone, "tap Main_Menus_List_Box 0", "-- 社会民生 --");
 
                 Topic topic = new Topic { Id = 9100, Board = "free", Title = "后来的热帖", Reads = 100000 };
                 topic.Posts.Add(new Post { Author = "alice", Time = "2099-01-01 00:00", Text = "新" });
@@ -86,7 +72,7 @@ namespace Braterix.Tests
                 screen = phone.Execute("tap Main_Menus_List_Box 1");
                 Assert.Contains("[0] 晒晒我家的猫", screen);
                 Assert.DoesNotContain("后来的热帖", screen);
-                Until(phone, "tap RefreshBtn", "[0] 后来的热帖");
+                Screens.Until(phone, "tap RefreshBtn", "[0] 后来的热帖");
             }
         }
 
@@ -95,13 +81,13 @@ namespace Braterix.Tests
         {
             using (PhoneDriver phone = PhoneDriver.Start(true, Free))
             {
-                Until(phone, "tap appbar_next", "[0] 推荐几本好书");
+                Screens.Until(phone, "tap appbar_next", "[0] 推荐几本好书");
                 phone.Execute("tap appbar_search");
                 phone.Execute("tap searchTypePicker 1");
                 phone.Execute("type searchInput 周末");
-                Until(phone, "tap 搜索", "[0] 大家来聊聊周末去哪儿玩");
-                Until(phone, "tap listBox_ArticleThreads 0", "\"1/3\"");
-                Until(phone, "tap 下一页", "\"2/3\"", "[4] 作者: | bob | 2012-05-02 13:19 | ... | 照片呢？");
+                Screens.Until(phone, "tap 搜索", "[0] 大家来聊聊周末去哪儿玩");
+                Screens.Until(phone, "tap listBox_ArticleThreads 0", "\"1/3\"");
+                Screens.Until(phone, "tap 下一页", "\"2/3\"", "[4] 作者: | bob | 2012-05-02 13:19 | ... | 照片呢？");
 
                 phone.Execute("deactivate");
                 string screen = phone.Execute("activate");
@@ -122,8 +108,8 @@ namespace Braterix.Tests
         {
             using (PhoneDriver phone = PhoneDriver.Start(true))
             {
-                Until(phone, "start " + Thread100, "\"1/3\"");
-                Until(phone, "tap 下一页", "\"2/3\"");
+                Screens.Until(phone, "start " + Thread100, "\"1/3\"");
+                Screens.Until(phone, "tap 下一页", "\"2/3\"");
                 phone.Execute("tap 夜间模式");
                 Assert.True(Eventually(() => HistoricalArticleManager.SharedInstance.RecentArticles.Count == 1));
                 Assert.Null(Store.Read("historicalarticle.xml"));
@@ -136,8 +122,8 @@ namespace Braterix.Tests
                 Assert.True(SettingManager.EnableNightMode);
                 phone.Execute("tap Main_Menus_List_Box 4");
                 Assert.Contains("listBox_recent: list, 1 item\n    [0] 周末\n", phone.Execute("pivot pivot 2"));
-                Until(phone, "tap listBox_recent 0", "\"2/3\"");
-                Until(phone, "tap 下一页", "\"3/3\"");
+                Screens.Until(phone, "tap listBox_recent 0", "\"2/3\"");
+                Screens.Until(phone, "tap 下一页", "\"3/3\"");
                 Assert.True(Eventually(() => HistoricalArticleManager.SharedInstance.RecentArticles[0].CurrentPageLink.Contains("p=3")));
                 phone.Execute("quit");
                 Assert.Contains("p=3", Store.Read("historicalarticle.xml"));
@@ -149,7 +135,7 @@ namespace Braterix.Tests
         {
             using (PhoneDriver phone = PhoneDriver.Start(true))
             {
-                Until(phone, "tap Main_Menus_List_Box 0", "-- 社会民生 --");
+                Screens.Until(phone, "tap Main_Menus_List_Box 0", "-- 社会民生 --");
                 phone.Execute("tap PinBtn");
                 phone.Execute("back");
                 phone.Execute("tap Main_Menus_List_Box 1");
@@ -161,7 +147,7 @@ namespace Braterix.Tests
 
                 foreach (Match tile in tiles)
                 {
-                    string screen = Until(phone, "start " + tile.Groups[1].Value, "app bar: 首页 | ");
+                    string screen = Screens.Until(phone, "start " + tile.Groups[1].Value, "app bar: 首页 | ");
                     Assert.Contains(tile.Groups[1].Value, screen);
                     phone.Execute("answer 1");
                     screen = phone.Execute("back");
