@@ -55,6 +55,15 @@ namespace Braterix.Tests
             }
             return screen;
         }
+
+        /// <summary>Opens the settings page with the given command and logs in there (SettingsPage's login panel).</summary>
+        public static void LogIn(Phone.PhoneDriver phone, string openSettings, string user, string password)
+        {
+            phone.Execute(openSettings);
+            phone.Execute("type userNameBox " + user);
+            phone.Execute("type passwordBox " + password);
+            Until(phone, "tap loginBtn", "退出登录");
+        }
     }
 
     public static class Store

@@ -46,10 +46,7 @@ namespace Braterix.Tests
         {
             using (PhoneDriver phone = PhoneDriver.Start(true))
             {
-                phone.Execute("tap Main_Menus_List_Box 6");
-                phone.Execute("type userNameBox bob");
-                phone.Execute("type passwordBox bob123");
-                Assert.Contains("退出登录", phone.Execute("tap loginBtn"));
+                Screens.LogIn(phone, "tap Main_Menus_List_Box 6", "bob", "bob123");
                 phone.Execute("back");
                 Screens.Until(phone, "tap Main_Menus_List_Box 1", "[0] 晒晒我家的猫");
                 phone.Execute("back");

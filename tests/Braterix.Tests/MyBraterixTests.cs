@@ -65,10 +65,7 @@ namespace Braterix.Tests
 
         private static void LogInAsBob(PhoneDriver phone)
         {
-            phone.Execute("tap Main_Menus_List_Box 6");
-            phone.Execute("type userNameBox bob");
-            phone.Execute("type passwordBox bob123");
-            Screens.Until(phone, "tap loginBtn", "退出登录");
+            Screens.LogIn(phone, "tap Main_Menus_List_Box 6", "bob", "bob123");
             phone.Execute("back");
         }
 

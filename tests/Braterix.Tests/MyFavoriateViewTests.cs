@@ -66,10 +66,7 @@ namespace Braterix.Tests
                 Assert.Contains("notice: 提示 | 成功将本文添加到本地书签", phone.Execute("tap 收藏"));
                 Until(phone, Open(Talk, "free", 100), "\"1/3\"");
                 Until(phone, "tap 下一页", "\"2/3\"", "ArticleItems: list, 5 items");
-                phone.Execute("tap 设置");
-                phone.Execute("type userNameBox tester");
-                phone.Execute("type passwordBox test123");
-                phone.Execute("tap loginBtn");
+                LogIn(phone, "tap 设置", "tester", "test123");
                 phone.Execute("back");
                 Assert.Contains("成功将本文添加到在线收藏夹", phone.Execute("tap 收藏"));
                 Assert.Contains(server.Server.Site.Data.Bookmarks, b => b.User == "tester" && b.Thread == 100);

@@ -40,10 +40,7 @@ namespace Braterix.Tests
 
         private static void LogIn(PhoneDriver phone)
         {
-            phone.Execute("tap Main_Menus_List_Box 6");
-            phone.Execute("type userNameBox tester");
-            phone.Execute("type passwordBox test123");
-            Until(phone, "tap loginBtn", "退出登录");
+            Screens.LogIn(phone, "tap Main_Menus_List_Box 6", "tester", "test123");
         }
 
         /// <summary>Logged in, on the compose page of the board 杂谈, opened from the board's pinned tile and its menu.</summary>
