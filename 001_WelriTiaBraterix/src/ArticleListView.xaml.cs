@@ -459,8 +459,8 @@ namespace WelriTia.Braterix
                 var curTile = ShellTile.ActiveTiles.FirstOrDefault(x => x.NavigationUri.ToString().Contains("board=" + boardName));
                 if (curTile != null)
                 {
-                    // Called only from Loaded; after a pin or unpin the label is not updated until
-                    // the next Loaded.
+                    // Called from Loaded and after an unpin; a pin leaves the app, so its label is
+                    // updated on the next Loaded.
                     GetAppBarMenuItem(MenuItem.PinToStart).Text = "从手机主页删除";
                 }
                 else
@@ -506,6 +506,7 @@ namespace WelriTia.Braterix
                     }
 
                     curTile.Delete();
+                    UpdatePinToStartMenu();
                 }
             }
             catch (Exception ex)

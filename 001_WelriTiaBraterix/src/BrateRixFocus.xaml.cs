@@ -363,6 +363,7 @@ namespace WelriTia.Braterix
 					if (rst == 0)
 					{
 						tile.Delete();
+						UpdatePinButton();
 					}
 				}
 

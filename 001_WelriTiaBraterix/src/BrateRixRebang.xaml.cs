@@ -322,6 +322,7 @@ namespace WelriTia.Braterix
                     if (result.Value == 0)
                     {
                         tile.Delete();
+                        UpdatePinButton();
                     }
                 }
             }

@@ -265,6 +265,7 @@ namespace WelriTia.Braterix {
                     // Choice 0 is "confirm".
                     if (choice.Value == 0) {
                         shellTile.Delete();
+                        UpdatePinButton();
                     }
                 }
             } catch (Exception) {

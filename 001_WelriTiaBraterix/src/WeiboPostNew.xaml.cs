@@ -29,7 +29,7 @@ namespace WelriTia.Braterix {
 
         #region overrides
         protected override void OnNavigatingFrom(NavigatingCancelEventArgs e) {
-            
+            Utilities.SaveState(State, StateKey_ArticleBody, this.inputBox.Text);
         }
         protected override void OnNavigatedTo(NavigationEventArgs e) {
             try {
@@ -58,6 +58,7 @@ namespace WelriTia.Braterix {
                     this.inputBoxLabel.Text = "写下你的新鲜事";
                 }
                 vm.composeType = composeType;
+                this.inputBox.Text = Utilities.GetValue<string>(State, StateKey_ArticleBody, this.inputBox.Text);
                 if (this.DataContext == null) {
                     this.DataContext = vm;
                 }

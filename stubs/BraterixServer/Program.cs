@@ -17,7 +17,7 @@ namespace BraterixServer
                 }
             }
             Server server = Server.Start(port);
-            Console.WriteLine("BraterixServer listening on 127.0.0.1:" + server.Port + " (use it as http_proxy=http://127.0.0.1:" + server.Port + ")");
+            Console.WriteLine("BraterixServer listening on 127.0.0.1:" + server.Port + " (the phone: --proxy http://127.0.0.1:" + server.Port + ")");
             Thread.Sleep(Timeout.Infinite);
         }
     }

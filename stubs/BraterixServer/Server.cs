@@ -82,7 +82,18 @@ namespace BraterixServer
                 try
                 {
                     NetworkStream stream = client.GetStream();
-                    Request request = Request.Read(stream);
+                    Request request;
+                    try
+                    {
+                        request = Request.Read(stream);
+                    }
+                    catch (Exception e) when (!(e is IOException))
+                    {
+                        // A request it cannot read (a CONNECT to a TLS host, say) gets an error; the server keeps running.
+                        Console.Error.WriteLine("[server] unreadable request: " + e.Message);
+                        Response.Html(400, "<html><body>400</body></html>").Write(stream);
+                        return;
+                    }
                     if (request == null)
                     {
                         return;

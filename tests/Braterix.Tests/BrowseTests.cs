@@ -125,8 +125,11 @@ namespace Braterix.Tests
 
                 Assert.Contains("tile pinned", phone.Execute("tap PinBtn"));
                 Assert.Contains("-> /BrateRixFocus.xaml?fromTile=1", phone.Execute("tiles"));
+                Assert.Contains("app bar: refresh | unpin from start", phone.Execute("activate"));
                 phone.Execute("answer 0");
-                Assert.Contains("[0] 确认", phone.Execute("tap PinBtn"));
+                string unpinned = phone.Execute("tap PinBtn");
+                Assert.Contains("[0] 确认", unpinned);
+                Assert.Contains("app bar: refresh | pin to start", unpinned);
                 Assert.DoesNotContain("BrateRixFocus", phone.Execute("tiles").Split("page:")[0]);
             }
         }
@@ -210,6 +213,8 @@ namespace Braterix.Tests
                 Assert.Contains("notice: 提示 | 收藏成功", phone.Execute("tap 收藏版块"));
                 Assert.Contains("notice: 提示 | 您之前已经收藏了“杂谈”", phone.Execute("tap 收藏版块"));
                 Assert.Contains("-> /ArticleListView.xaml?board=%e6%9d%82%e8%b0%88&ArticleLink=http%3a%2f%2f3g.braterix.cn%2fbbs%2flist.jsp%3fitem%3dfree", phone.Execute("tap PinToStart"), StringComparison.OrdinalIgnoreCase);
+                Assert.Contains("| 从手机主页删除", phone.Execute("activate"));
+                opened = Requested(phone);
 
                 phone.Execute("tap listBox_ArticleThreads 1");
                 phone.Execute("tap appbar_search");

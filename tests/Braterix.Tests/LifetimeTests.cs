@@ -70,6 +70,14 @@ namespace Braterix.Tests
                 Assert.Contains("[0] 晒晒我家的猫", screen);
                 Assert.DoesNotContain("后来的热帖", screen);
                 Screens.Until(phone, "tap RefreshBtn", "[0] 后来的热帖");
+
+                // A micro-blog draft is kept in its page's State.
+                phone.Execute("back");
+                Screens.Until(phone, "tap Main_Menus_List_Box 3", "page: WeiBoMainPage");
+                phone.Execute("tap 发表");
+                phone.Execute("type inputBox 还没写完的草稿");
+                phone.Execute("deactivate");
+                Assert.Contains("inputBox: text box \"还没写完的草稿\"", phone.Execute("activate"));
             }
         }
 
@@ -134,6 +142,7 @@ namespace Braterix.Tests
             {
                 Screens.Until(phone, "tap Main_Menus_List_Box 0", "-- 社会民生 --");
                 phone.Execute("tap PinBtn");
+                phone.Execute("activate");
                 phone.Execute("back");
                 phone.Execute("tap Main_Menus_List_Box 1");
                 phone.Execute("tap PinBtn");

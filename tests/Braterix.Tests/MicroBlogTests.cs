@@ -183,7 +183,7 @@ namespace Braterix.Tests
                 Assert.Contains("[退出程序 | 返回主页面] -> [1] 返回主页面", screen);
 
                 Do(phone, "tap Main_Menus_List_Box 3", "page: WeiBoMainPage");
-                Do(phone, "tap unpin", "[phone] tile removed: /WeiBoMainPage.xaml?fromTile=1");
+                Assert.Contains("app bar: 刷新 | 发表 | pin\n", Do(phone, "tap unpin", "[phone] tile removed: /WeiBoMainPage.xaml?fromTile=1"));
             }
         }
 
@@ -297,6 +297,7 @@ namespace Braterix.Tests
                 string screen = Do(phone, "tap WeiboListBox 0 forwardButton", "PageTitle: \"微博转发\"");
                 Assert.Contains("forwardCheckBox: (collapsed)", screen);
                 WaitFor(phone, () => ((WeiboPostNewViewModel)phone.CurrentPage.DataContext).PageLoadingStatus.IsDataLoaded);
+                Assert.Contains("list, 1 item\n  [0] " + target.Author + " | :" + target.Text + " | ", phone.Show());
                 phone.Execute("type inputBox 转给大家");
                 Do(phone, "tap 发送", "[message box] 提示: 转发成功");
                 Assert.Contains(Newest(), w => w.ForwardOf == target.Id && w.Author == "alice" && w.Text == "转给大家");

@@ -220,12 +220,12 @@ namespace GalsaTo
 		{
 			try
 			{
-				// Portrait shows the address bar and application bar; landscape hides both so the
-				// page gets the whole screen.
+				// Portrait shows the application bar, and the address bar unless the page was opened
+				// without it; landscape hides both so the page gets the whole screen.
 				if ((e.Orientation & PageOrientation.Portrait) == PageOrientation.Portrait)
 				{
 					this.ApplicationBar.IsVisible = true;
-					TitlePanel.Visibility = Visibility.Visible;
+					TitlePanel.Visibility = showUrlBar ? Visibility.Visible : Visibility.Collapsed;
 				}
 				else
 				{

@@ -114,6 +114,8 @@ namespace WelriTia.Braterix.Models
         {
             if (!pauseDownloading) return;
 
+            DownloadingStatus = "下载中";
+            pauseDownloading = false;
             WelriTia.Utility.Lock.Try(WebRequestHelper.LockObject, 1000, () =>
             {       
                 // Only the first missing page is requested; each completed download chains the
@@ -129,8 +131,6 @@ namespace WelriTia.Braterix.Models
                 }     
             });
 
-            DownloadingStatus = "下载中";
-            pauseDownloading = false;
             UpdateCachedPercentage();
         }
 
