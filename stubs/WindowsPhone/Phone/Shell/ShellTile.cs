@@ -37,8 +37,6 @@ namespace Microsoft.Phone.Shell
 
         private static List<ShellTile> tiles;
 
-        private static bool created;
-
         private ShellTile(Uri navigationUri, string title)
         {
             NavigationUri = navigationUri;
@@ -77,7 +75,6 @@ namespace Microsoft.Phone.Shell
             ShellTile tile = new ShellTile(navigationUri, initialData != null ? initialData.Title : null);
             Tiles.Add(tile);
             Save();
-            created = true;
             PhoneOutput.Write("tile pinned: " + tile.Title + " -> " + navigationUri.OriginalString);
         }
 
@@ -105,15 +102,6 @@ namespace Microsoft.Phone.Shell
         public static void Reset()
         {
             tiles = null;
-            created = false;
-        }
-
-        /// <summary>Stand-in extra for the phone driver: whether a tile was created since the last call (the phone then leaves the app for the start screen).</summary>
-        public static bool TakeCreated()
-        {
-            bool was = created;
-            created = false;
-            return was;
         }
 
         private static IEnumerable<ShellTile> Load()
