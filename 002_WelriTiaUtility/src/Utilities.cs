@@ -213,7 +213,7 @@ namespace WelriTia.Utility
         public static string GetFullUrl(string host, string url)
         {
             string fullUrl = url;
-            if ((url != null) && (url.ToLower().StartsWith("http://") == false))
+            if ((url != null) && (url.ToLower().StartsWith("http://") == false) && (url.ToLower().StartsWith("https://") == false))
             {
                 string newHost = host.TrimEnd('/');
                 // Slashes are trimmed on both sides so exactly one joins them, e.g. "h/" + "/p"
@@ -230,7 +230,7 @@ namespace WelriTia.Utility
             {
                 composedUrl = rootUrl;
             }
-            else if (relativeUrl.StartsWith("http://"))
+            else if (relativeUrl.StartsWith("http://") || relativeUrl.StartsWith("https://"))
             {
                 composedUrl = relativeUrl;
             }
@@ -281,8 +281,8 @@ namespace WelriTia.Utility
         }
 
         /// <summary>
-        /// Removes the existing "key=value" pair, then appends the new one with '&amp;', which
-        /// assumes the url already has a query.
+        /// Removes the existing "key=value" pair, then appends the new one with '&amp;', or with '?'
+        /// when no query is left.
         /// </summary>
         public static string SetQueryParameter(string url, string key, string value)
         {
@@ -302,12 +302,12 @@ namespace WelriTia.Utility
                 else
                 {
                     // When the pair is last, the character before it ('?' or '&') is dropped too,
-                    // e.g. "u?a=1&k=2" becomes "u?a=1".
+                    // e.g. "u?a=1&k=2" becomes "u?a=1" and "u?k=2" becomes "u".
                     source = url.Substring(0, startIndex - 1);
                 }
             }
 
-            string newUrl = string.Format("{0}&{1}={2}", source, key, value);
+            string newUrl = string.Format("{0}{1}{2}={3}", source, source.Contains("?") ? "&" : "?", key, value);
             return newUrl;
         }
 
@@ -600,7 +600,7 @@ namespace WelriTia.Utility
             IsolatedStorageFile IsoStorage = IsolatedStorageFile.GetUserStoreForApplication();
             // The pattern narrows the listing; the StartsWith check then keeps only names with the
             // exact prefix.
-            string filePath = System.IO.Path.Combine(path, startWithStr + ".*");
+            string filePath = System.IO.Path.Combine(path, startWithStr + "*");
             string[] allFiles = IsoStorage.GetFileNames(filePath);
             List<string> resultFiles = new List<string>(1);
             foreach (string file in allFiles)

@@ -351,21 +351,29 @@ namespace WelriTia.Utility
         }
 
         /// <summary>
-        /// Throws from the callback thread if PostData is null; the string constructors always set
-        /// it, even if only to an empty array.
+        /// A request stream that fails (a network error, an abort) is reported as a failure; the
+        /// string constructors always set PostData, even if only to an empty array.
         /// </summary>
         private void PostRequestReady(IAsyncResult asyncResult)
         {
-            HttpWebRequest request = asyncResult.AsyncState as HttpWebRequest;
-            Stream requestStream = request.EndGetRequestStream(asyncResult);
+            try
+            {
+                HttpWebRequest request = asyncResult.AsyncState as HttpWebRequest;
+                Stream requestStream = request.EndGetRequestStream(asyncResult);
 
-            // Write to the request stream.
-            requestStream.Write(this.httpRequestsData.PostData, 0, this.httpRequestsData.PostData.Length);
-            requestStream.Flush();
-            requestStream.Close();
+                // Write to the request stream.
+                requestStream.Write(this.httpRequestsData.PostData, 0, this.httpRequestsData.PostData.Length);
+                requestStream.Flush();
+                requestStream.Close();
 
-            // Continue reading response.
-            request.BeginGetResponse(this.WebResponseReady, null);
+                // Continue reading response.
+                request.BeginGetResponse(this.WebResponseReady, null);
+            }
+            catch (Exception e)
+            {
+                Logger.Log(e.ToString());
+                this.ProcessCurrentRequestFailure();
+            }
         }
 
         /// <summary>

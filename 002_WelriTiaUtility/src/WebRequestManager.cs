@@ -62,14 +62,15 @@ namespace WelriTia.Utility
             Logger.Log("Queuing http request");
             request.WebRequestManagerCallback = this.WebRequestCompleted;
             // Highest priority bypasses the queue and starts immediately, without counting against
-            // the one-at-a-time limit for queued requests.
+            // the one-at-a-time limit for queued requests. It is listed before it starts, so a quick
+            // completion finds it to remove.
             if (request.Priority == WebRequestPriority.Highest)
             {
-                request.StartAsyncRequest();
                 Lock.Try(WebRequestHelper.LockObject, 1000, () =>
                 {
                     this.RunningWebRequest.Add(request);
                 });
+                request.StartAsyncRequest();
             }
             else if (request.Priority < WebRequestPriority.Max)
             {
@@ -162,7 +163,7 @@ namespace WelriTia.Utility
             {
                 // The request is started before being added to the running list; all of this
                 // happens under the lock.
-                while (this.RunningWebRequest.Count < MaxMediumLowRequests
+                while (this.RunningWebRequest.Count(r => r.Priority != WebRequestPriority.Highest) < MaxMediumLowRequests
                         && this.WebRequestQueue.Count > 0)
                 {
                     WebRequestHelper request = this.WebRequestQueue[0];

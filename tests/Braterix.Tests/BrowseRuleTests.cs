@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using WelriTia.Braterix.Models;
 using WelriTia.Braterix.Parsers;
@@ -89,6 +91,38 @@ namespace Braterix.Tests
                 Thread.Sleep(100);
             }
             Assert.Equal(new[] { board + "&n=1 ok", "/bbs/list.jsp?item=free failed", board + "&n=4 ok" }, done);
+        }
+
+        [Fact]
+        public void HighestRequestStillRunningLeavesTheQueueFree()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            IWebProxy server = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = null;
+            WebRequestHelper picture = WebRequestManager.Instance.QueueRequest(request => { }, new HttpRequestData("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/big.jpg"), WebRequestPriority.Highest);
+            WebRequest.DefaultWebProxy = server;
+            try
+            {
+                ManualResetEvent listed = new ManualResetEvent(false);
+                WebRequestManager.Instance.QueueRequest(request => listed.Set(), new HttpRequestData("http://3g.braterix.cn/bbs/list.jsp?item=free"), WebRequestPriority.Medium);
+                Assert.True(listed.WaitOne(10000));
+            }
+            finally
+            {
+                WebRequestManager.Instance.CancelRequest(picture);
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void UrlHelpersKeepTheQueryAndSecureLinks()
+        {
+            Assert.Equal("http://h/art.jsp?p=2", Utilities.SetQueryParameter("http://h/art.jsp?p=1", "p", "2"));
+            Assert.Equal("https://s/a.jpg", Utilities.GetFullUrl("http://h", "https://s/a.jpg"));
+            Assert.Equal("https://s/a.jpg", Utilities.ComposeFullUrl("http://h/", "https://s/a.jpg"));
+            Store.Write("page12.txt", "x");
+            Assert.Contains("page12.txt", Utilities.GetFileNames("", "page"));
         }
     }
 }
