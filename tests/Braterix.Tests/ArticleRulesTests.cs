@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using WelriTia.Braterix.Models;
 using WelriTia.Braterix.Parsers;
+using WelriTia.Braterix.Utility;
 using WelriTia.Braterix.ViewModels;
 using Xunit;
 
@@ -81,6 +82,26 @@ namespace Braterix.Tests
             at = Parse(Art + "&ao=1&p=1", header + Posts + "<div class=\"pg\">[1/5]" + A("下", "ao=1&p=2") + " " + A("末", "ao=1&p=5") + "</div>");
             Assert.Null(at.PrevPageLink);
             Assert.Equal(Art + "&ao=1&p=2", at.NextPageLink);
+
+            // A single page has no pager: the page numbers and the bookmark still come from the links.
+            at = Parse(Art + "&ao=1&p=1", "<div class=\"p3\">" + A("查看所有", "p=1") + " " + A("最新回帖", "ao=1&p=1") + "</div>" + Posts);
+            Assert.Equal(new[] { 1, 1 }, new[] { at.CurPageNumber, at.TotalPages });
+            Assert.Equal("http://3g.braterix.cn/action/bbs_collect.jsp?item=free&id=100&p=1&idwriter=0&key=0&chk=0", at.LinkToBookMark);
+        }
+
+        [Fact]
+        public void PostBodyShowsANonBreakingSpaceAsASpace()
+        {
+            ArticleContentParser content = new ArticleContentParser();
+            content.Parse("<div class=\"sp lk\">早上&nbsp;好</div>");
+            Assert.Equal("早上 好", content.Elements[0].Text);
+        }
+
+        [Fact]
+        public void A3GThreadAddressWithANumericIdConvertsToWap()
+        {
+            Assert.Equal("http://wap.braterix.cn/PublicWap/PublicRepList.asp?strItem=free&idArticle=100",
+                BrateRixUtility.ConvertArticlePageUrl("http://3g.braterix.cn/bbs/art.jsp?item=free&id=100&v=0", BrateRixEndPoint.Mobile_Wap));
         }
 
         [Fact]

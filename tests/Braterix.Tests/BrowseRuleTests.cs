@@ -21,14 +21,16 @@ namespace Braterix.Tests
         [Fact]
         public void FocusParsersReadTheFrontPageLayoutForMainAndTheSectionLayoutOtherwise()
         {
-            string front = "<div class=\"p1\"><a href=\"/nav/index.jsp\">导航</a></div><div class=\"p\"><a href=\"/bbs/art.jsp?id=1\">热帖</a><a href=\"list2.jsp\">讨论</a></div>"
+            string front = "<div class=\"p1\"><a href=\"/bbs/list.jsp?nav=fm\">社区</a></div><div class=\"p\"><a href=\"/bbs/art.jsp?id=1\">热帖</a><a href=\"list2.jsp\">讨论</a></div>"
                 + "<div class=\"p3\"><a href=\"/nav/sub.jsp?c=1\">社会民生</a></div><div class=\"p\"><a href=\"bbs/art.jsp?id=2&amp;p=1\">帖二</a></div>";
-            string section = "<p class=\"p3\">杂谈</p><div class=\"p\"><a href=\"/bbs/art.jsp?id=3\">帖三</a> <a href=\"/bbs/list.jsp?item=free\">更多</a></div>";
+            string section = "<p class=\"p3\">杂谈</p><div class=\"p\"><a href=\"/bbs/art.jsp?id=3\">帖三</a> <a href=\"/bbs/list.jsp?item=free\">更多</a></div>"
+                + "<p class=\"p3\">日期: <a href=\"list.jsp?days=1\">今天</a> <a href=\"list.jsp?days=3\">最近3天</a>\n</p><div class=\"p\"><a href=\"/bbs/art.jsp?id=4\">帖四</a></div>";
             MainPage3GParser parser = new MainPage3GParser("http://3g.braterix.cn/index.jsp?idwriter=0");
             parser.Parse(front, FocusCategory.Main);
             Assert.Equal("热点推荐: 热帖 http://3g.braterix.cn/bbs/art.jsp?id=1 | 社会民生: 帖二 http://3g.braterix.cn/bbs/art.jsp?id=2&p=1", Groups(parser));
+            Assert.Equal("/bbs/list.jsp?nav=fm", parser.Link_Forum);
             parser.Parse(section, FocusCategory.Social);
-            Assert.Equal("杂谈: 帖三 http://3g.braterix.cn/bbs/art.jsp?id=3", Groups(parser));
+            Assert.Equal("杂谈: 帖三 http://3g.braterix.cn/bbs/art.jsp?id=3 | 日期:: 帖四 http://3g.braterix.cn/bbs/art.jsp?id=4", Groups(parser));
             parser.Parse(front, FocusCategory.Social);
             Assert.Empty(parser.ArticleListByCategory);
 

@@ -385,6 +385,15 @@ namespace Braterix.Tests
         }
 
         [Fact]
+        public void ASquarePostWithoutAnAuthorLinkIsStillRead()
+        {
+            var parser = new WeiBoGuangChangParser(Url);
+            parser.Parse("<html><body><div class=\"lk\">无名的一条<span class=\"gray\">来自手机</span> <a href=\"forward.jsp?id=3\">转发(2)</a> <a href=\"comment.jsp?id=3\">评论(1)</a></div></body></html>");
+            WeiBoDocument doc = parser.WeiBoDocumentList.Single();
+            Assert.Equal(new object[] { "", "无名的一条", 2, 1 }, new object[] { doc.Author, doc.Content, doc.ForwardCount, doc.ReviewCount });
+        }
+
+        [Fact]
         public void PagerLinksAreResolvedAndKeepTheHistoryBackLink()
         {
             string html = "<html><body>" + Blocks + Pager + "</body></html>";

@@ -56,7 +56,7 @@ namespace WelriTia.Braterix.Parsers
 
             // 天涯的内容由于直接复制粘贴的原因，内容通常有很多的多余嵌套
             // 真正的内容在第一个子元素，因为天涯是放在一个block包装
-            HtmlNode contentElem = doc.DocumentNode.ChildNodes.First();
+            HtmlNode contentElem = doc.DocumentNode.ChildNodes.FirstOrDefault() ?? doc.DocumentNode;
 
             for (int i = 0; i < contentElem.ChildNodes.Count; i++)
             {
@@ -109,11 +109,11 @@ namespace WelriTia.Braterix.Parsers
         {
             // first, replace <br /> and </p> by returns
             string brPattern = @"<br\s*>|</br\s*>|<br\s*/\s*>|<p\s*>|</p\s*>|<p\s*/\s*>";
-            // Matches without the trailing semicolon, so "&nbsp;" becomes a space followed by ";".
-            string nbsp = "&nbsp";
+            // The trailing semicolon is optional, so "&nbsp;" and "&nbsp" both become one space.
+            string nbsp = "&nbsp;?";
 
             string noItalicContent = Regex.Replace(html, brPattern, Environment.NewLine, RegexOptions.IgnoreCase);
-            noItalicContent = noItalicContent.Replace(nbsp, " ");
+            noItalicContent = Regex.Replace(noItalicContent, nbsp, " ");
 
             return noItalicContent;
         }

@@ -116,10 +116,10 @@ namespace WelriTia.Braterix.Parsers
 				var countInfo = arry[0].Split(new char[] { '/' });
 				if (countInfo.Length == 2)
 				{
-					// A non-numeric count throws here, which ends parsing of the whole page
-					// through the catch in Parse.
-					thrd.ReadCount = Convert.ToInt32(countInfo[0]);
-					thrd.ReplyCount = Convert.ToInt32(countInfo[1]);
+					// A non-numeric count is left at 0, so the rest of the page is still read.
+					int count;
+					thrd.ReadCount = int.TryParse(countInfo[0], out count) ? count : 0;
+					thrd.ReplyCount = int.TryParse(countInfo[1], out count) ? count : 0;
 				}
 			}
 		}

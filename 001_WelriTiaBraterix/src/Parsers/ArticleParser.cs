@@ -207,9 +207,8 @@ namespace WelriTia.Braterix.Parsers
                         article.IsOriginalAuthor = false;
                     }
                 }
-                // First throws when no author link exists, so the null check never runs and
-                // PublishTime is skipped too; the error is only logged.
-                var authorLink = headerDivNode.ChildNodes.First(x => x.Name == "a" && x.Attributes.Contains("href"));
+                // With no author link, such as an anonymous post, Author stays unset.
+                var authorLink = headerDivNode.ChildNodes.FirstOrDefault(x => x.Name == "a" && x.Attributes.Contains("href"));
                 if (authorLink != null)
                 {
                     article.Author = authorLink.InnerText;
@@ -415,7 +414,7 @@ namespace WelriTia.Braterix.Parsers
                 }
                 //首  页  上页既  ,共20页,第1页
                 //we need to consider mulitple languages
-                var pagediv = doc.DocumentNode.Descendants("div").Where(x => x.Attributes.Contains("class") && x.Attributes["class"].Value == "pg").ToArray().First();
+                var pagediv = doc.DocumentNode.Descendants("div").Where(x => x.Attributes.Contains("class") && x.Attributes["class"].Value == "pg").FirstOrDefault();
                 if (pagediv != null)
                 {
                     for (int i = 0; i < pagediv.ChildNodes.Count; i++)

@@ -134,7 +134,7 @@ namespace WelriTia.Braterix.Parsers
             {
                 var links = divNodeP1[0].Descendants("a").ToArray();
                 HtmlNode link = null;
-                link = links.FirstOrDefault(x => x.InnerText == "导航");
+                link = links.FirstOrDefault(x => x.InnerText == "社区");
                 if (link != null)
                     Link_Forum = link.Attributes.Contains("href") ? link.Attributes["href"].Value : null;
                 
@@ -263,11 +263,11 @@ namespace WelriTia.Braterix.Parsers
                     bool isContent = (div.Name == "div");
                     if (isTitle && isContent)
                     {
-                        // The section name is the last text node of the title, e.g. "日期: "
-                        // followed by anchors gives the text after the final link. With no text
-                        // node at all, the section falls back to "热点推荐".
-                        var lastText = p.Descendants("#text").LastOrDefault();
-                        string category = (lastText == null) ? "热点推荐" : lastText.InnerText;
+                        // The section name is the first non-blank text node of the title, e.g.
+                        // "日期: " followed by anchors gives "日期:". With no such text node, the
+                        // section falls back to "热点推荐".
+                        var labelText = p.Descendants("#text").FirstOrDefault(x => x.InnerText.Trim() != "");
+                        string category = (labelText == null) ? "热点推荐" : labelText.InnerText;
                         // Only links to article pages become items. Date filters and list links in
                         // the same block are left out.
                         var links = div.Descendants("a").Where(x => x.Attributes.Contains("href")

@@ -183,7 +183,7 @@ namespace WelriTia.Braterix.Parsers
                         // reading a name become part of the name.
                         if (child.Name == "a" && contentOK != false && categoryOK == false)
                         {
-                            string refLink = child.Attributes["href"].Value;
+                            string refLink = child.Attributes.Contains("href") ? child.Attributes["href"].Value : "";
                             // Only links to the two content pages count as articles; other anchors
                             // in the block are skipped.
                             if (refLink.ToLower().Contains("publicwap/publiccontent.asp")
@@ -257,7 +257,7 @@ namespace WelriTia.Braterix.Parsers
                         {
                             if (categoryOK)
                             {
-                                string refLink = child.Attributes["href"].Value;
+                                string refLink = child.Attributes.Contains("href") ? child.Attributes["href"].Value : "";
                                 if (refLink.ToLower().Contains("publicwap/publiccontent.asp")
                                     || refLink.ToLower().Contains("techwap/techcontent.asp"))
                                 {

@@ -140,7 +140,6 @@ namespace WelriTia.Braterix.Utility
 
 
         /// <summary>
-        /// --- This method DOESN'T work.
         /// Converts an URL to the format desired by the target EndPoint.
         /// </summary>
         /// <param name="url">URL to convert</param>
@@ -208,9 +207,9 @@ namespace WelriTia.Braterix.Utility
                     string idArticle = (id != null) ? id : n;
                     int idint = 0;
                     bool check = int.TryParse(idArticle, out idint);
-                    // The WAP address is built only when the id does not parse as an int. A
-                    // numeric id leaves the 3G URL unchanged.
-                    if (!check) // this check is very unlikely to stop the bug, but hey, it more or less filters out the trash.
+                    // The WAP address is built only when the id parses as an int. A
+                    // non-numeric id leaves the 3G URL unchanged.
+                    if (check) // this check is very unlikely to stop the bug, but hey, it more or less filters out the trash.
                     {
                         result = string.Format("http://wap.braterix.cn/PublicWap/PublicRepList.asp?strItem={0}&idArticle={1}", item, idArticle);
                     }

@@ -73,8 +73,8 @@ namespace WelriTia.Braterix.WeiBo
                 //用户信息的span标签
                 HtmlNode authorNode = docNode.Descendants("a")
                                 .Where(x => x.Attributes.Contains("href") && x.Attributes["href"].Value.StartsWith("../user/info")).FirstOrDefault();
-                // A post with no author link gets an empty author, but the content steps below
-                // then throw and leave the rest of the document unfilled.
+                // A post with no author link gets an empty author, and its content is read from
+                // the start of the block.
                 doc.Author = (authorNode != null) ? authorNode.InnerText : "";
                 //来自
                 HtmlNode sourceSignatureNode = docNode.Descendants("span")
@@ -86,7 +86,7 @@ namespace WelriTia.Braterix.WeiBo
                     string textContent = "";
                     // Content is every sibling between the author link and the source span, markup
                     // text included, decoded once at the end.
-                    HtmlNode curTextNode = authorNode.NextSibling;//用户名后的
+                    HtmlNode curTextNode = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild;//用户名后的
                     while (curTextNode != null && curTextNode != sourceSignatureNode)
                     {
                         textContent += curTextNode.InnerText;
@@ -96,10 +96,10 @@ namespace WelriTia.Braterix.WeiBo
                 }
                 else //没有来自。
                 {
-                    HtmlNode contentNode = authorNode.NextSibling;
+                    HtmlNode contentNode = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild;
                     // Without a source span, only a single text node directly after the author is
                     // taken as content.
-                    doc.Content = (contentNode.NodeType == HtmlNodeType.Text) ? authorNode.NextSibling.InnerText : "";
+                    doc.Content = (contentNode.NodeType == HtmlNodeType.Text) ? contentNode.InnerText : "";
                 }
 
                 //原帖引用 （文本内容与图片元素）
@@ -165,6 +165,7 @@ namespace WelriTia.Braterix.WeiBo
             }
             catch (Exception ex)
             {
+                Logger.Log(ex.ToString());
             }
 
             return doc;

@@ -112,7 +112,7 @@ namespace WelriTia.Braterix.WeiBo
                     string content = "";
                     // This collects every sibling between the author link and the "来自" source
                     // span, markup and text together, and decodes it once at the end.
-                    for (var node = authorNode.NextSibling; node != null && node != signatureNode; node = node.NextSibling)
+                    for (var node = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild; node != null && node != signatureNode; node = node.NextSibling)
                     {
                         content += node.InnerText;
                     }
@@ -121,10 +121,9 @@ namespace WelriTia.Braterix.WeiBo
                 else
                 {
                     // Without a source span, only a single text node straight after the author
-                    // counts as content. If there is no author link this throws, and the post
-                    // keeps only what was set before.
-                    var node = authorNode.NextSibling;
-                    doc.Content = node.NodeType == HtmlNodeType.Text ? authorNode.NextSibling.InnerText : "";
+                    // counts as content; with no author link, the first node of the block.
+                    var node = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild;
+                    doc.Content = node.NodeType == HtmlNodeType.Text ? node.InnerText : "";
                 }
 
                 //original post reference

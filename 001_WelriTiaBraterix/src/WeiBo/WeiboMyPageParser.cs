@@ -165,10 +165,9 @@ namespace WelriTia.Braterix.WeiBo
 
                     string docContent = "";
                     // Everything between the author link and the source line is the post body,
-                    // including the text of inline elements. If there is no author link,
-                    // NextSibling throws, and the catch returns the post with only the fields set
-                    // so far.
-                    for (HtmlNode nextNode = authorNode.NextSibling; nextNode != null && nextNode != sourceSigNode; nextNode = nextNode.NextSibling)
+                    // including the text of inline elements. If there is no author link, the body
+                    // starts at the first node of the block.
+                    for (HtmlNode nextNode = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild; nextNode != null && nextNode != sourceSigNode; nextNode = nextNode.NextSibling)
                     {
                         docContent += nextNode.InnerText;
                     }
@@ -180,8 +179,8 @@ namespace WelriTia.Braterix.WeiBo
                 {
                     // Without a source line, only a single text node directly after the author
                     // link is used as the body. Any other node type gives an empty body.
-                    var nextNode = authorNode.NextSibling;
-                    doc.Content = (nextNode.NodeType == HtmlNodeType.Text) ? authorNode.NextSibling.InnerText : "";
+                    var nextNode = (authorNode != null) ? authorNode.NextSibling : docNode.FirstChild;
+                    doc.Content = (nextNode.NodeType == HtmlNodeType.Text) ? nextNode.InnerText : "";
                 }
 
                 //----------------------------------------------------------------------
@@ -278,6 +277,7 @@ namespace WelriTia.Braterix.WeiBo
             }
             catch (Exception ex)
             {
+                Logger.Log(ex.ToString());
             }
 
             return doc;

@@ -101,7 +101,7 @@ namespace WelriTia.Braterix.WeiBo
                     doc.SourceSignature = fromNode.InnerText;
                     string tContent = "";
                     // Content is the text between the author link and the "来自" source span.
-                    for (var node = aNode.NextSibling; node != null && node != fromNode; node = node.NextSibling)
+                    for (var node = (aNode != null) ? aNode.NextSibling : docNode.FirstChild; node != null && node != fromNode; node = node.NextSibling)
                     {
                         tContent += node.InnerText;
                     }
@@ -109,8 +109,8 @@ namespace WelriTia.Braterix.WeiBo
                 }
                 else
                 {
-                    var sibling = aNode.NextSibling;
-                    doc.Content = sibling.NodeType == HtmlNodeType.Text ? aNode.NextSibling.InnerText : "";
+                    var sibling = (aNode != null) ? aNode.NextSibling : docNode.FirstChild;
+                    doc.Content = sibling.NodeType == HtmlNodeType.Text ? sibling.InnerText : "";
                 }
                 #endregion
 
