@@ -78,7 +78,7 @@ namespace WelriTia.Braterix
         {
             // Example: with CurVersion "2.2", a reported 2.3 shows the update button and 2.2 does
             // not.
-            double current = Convert.ToDouble(Constants.CurVersion);
+            double current = Convert.ToDouble(Constants.CurVersion, System.Globalization.CultureInfo.InvariantCulture);
             // The update button is shown only on the Mango platform version.
             if (version > current && WindowsPhoneVersionHelper.SharedInstance.IsMango)
             {

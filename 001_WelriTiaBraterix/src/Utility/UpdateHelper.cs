@@ -29,7 +29,7 @@ namespace WelriTia.Braterix.Utility
                     }
                     else
                     {
-                        LatestVersion=Convert.ToDouble(lastVersion);
+                        LatestVersion=Convert.ToDouble(lastVersion, System.Globalization.CultureInfo.InvariantCulture);
                         callback(LatestVersion.Value);
                     }
                 }
@@ -66,7 +66,7 @@ namespace WelriTia.Braterix.Utility
                     double dnum = -1;
                     try
                     {
-                        dnum =Convert.ToDouble(latestVersion);
+                        dnum =Convert.ToDouble(latestVersion, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch (Exception)
                     {
