@@ -583,8 +583,8 @@ namespace WelriTia.Braterix
         {
             LayoutRoot.Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
             this.Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
-            // Foreground is set from the background brush resource.
-            this.Foreground = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
+            // Foreground is set from the foreground brush resource.
+            this.Foreground = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
             this.ApplicationBar.BackgroundColor = (Color)Application.Current.Resources["AppBarBackgroundColor"];
         }
     }

@@ -465,7 +465,7 @@ namespace WelriTia.Braterix
 		{
 			this.LayoutRoot.Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
 			this.Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
-			this.Foreground = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
+			this.Foreground = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
 			this.ApplicationBar.BackgroundColor = (Color)Application.Current.Resources["AppBarBackgroundColor"];
 		}
 	}

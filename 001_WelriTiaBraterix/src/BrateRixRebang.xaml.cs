@@ -387,7 +387,7 @@ namespace WelriTia.Braterix
         {
             LayoutRoot.Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
             Background = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
-            Foreground = Application.Current.Resources["PhoneBackgroundBrush"] as SolidColorBrush;
+            Foreground = Application.Current.Resources["PhoneForegroundBrush"] as SolidColorBrush;
             ApplicationBar.BackgroundColor = (Color)Application.Current.Resources["AppBarBackgroundColor"];
         }
 

@@ -158,7 +158,7 @@ namespace WelriTia.Braterix
             // page is shown again.
             this.LayoutRoot.Background = Application.Current.Resources["PhoneBackgroundBrush"] as System.Windows.Media.SolidColorBrush;
             this.Background = Application.Current.Resources["PhoneBackgroundBrush"] as System.Windows.Media.SolidColorBrush;
-            this.Foreground = Application.Current.Resources["PhoneBackgroundBrush"] as System.Windows.Media.SolidColorBrush;
+            this.Foreground = Application.Current.Resources["PhoneForegroundBrush"] as System.Windows.Media.SolidColorBrush;
 
             this.ApplicationBar.BackgroundColor = (Color)Application.Current.Resources["AppBarBackgroundColor"];
         }

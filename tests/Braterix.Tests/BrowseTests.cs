@@ -4,6 +4,8 @@ using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Controls;
+using System.Windows.Media;
 using BraterixServer;
 using Phone;
 using WelriTia.Braterix;
@@ -151,6 +153,21 @@ namespace Braterix.Tests
                 Assert.Matches("^/ArticleView\\.xaml\\?ArticleTitle=北京哪里的烤鸭最好吃&ArticleLink=http://3g\\.braterix\\.cn/bbs/art\\.jsp\\?item=beijing&id=300&", opened[0]);
                 phone.Execute("tap PinBtn");
                 Assert.Contains("-> /BrateRixRebang.xaml?fromTile=1", phone.Execute("tiles"));
+            }
+        }
+
+        [Theory]
+        [InlineData(0, "articleList 1")]
+        [InlineData(1, "listBox_MainBoard 0")]
+        public void NightModeSwitchedInAThreadRecoloursTheListPageWithItsTextStillVisible(int menu, string thread)
+        {
+            using (PhoneDriver phone = Start())
+            {
+                See(phone, "tap Main_Menus_List_Box " + menu, "[1] ");
+                See(phone, "tap " + thread, "page: ArticleView");
+                phone.Execute("tap 夜间模式");
+                phone.Execute("back");
+                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
             }
         }
 

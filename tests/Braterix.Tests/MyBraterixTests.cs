@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Navigation;
 using BraterixServer;
 using Microsoft.Phone.Controls;
@@ -122,6 +124,11 @@ namespace Braterix.Tests
                 screen = phone.Execute("tap 刷新");
                 Assert.Contains("list, 5 items\n    [0] 学做菜的第一天\n", screen);
                 Assert.Contains("app bar: 首页 | 上一页 (disabled) | 下一页 | 末页", screen);
+
+                Screens.Until(phone, "tap listBox_BookmarkedArticles 0", "page: ArticleView");
+                phone.Execute("tap 夜间模式");
+                phone.Execute("back");
+                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
             }
         }
 

@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using Microsoft.Phone.Shell;
 using Phone;
 using WelriTia.Braterix.Models;
@@ -74,7 +76,9 @@ namespace Braterix.Tests
                 Restart(phone);
                 Until(phone, "pivot pivot 1", "listBox_favoriate: list, 2 items\n    [0] " + Talk + "\n    [1] 云南自由行攻略\n");
                 Until(phone, "tap listBox_favoriate 0", "\"2/3\"", "[0] 作者: | bob | 2012-05-02 09:15 | ... | 可以早点去，人少。");
+                phone.Execute("tap 夜间模式");
                 phone.Execute("back");
+                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
                 Assert.Contains("listBox_favoriate: list, 1 item\n    [0] " + Talk + "\n", phone.Execute("tap listBox_favoriate 1 删除"));
                 Assert.Contains("[0] [ ] | " + Talk, phone.Execute("tap 选择"));
                 Assert.Contains("[0] [x] | " + Talk, phone.Execute("tap listBox_favoriate 0 checkBox"));
