@@ -4,6 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using BraterixServer;
 using Phone;
 using WelriTia.Braterix;
@@ -122,6 +125,13 @@ namespace Braterix.Tests
                 Assert.Contains("inputSwitchBtn: image /Resources/cn.png\n  charList: list, 8 items\n    [0] 你\n    [1] 尼\n", phone.Execute("type titleBox ni"));
                 Assert.Contains("titleBox: text box \"你\"", phone.Execute("tap charList 0"));
                 Assert.Equal("你", ((PostArticleViewModel)phone.CurrentPage.DataContext).Title);
+
+                // A key that ends the pinyin drops the lookup still on its way; backspace looks up the letters left.
+                phone.Execute("type titleBox ni1");
+                Assert.Contains("charList: list, 0 items", phone.Execute("wait"));
+                phone.Execute("type titleBox nih");
+                Deployment.Current.Dispatcher.Invoke(() => ((TextBox)((FrameworkElement)phone.CurrentPage).FindName("titleBox")).RaiseKey(Key.Back));
+                Assert.Contains("charList: list, 8 items\n    [0] 你\n", phone.Execute("wait"));
 
                 // With the setting switched off the title box opens no bar.
                 phone.Execute("start");

@@ -109,6 +109,11 @@ namespace WelriTia.Braterix.Control
             PinyinLength = -1;
             Pinyin = null;
             ChineseIME.offset = 0;
+            // A lookup still in flight would fill the bar again with candidates for the old pinyin.
+            if (webRequest != null)
+            {
+                webRequest.Cancel();
+            }
 
             Deployment.Current.Dispatcher.BeginInvoke(delegate
             {
@@ -174,7 +179,7 @@ namespace WelriTia.Braterix.Control
             }
             else if (e.Key == Key.Back)
             {
-                if (curPos <= PinyinStartIndex)
+                if (curPos <= PinyinStartIndex + 1)
                 {
                     ResetPinyinBar();
                 }
@@ -182,9 +187,9 @@ namespace WelriTia.Braterix.Control
                 {
                     //get pinyin
                     txtbox.SelectionStart = PinyinStartIndex;
-                    // On backspace the span is taken one character longer, since the character
-                    // being deleted is presumably still in the text at this point.
-                    txtbox.SelectionLength = curPos - PinyinStartIndex + 1;
+                    // On backspace the span is taken one character shorter, since the character
+                    // being deleted is still in the text at this point.
+                    txtbox.SelectionLength = curPos - PinyinStartIndex - 1;
                     pinyin = txtbox.SelectedText;
                     txtbox.SelectionStart = curPos;
                     txtbox.SelectionLength = 0;
