@@ -123,11 +123,7 @@ namespace WelriTia.Braterix
 
         void ArticleView_Unloaded(object sender, RoutedEventArgs e) {
             try {
-                // After the first unload these handlers are detached, so this instance never runs
-                // its Loaded or Unloaded logic again.
-                Loaded -= new RoutedEventHandler(ArticleView_Loaded);
-                Unloaded -= new RoutedEventHandler(ArticleView_Unloaded);
-
+                // Loaded hooks the scroll states up again when the page is shown again.
                 UnHookupScrollViewerVisualStateChangeEvent();
             } catch( Exception ) {
             }
@@ -704,10 +700,11 @@ namespace WelriTia.Braterix
                 int totalPageNumber = vm.ArticleThrd.TotalPages;
                 // if browsing mode is OriginalAuthorOnly, need to get the total page number and first page number
                 if (vm.ArticleThrd.BrowsingMode == ArticleBrowseMode.OriginalAuthorOnly) {
+                    int pn;
                     string pnStr = Utilities.GetQueryParameter(link, "p");
-                    int.TryParse(pnStr, out curPageNumber);
+                    if (int.TryParse(pnStr, out pn)) curPageNumber = pn;
                     string tpnStr = Utilities.GetQueryParameter(vm.ArticleThrd.LinkToReadNewestReply, "p");
-                    int.TryParse(tpnStr, out totalPageNumber);
+                    if (int.TryParse(tpnStr, out pn)) totalPageNumber = pn;
                 }
 
                 OfflineReadingViewModel.SharedInstance.CacheNewArticle(vm.ArticleThrd.Title, link, curPageNumber, totalPageNumber, vm.ArticleThrd.BrowsingMode);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -187,6 +188,43 @@ namespace Braterix.Tests
                 {
                     SettingManager.FullTextReading = true;
                 }
+            }
+        }
+
+        [Fact]
+        public void MiniAppBarSwitchedInSettingsFromAThreadLeavesRoomForItOnReturn()
+        {
+            using (PhoneDriver phone = Start())
+            {
+                Until(phone, Open("travel", 200), "ArticleItems: list, 2 items");
+                phone.Execute("tap 设置");
+                phone.Execute("pivot pivotControl 1");
+                phone.Execute("tap miniAppBarSwitch");
+                phone.Execute("back");
+                Assert.Equal(31, ((FrameworkElement)((FrameworkElement)phone.CurrentPage).FindName("AdPanel")).Margin.Bottom);
+            }
+        }
+
+        [Fact]
+        public void FullTextReaderReopenedOnTheSixthPageShowsThatPage()
+        {
+            server.Server.Site.Data.Threads.Find(t => t.Id == 200).Posts[0].Text = string.Concat(Enumerable.Range(1, 60).Select(i => "第" + i + "段" + new string('字', 40)));
+            using (PhoneDriver phone = Start())
+            {
+                SettingManager.FullTextReading = false;
+                FullTextViewModel.SharedInstance = null;
+                string screen = Until(phone, Open("travel", 200), "字)...");
+                Until(phone, "tap ArticleItems 0 " + Regex.Match(screen, @"\(剩\d+字\)\.\.\.").Value, "pageNumberBlock: \"第1/");
+                for (int i = 0; i < 5; i++) phone.Execute("tap nextPageBtn");
+                string sixth = Regex.Match(phone.Execute("wait"), "textBlock1: .*").Value;
+                phone.Execute("tap 关闭");
+                // What the page does when it comes back from tombstoning with the reader open on that page.
+                Deployment.Current.Dispatcher.Invoke(() =>
+                {
+                    FullTextViewModel.SharedInstance.Text = FullTextViewModel.SharedInstance.Text;
+                    ((WelriTia.Braterix.Control.FullTextControl)((FrameworkElement)phone.CurrentPage).FindName("fullTextControl")).Show(5);
+                });
+                Assert.Equal(sixth, Regex.Match(Until(phone, "wait", "pageNumberBlock: \"第6/"), "textBlock1: .*").Value);
             }
         }
 

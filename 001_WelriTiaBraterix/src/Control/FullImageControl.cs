@@ -93,8 +93,11 @@ namespace WelriTia.Braterix.Control
                 Microsoft.Phone.Controls.PhoneApplicationFrame rootFrame = Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
                 Microsoft.Phone.Controls.PhoneApplicationPage currentPage = rootFrame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
                 // The page's app bar state is saved before it is hidden, so Close can restore it.
-                isAppbarVisible = currentPage.ApplicationBar.IsVisible;
-                currentPage.ApplicationBar.IsVisible = false;
+                isAppbarVisible = currentPage.ApplicationBar != null && currentPage.ApplicationBar.IsVisible;
+                if (currentPage.ApplicationBar != null)
+                {
+                    currentPage.ApplicationBar.IsVisible = false;
+                }
                 this.Visibility = System.Windows.Visibility.Visible;
                 // 在返回键按下事件中处理隐藏自身并不导航返回
                 if (currentPage != null)
@@ -134,7 +137,10 @@ namespace WelriTia.Braterix.Control
                 Microsoft.Phone.Controls.PhoneApplicationFrame rootFrame = Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
                 Microsoft.Phone.Controls.PhoneApplicationPage currentPage = rootFrame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
                 // Restores the app bar state saved in Show.
-                currentPage.ApplicationBar.IsVisible = isAppbarVisible;
+                if (currentPage.ApplicationBar != null)
+                {
+                    currentPage.ApplicationBar.IsVisible = isAppbarVisible;
+                }
                 currentPage.BackKeyPress -= new EventHandler<System.ComponentModel.CancelEventArgs>(currentPage_BackKeyPress);
             }
             catch (Exception)

@@ -122,11 +122,11 @@ namespace WelriTia.Braterix.Control
 
         /// <summary>
         /// Called repeatedly while paging runs. The requested page is shown once, on the first call
-        /// whose processed count reaches initialPage, so reading can start before paging ends.
+        /// whose processed count includes initialPage, so reading can start before paging ends.
         /// </summary>
         void PaginationCallBack(int curProcessedPages, bool finished)
         {
-            if (curProcessedPages >= this.initialPage && this.hasSetInitialPage == false)
+            if (curProcessedPages > this.initialPage && this.hasSetInitialPage == false)
             {
                 this.textBlock1.Text = FullTextViewModel.SharedInstance.GetPageContent(this.initialPage);
                 this.hasSetInitialPage = true;
