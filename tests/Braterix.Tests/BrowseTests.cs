@@ -157,13 +157,14 @@ namespace Braterix.Tests
         }
 
         [Theory]
-        [InlineData(0, "articleList 1")]
-        [InlineData(1, "listBox_MainBoard 0")]
-        public void NightModeSwitchedInAThreadRecoloursTheListPageWithItsTextStillVisible(int menu, string thread)
+        [InlineData(null, "tap Main_Menus_List_Box 0", "articleList 1")]
+        [InlineData(null, "tap Main_Menus_List_Box 1", "listBox_MainBoard 0")]
+        [InlineData("/ArticleListView.xaml?board=%E6%9D%82%E8%B0%88&ArticleLink=http%3A%2F%2F3g.braterix.cn%2Fbbs%2Flist.jsp%3Fitem%3Dfree", "wait", "listBox_ArticleThreads 0")]
+        public void NightModeSwitchedInAThreadRecoloursTheListPageWithItsTextStillVisible(string page, string list, string thread)
         {
-            using (PhoneDriver phone = Start())
+            using (PhoneDriver phone = Start(page))
             {
-                See(phone, "tap Main_Menus_List_Box " + menu, "[1] ");
+                See(phone, list, "[1] ");
                 See(phone, "tap " + thread, "page: ArticleView");
                 phone.Execute("tap 夜间模式");
                 phone.Execute("back");
