@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
@@ -333,6 +334,30 @@ namespace Braterix.Tests
                 int cached = Cached();
                 phone.Execute("tap WeiboListBox 0 bigImgBtn");
                 WaitFor(phone, () => Cached() == cached + 1);
+            }
+        }
+
+        [Theory]
+        [InlineData("http://img.braterix.cn/pic/q1.gif")]
+        [InlineData("http://img.example/q1.gif")]
+        public void APictureOpenedOrFailedHandsTheLoadingSlotToTheNextInQueue(string first)
+        {
+            using (PhoneDriver phone = PhoneDriver.Start(true))
+            {
+                FieldInfo slot = typeof(NewImageWrapper2).GetField("curImgInLoading", BindingFlags.NonPublic | BindingFlags.Static);
+                SuperImage next = null;
+                object loading = null;
+                bool done = false;
+                UI(() =>
+                {
+                    SuperImage image = NewImageWrapper2.AddImage(first, null, null, true);
+                    next = NewImageWrapper2.AddImage("http://img.braterix.cn/pic/q2.gif", null, null, true);
+                    ImageDownloadHandler after = (s, e) => { loading = slot.GetValue(null); done = true; };
+                    image.ImageOpenedEvent += after;
+                    image.ImageFailedEvent += after;
+                });
+                WaitFor(phone, () => done);
+                Assert.Same(next, loading);
             }
         }
 

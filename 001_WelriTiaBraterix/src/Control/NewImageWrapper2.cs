@@ -125,10 +125,9 @@ namespace WelriTia.Braterix.Control
 
                // The next image must be started even on failure, or the queue stalls for good.
                if (!ManualLoadImage) LoadNextImage();
-               // This runs after LoadNextImage has already set the slot to the newly started image
-               // and, outside the lock, clears it again, so the next AddImage can start a second
-               // concurrent load.
-               curImgInLoading = null;
+               // LoadNextImage sets the slot to the newly started image (or clears it) under the
+               // lock; only when it is not called is the slot released here.
+               else lock (LockObject) curImgInLoading = null;
 
                 superImg.ImageFailedEvent -= new ImageDownloadHandler(superImg_ImageFailedEvent);
             }
@@ -155,7 +154,7 @@ namespace WelriTia.Braterix.Control
                 Logger.Log("Native image, Memory = " + curMemoryUsage);
                 
                 if (!ManualLoadImage) LoadNextImage();
-                curImgInLoading = null;
+                else lock (LockObject) curImgInLoading = null;
 
                 superImg.ImageOpenedEvent -= new ImageDownloadHandler(superImg_ImageOpenedEvent);
             }
