@@ -100,10 +100,11 @@ namespace WelriTia.Braterix.Models
 
         public void ClearArticleListInUIThread()
         {
-            // The clear is queued to the UI thread, but the timer is disposed at once, so no new
-            // post is added after this call returns.
+            // The clear is queued to the UI thread, but the timer is disposed at once and its id
+            // dropped, so no new post is added after this call returns.
             Deployment.Current.Dispatcher.BeginInvoke(() => ArticleList.Clear());
             DisposeTimer();
+            deferredupdateTimerHashCode = null;
         }
 
         /// <summary>
@@ -209,10 +210,10 @@ namespace WelriTia.Braterix.Models
             {
                 at = state as ArticleThread;
                 // Runs off the UI thread; once the source list is empty the timer is stopped, so
-                // the last tick only disposes.
+                // the last tick only disposes, and only the timer that fed this source.
                 if (at.ArticleList == null || at.ArticleList.Count == 0)
                 {
-                    DisposeTimer();
+                    if (at.deferredupdateTimerHashCode == deferredupdateTimerHashCode) DisposeTimer();
                     return;
                 }
 
