@@ -264,5 +264,26 @@ namespace Braterix.Tests
             AbstractArticleThreadInfo saved = Assert.Single(again.FavoriateArticles);
             Assert.Equal(new[] { Talk, Art + "&p=1&idwriter=0&key=0&chk=", Art + "&p=3&idwriter=1001&key=k&chk=c" }, new[] { saved.Title, saved.Link, saved.CurrentPageLink });
         }
+
+        [Fact]
+        public void UntitledFavouritesGetTheirTitlesWhenOneIsRemovedBeforeItsReply()
+        {
+            using (PhoneDriver phone = PhoneDriver.Start(true))
+            {
+                Store.Write("favoriatearticle.xml", "#Title\t#Link\t#curPageLink\n\t" + Art + "&p=1\t\n\thttp://3g.braterix.cn/bbs/art.jsp?item=travel&id=200&p=1\t\n");
+                FavoriateArticleManager favs = new FavoriateArticleManager();
+                // The manager's lock holds the first title reply back until its favourite is gone.
+                lock (favs)
+                {
+                    favs.LoadFromDisk();
+                    favs.RemoveArticle(favs.FavoriateArticles[0]);
+                }
+                for (int i = 0; i < 50 && favs.FavoriateArticles[0].Title == ""; i++)
+                {
+                    Thread.Sleep(200);
+                }
+                Assert.Equal("云南自由行攻略", favs.FavoriateArticles[0].Title);
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using WelriTia.Utility;
 using WelriTia.Braterix.ViewModels;
@@ -19,12 +20,13 @@ namespace WelriTia.Braterix.Models
         static private FavoriateArticleManager _instance;
         static public FavoriateArticleManager SharedInstance
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (_instance == null)
                 {
-                    // Lazy creation without locking, while the async methods use this instance
-                    // from other threads.
+                    // Created under the class lock, since the async methods use this instance
+                    // from other threads; they take the instance's lock around the list.
                     _instance = new FavoriateArticleManager();
                 }
                 return _instance;
@@ -39,6 +41,7 @@ namespace WelriTia.Braterix.Models
             FavoriateArticles = null;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void LoadFromDisk()
         {
             // Loads once; later calls keep the in-memory list even if the file changes.
@@ -141,6 +144,7 @@ namespace WelriTia.Braterix.Models
         /// <summary>
         /// 保存当前的收藏信息在磁盘中
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveToDisk()
         {
             // check params and status
@@ -182,6 +186,7 @@ namespace WelriTia.Braterix.Models
         /// <summary>
         /// 根据帖子的标题或者首页链接返回一个ArticleThread或者null
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public AbstractArticleThreadInfo TryGetArticleThread(string title, string firsPageLink)
         {
             AbstractArticleThreadInfo article = null;
@@ -227,6 +232,7 @@ namespace WelriTia.Braterix.Models
             UpdateArticle(article, insertNew);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateArticle(AbstractArticleThreadInfo article, bool insertNew)
         {
             try
@@ -290,6 +296,7 @@ namespace WelriTia.Braterix.Models
             ThreadUtilty.AsynStartDelegate("Remove favoriate Article from list", () => RemoveArticle(article));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RemoveArticle(AbstractArticleThreadInfo article)
         {
             try
@@ -337,6 +344,7 @@ namespace WelriTia.Braterix.Models
             WebRequestManager.Instance.QueueRequest(Callback, requestData, WebRequestPriority.Low);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Callback(WebRequestHelper request)
         {
             try
@@ -357,22 +365,19 @@ namespace WelriTia.Braterix.Models
                 {
                     foreach (AbstractArticleThreadInfo ati in FavoriateArticles)
                     {
-                        // Only exact link matches get the title; if none match, the head stays
-                        // queued and the same link is requested again.
+                        // Only exact link matches get the title; if none match (the favourite was
+                        // removed meanwhile), the head is dropped all the same.
                         if (_emptyTitleArticleLinks.Count > 0 && ati.Link == _emptyTitleArticleLinks[0])
                         {
                             ati.Title = parser.ArticleTitle;
-                            _emptyTitleArticleLinks.RemoveAt(0);
                             break;
                         }
                     }
                 }
-                else
-                {
-                    // Links whose page gives no title are dropped, so a failed parse is not
-                    // retried.
-                    _emptyTitleArticleLinks.RemoveAt(0);
-                }
+
+                // Links whose page gives no title are dropped too, so a failed parse is not
+                // retried.
+                _emptyTitleArticleLinks.RemoveAt(0);
 
                 // find the next one
                 if (_emptyTitleArticleLinks.Count == 0)
