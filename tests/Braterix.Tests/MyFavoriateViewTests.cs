@@ -198,14 +198,18 @@ namespace Braterix.Tests
             Store.Write("LocalStorage/storedArticleList.xml",
                 "Title\tLink\tStartpage\tEndPage\tCurCachedPage\tTotalSize\tBrowsingMode\tFolderName\tCurReadingPage\tUndefined1\tUndefined2\tUndefined3\tUndefined4\n"
                 + "全帖\t" + Art + "&p={PGNumber}\t1\t3\t\t10\t0\tLocalStorage\\full\t3\t\t\t\t\n"
-                + "楼主\t" + Art + "&ao=1&p=1\t1\t5\t\t10\t1\tLocalStorage\\author\t1\t\t\t\t\n");
+                + "楼主\t" + Art + "&ao=1&p=1\t1\t5\t\t10\t1\tLocalStorage\\author\t1\t\t\t\t\n"
+                + "楼主3\t" + Art + "&ao=1&p=3\t3\t12\t\t10\t1\tLocalStorage\\author3\t3\t\t\t\t\n");
             WritePage("LocalStorage\\full", "1.txt", "一");
             WritePage("LocalStorage\\full", "3.txt", "三");
             WritePage("LocalStorage\\author", "1-5.txt", "一至五");
+            // Pages 1-2 and 11-12 lie outside or are missing: 8 of the 10 pages 3-12 are there.
+            WritePage("LocalStorage\\author3", "1-5.txt", "一至五");
+            WritePage("LocalStorage\\author3", "6-10.txt", "六至十");
 
             using (PhoneDriver phone = PhoneDriver.Start(false))
             {
-                Until(phone, "tap Main_Menus_List_Box 4", "listBox_cachedArticles: list, 2 items\n    [0] 全帖 | 66.67% | 暂停下载\n    [1] 楼主 | 100% | 下载完毕\n");
+                Until(phone, "tap Main_Menus_List_Box 4", "listBox_cachedArticles: list, 3 items\n    [0] 全帖 | 66.67% | 暂停下载\n    [1] 楼主 | 100% | 下载完毕\n    [2] 楼主3 | 80% | 暂停下载\n");
                 OfflineCachedArticleThread full = OfflineReadingViewModel.SharedInstance.CachedArticleWrappers[0].ArticleThread;
                 Assert.Equal(new[] { 1, 3, 3 }, new[] { full.StartPageNumber, full.EndPageNumber, full.CurReadingPage });
                 Assert.Equal(ArticleBrowseMode.OriginalAuthorOnly, OfflineReadingViewModel.SharedInstance.CachedArticleWrappers[1].ArticleThread.BrowsingMode);

@@ -217,13 +217,13 @@ namespace WelriTia.Braterix.Models
             // zero.
             int totalPages = this.EndPageNumber - this.StartPageNumber + 1;
             totalPages = totalPages <= 0 ? 1 : totalPages;
-            int cachedPages = CachedPageNumbers.Count;
+            // Only pages inside the range count; a five-page block may reach past either end.
+            int cachedPages = CachedPageNumbers.Count(p => p >= this.StartPageNumber && p <= this.EndPageNumber);
 
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 double val = (double)cachedPages / totalPages * 100;
-                // The cached count can exceed the range, since blocks add five pages each and may
-                // overlap the clamped end, so the value is capped at 100.
+                // The value is capped at 100, should a page be counted twice.
                 val = val > 100 ? 100 : val;
                 // For example 7 of 12 pages gives "58.33%".
                 CachedPercentage = string.Format("{0}%", string.Format("{0:0.##}", val));
