@@ -119,7 +119,7 @@ namespace WelriTia.Braterix.Control
                 var imgBytes = request.ResponseData.Response.ToArray();
                 bool isGif = false;
                 // GIF is detected from its "GIF" header bytes rather than the url; an empty
-                // response throws here and no failure callback is made.
+                // response throws here and ends in the failure callback below.
                 if (imgBytes[0] == 'G' && imgBytes[1] == 'I' && imgBytes[2] == 'F') { isGif = true; }
 
                 MemoryStream imgStream = new MemoryStream(imgBytes);
@@ -129,7 +129,7 @@ namespace WelriTia.Braterix.Control
 
                 Deployment.Current.Dispatcher.BeginInvoke(() => { LoadImageFromStream(imgStream); });
             }
-            catch (Exception exp) { Logger.Log("Image downloadingCallback failed, exception: {0}", exp.StackTrace); }
+            catch (Exception exp) { Logger.Log("Image downloadingCallback failed, exception: {0}", exp.StackTrace); ImageLoadFailed(null); }
         }
 
         void LoadImageFromStream(Stream stream)

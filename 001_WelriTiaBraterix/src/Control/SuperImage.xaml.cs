@@ -364,8 +364,8 @@ namespace WelriTia.Braterix.Control
                 // A null response counts as a failure and shows the retry button.
                 if (null == request.ResponseData.Response)
                 {
-                    // failed
-                    ImageFailed(null, null);
+                    // failed; this runs on the web thread, so the control is changed on the UI thread
+                    Deployment.Current.Dispatcher.BeginInvoke(() => ImageFailed(null, null));
                     return;
                 }
 
@@ -389,7 +389,7 @@ namespace WelriTia.Braterix.Control
             catch (Exception ex)
             {
                 Logger.Log("Image downloadingCallback failed, exception: {0}", ex.StackTrace);
-
+                Deployment.Current.Dispatcher.BeginInvoke(() => ImageFailed(null, null));
             }
         }
 
