@@ -60,6 +60,9 @@ namespace Braterix.Tests
                 Until(phone, "tap 下一页", "\"2/3\"", "[4] 作者: | bob | 2012-05-02 13:19 | ... | 照片呢？");
                 screen = Until(phone, "flick left", "\"3/3\"", "ArticleItems: list, 3 items");
                 Assert.Contains("下一页 (disabled)", screen);
+                // Asked for the next page on the last one, the view model keeps the page shown.
+                Deployment.Current.Dispatcher.Invoke(() => ((ArticlePageViewModel)phone.CurrentPage.DataContext).NextPage(null));
+                Assert.Contains("ArticleItems: list, 3 items", phone.Show());
                 Until(phone, "tap 上一页", "\"2/3\"", "ArticleItems: list, 5 items");
                 Until(phone, "tap 第一页", "\"1/3\"", "ArticleItems: list, 5 items");
                 Until(phone, "tap 最后一页", "\"3/3\"", "[2] 作者: | tester | 2012-05-03 11:22 | ... | 收藏了。");
@@ -182,6 +185,21 @@ namespace Braterix.Tests
                     Assert.Contains("nextPageBtn: button \"下页\" (disabled)", screen);
                     Until(phone, "flick right", "pageNumberBlock: \"第1/2页\"");
                     Assert.Contains("app bar: 收藏", phone.Execute("tap 关闭"));
+
+                    // A new text given while the last one is still being paged gets pages of its own only.
+                    FullTextViewModel paging = new FullTextViewModel();
+                    string second = new string('乙', 3000);
+                    Deployment.Current.Dispatcher.Invoke(() =>
+                    {
+                        paging.Text = new string('甲', 3000);
+                        paging.LoadData(null);
+                        paging.Text = second;
+                        paging.LoadData(null);
+                    });
+                    phone.Show();
+                    string pages = "";
+                    Deployment.Current.Dispatcher.Invoke(() => { for (int i = 0; i < paging.TotalPages; i++) pages += paging.GetPageContent(i); });
+                    Assert.Equal(second, pages);
                 }
                 finally
                 {

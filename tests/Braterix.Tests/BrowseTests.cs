@@ -118,6 +118,14 @@ namespace Braterix.Tests
                     Assert.DoesNotContain("刷新后的新帖", phone.Show());
                     See(phone, "tap RefreshBtn", "[0] 刷新后的新帖");
                 });
+                // A second load while the first is pending (refresh pressed twice) shows the groups once.
+                MainPageViewModel focus = MainPageViewModel.Instance;
+                phone.Execute("tap RefreshBtn");
+                string shown = Regex.Match(phone.Show(), "articleList_Finance: list, \\d+ items?").Value;
+                System.Windows.Deployment.Current.Dispatcher.Invoke(() => { focus.LoadData(FocusCategory.Finance, true); focus.LoadData(FocusCategory.Finance, true); });
+                See(phone, "show", shown);
+                Thread.Sleep(500);
+                Assert.Contains(shown + "\n", phone.Show());
 
                 phone.Execute("tap articleList_Finance " + IndexOf(phone.Show(), "今天大盘怎么看"));
                 Assert.Single(opened);
@@ -205,6 +213,7 @@ namespace Braterix.Tests
                 Assert.DoesNotContain("推荐几本好书", page1);
 
                 Assert.Contains("推荐几本好书", See(phone, "tap appbar_next", "上一页 | 下一页 (disabled)"));
+                See(phone, "tap appbar_refresh", "上一页 | 下一页 (disabled)");
                 Assert.EndsWith(page1, See(phone, "tap appbar_prev", "上一页 (disabled)"));
                 See(phone, "tap appbar_next", "上一页 | 下一页 (disabled)");
                 Assert.EndsWith(page1, See(phone, "tap 第一页", "上一页 (disabled)"));

@@ -137,6 +137,7 @@ namespace Braterix.Tests
 
                 // Previous goes back through the pages shown, not to the page before by number.
                 Assert.Contains("[0] alice | 2012-06-01 10:00 | 第6条", phone.Execute("tap 下一页"));
+                Assert.Contains("第6条", phone.Execute("tap 刷新"));
                 Assert.Contains("list, 1 item\n    [0] alice | 2012-06-01 10:00 | 第1条", phone.Execute("tap 下一页"));
                 Assert.Contains("第6条", phone.Execute("tap 上一页"));
                 Assert.Contains("第11条", phone.Execute("tap 上一页"));

@@ -17,7 +17,7 @@ namespace Braterix.Tests
 {
     /// <summary>Replying and posting new threads on PostNewArticle, with the pinyin input bar, as tester.</summary>
     [Collection("app")]
-    public class PostArticleTests
+    public class PostArticleTests : IDisposable
     {
         private const string Forum = "http://3g.braterix.cn";
         private readonly ServerFixture server;
@@ -25,6 +25,12 @@ namespace Braterix.Tests
         public PostArticleTests(ServerFixture server)
         {
             this.server = server;
+            server.Reset();
+        }
+
+        /// <summary>The threads and boards a test takes away come back for the next tests.</summary>
+        public void Dispose()
+        {
             server.Reset();
         }
 
@@ -78,6 +84,18 @@ namespace Braterix.Tests
                 Assert.Contains("page: ArticleView", screen);
                 Assert.Contains("| tester | ", Until(phone, "tap 刷新", "[2] 作者: | tester | "));
                 Assert.Contains("| 我也想去云南\n", phone.Show());
+
+                // With the thread gone meanwhile the reply page has no form: sending fails with a message.
+                lock (server.Server.Site.Data)
+                {
+                    server.Server.Site.Data.Threads.Remove(server.Server.Site.Data.FindThread("200"));
+                }
+                phone.Execute("tap ArticleItems 1 ...");
+                phone.Execute("tap ArticleItems 1 回复");
+                phone.Execute("type ArticleBodyInput 还在吗");
+                screen = phone.Execute("tap 发送");
+                Assert.Contains(" : 回复文章失败，请重新登录后重试 [确认]", screen);
+                Assert.Contains("progressBar: (collapsed)", screen);
             }
         }
 
@@ -107,6 +125,22 @@ namespace Braterix.Tests
                 Assert.Contains(" : 系统怀疑你短时间内连续发新帖，请您过5分钟后再发! [确认]", screen);
                 Assert.Contains("page: PostNewArticle", screen);
                 Assert.DoesNotContain(server.Server.Site.Data.Threads, t => t.Title == "再来一帖");
+
+                // With the board gone meanwhile the compose page has no form: sending fails with a message.
+                bool unhandled = false;
+                phone.App.UnhandledException += (sender, e) => unhandled = true;
+                phone.Execute("back");
+                lock (server.Server.Site.Data)
+                {
+                    server.Server.Site.Data.Boards.Remove(server.Server.Site.Data.FindBoard("free"));
+                }
+                phone.Execute("tap 发表新帖");
+                phone.Execute("type titleBox 还有版块吗");
+                phone.Execute("type ArticleBodyInput 没有了");
+                screen = phone.Execute("tap 发送");
+                Assert.Contains(" : 回复文章失败，请重新登录后重试 [确认]", screen);
+                Assert.Contains("progressBar: (collapsed)", screen);
+                Assert.False(unhandled);
             }
         }
 

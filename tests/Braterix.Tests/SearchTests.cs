@@ -55,6 +55,13 @@ namespace Braterix.Tests
                 Assert.Contains("listBox_ArticleThreads: list, 1 item\n  [0] 今天的天气真不错 | bob | 1/35\n", screen);
                 string uri = Uri.UnescapeDataString(Requested(phone, () => phone.Execute("tap listBox_ArticleThreads 0")));
                 Assert.StartsWith("/ArticleView.xaml?ArticleTitle=今天的天气真不错&ArticleLink=http://3g.braterix.cn/bbs/art.jsp?item=free&id=101&", uri);
+
+                // A board search tells the page it was given, even as the first search.
+                bool told = false;
+                SearchViewModel boards = new SearchViewModel { KeyWords = "杂" };
+                System.Windows.Deployment.Current.Dispatcher.Invoke(() => boards.SearchBoard(links => told = true));
+                phone.Show();
+                Assert.True(told);
             }
         }
 

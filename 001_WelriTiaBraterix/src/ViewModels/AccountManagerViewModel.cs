@@ -209,6 +209,8 @@ namespace WelriTia.Braterix.ViewModels
             }
             catch (Exception)
             {
+                Deployment.Current.Dispatcher.BeginInvoke(() => { SetLoadingStatus(false, false); });
+                Utilities.ShowMessage(" ", "登录失败，请确认网络是否正常", "确认");
             }
         }
         private void SetLoadingStatus(bool isLoading, bool isLoaded)

@@ -132,6 +132,7 @@ namespace WelriTia.Braterix.ViewModels
             }
             catch (Exception ex)
             {
+                SetLoadingStatus(false, false);
             }
         }
         /// <summary>
@@ -253,8 +254,11 @@ namespace WelriTia.Braterix.ViewModels
                 }
 
                 // Pushed after the callback; NavigateBack relies on the last entry being the page
-                // on screen.
-                NavStack.Add(request.RequestData.Url);
+                // on screen. A refresh of that page is not pushed again.
+                if (NavStack.Count == 0 || Utilities.RemoveDummyParametersFromUrl(NavStack[NavStack.Count - 1]) != curLink)
+                {
+                    NavStack.Add(request.RequestData.Url);
+                }
             }
             catch (Exception ex)
             {

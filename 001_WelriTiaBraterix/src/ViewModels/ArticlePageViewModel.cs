@@ -236,6 +236,8 @@ namespace WelriTia.Braterix.ViewModels
         /// <param name="callBack">The method to notify UI with page navigation links</param>
         public void NextPage(LoadDataUICallback callBack)
         {
+            // No known next page means the thread's last page is showing; it stays on screen.
+            if (NavLinks == null || string.IsNullOrEmpty(NavLinks.NextPage)) return;
             ArticleThrd.ClearArticleListInUIThread();
             ArticleContentViewer.ClearLoadingStack();           
 
@@ -249,9 +251,6 @@ namespace WelriTia.Braterix.ViewModels
                     return;
                 }
             }
-
-            // No known next page means the thread's last page is showing.
-            if (NavLinks == null || string.IsNullOrEmpty(NavLinks.NextPage)) return;
 
             string toLoadNextPage = NavLinks.NextPage;
             bool shouldQueueRequest = false, shouldLoadImmediately = false;
@@ -473,7 +472,7 @@ namespace WelriTia.Braterix.ViewModels
 
 
         /// <summary>
-        /// Always returns true; failures inside are swallowed.
+        /// Returns false when applying the page failed; loading is then ended.
         /// </summary>
         private bool LoadParsedArticles(ArticleParser parser, string curUrl)
         {
@@ -584,6 +583,8 @@ namespace WelriTia.Braterix.ViewModels
             }
             catch (Exception)
             {
+                loadSuccess = false;
+                this.SetLoadingStatus(false, false);
             }
 
             return loadSuccess;

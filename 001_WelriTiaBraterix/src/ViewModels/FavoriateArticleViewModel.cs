@@ -167,10 +167,11 @@ namespace WelriTia.Braterix.ViewModels
             try
             {
                 #region For Favoriate articles
-                // Loads only once. The flag is set inside the background delegate, so a second
-                // call made before loading ends can start another load and add duplicate rows.
+                // Loads only once. The flag is set before the background load starts, so a second
+                // call made before loading ends does not start another load.
                 if (this.isFavoriateDataLoaded)
                     return;
+                this.isFavoriateDataLoaded = true;
                 ThreadUtilty.AsynStartDelegate("Update/Load FavoriateArticle", delegate
                 {
                     // Load cache data.
@@ -186,10 +187,6 @@ namespace WelriTia.Braterix.ViewModels
                             // bound to the UI and this code runs on a worker thread.
                             Deployment.Current.Dispatcher.BeginInvoke(delegate { this.FavoriateArticles.Add(articleWrapper); });
                         }
-
-                        // Stays false when the store has no list, so a later call tries the load
-                        // again.
-                        this.isFavoriateDataLoaded = true;
                     }
                 });
                 #endregion

@@ -58,7 +58,6 @@ namespace WelriTia.Braterix.ViewModels
                 {
                     return;
                 }
-                string threadName = "Load FavoriateBoard";
                 ThreadStart start = new ThreadStart(() => {
                     DiscussionBoard[] boards = FavoriateBoardManager.LoadFavoriateBoardFromDisk();
                     // LoadFavoriateBoardFromDisk never returns null, so the later null check does
@@ -79,8 +78,10 @@ namespace WelriTia.Braterix.ViewModels
                         }
                     }
                 });
-                ThreadUtilty.AsynStartDelegate(threadName, start);
-                // Set as soon as the thread starts; a failed read is not retried in this session.
+                // Read here, before an add or remove can change the list, so the stored boards are
+                // in it for the duplicate check and for every save.
+                start();
+                // Set once the read is done; a read that throws is tried again on the next call.
                 isDataLoaded = true;
             }
             catch (Exception ex)

@@ -127,7 +127,8 @@ namespace WelriTia.Braterix.ViewModels
             // more lines per page.
             textBlock.LineHeight = (SettingManager.LineSpace == MyLineSpace.Medium) ? (double)Application.Current.Resources["ArticleBodyLineHeight"] : (double)Application.Current.Resources["ArticleBodyLineHeight"] - 5;
             int startIndex = 0;
-            this.PageCursors.Clear();
+            // A new list, so a chain still queued for the previous text stops instead of adding to it.
+            this.PageCursors = new List<KeyValuePair<int, int>>();
 
             BreakPages(startIndex, textBlock);
             isDataLoaded = true;
@@ -136,11 +137,13 @@ namespace WelriTia.Braterix.ViewModels
         private void BreakPages(int startIndex, TextBlock textBlock)
         {
             double pageHeight = 680;
+            List<KeyValuePair<int, int>> pageCursors = this.PageCursors;
 
             // Each page is measured in its own dispatcher callback so the UI thread stays
             // responsive between pages on long texts.
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
+                if (pageCursors != this.PageCursors) return; // a newer text is being paged
                 //测量该页应有的文本内容
                 int pageRange = FullTextViewModel.GetPageRange(textBlock, pageHeight, this.text, startIndex);
                 this.PageCursors.Add(new KeyValuePair<int, int>(startIndex, pageRange));

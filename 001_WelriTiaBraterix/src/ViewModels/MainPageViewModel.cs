@@ -418,6 +418,9 @@ namespace WelriTia.Braterix.ViewModels
                         break;
                 }
 
+                // Each response replaces the groups, so a second load of the category while the
+                // first was pending does not add them twice.
+                ResetArticleList(category);
                 foreach (MainPageArticleListInCategory listInCat in parser.ArticleListByCategory)
                 {
                     // Copied into a local so each queued delegate adds its own group. Capturing

@@ -389,7 +389,11 @@ namespace WelriTia.Braterix.ViewModels
                 }
                 //Add Breadcrum Url to msgBoxNavStack
                 //Used for back button navigation
-                MsgNavStack.Add(request.RequestData.Url);
+                // A refresh of the page on top is not pushed again, so back still goes to the page before.
+                if (MsgNavStack.Count == 0 || Utilities.RemoveDummyParametersFromUrl(MsgNavStack[MsgNavStack.Count - 1]) != Utilities.RemoveDummyParametersFromUrl(request.RequestData.Url))
+                {
+                    MsgNavStack.Add(request.RequestData.Url);
+                }
             }
             catch (Exception exc)
             {

@@ -74,10 +74,11 @@ namespace WelriTia.Braterix.ViewModels
 
             // Newest threads go first, both in the saved list and, through the dispatcher, at the
             // top of the visible list.
-            _cachedArticles.Insert(0, articleThread);
+            lock (_cachedArticles) _cachedArticles.Insert(0, articleThread);
 
             // CachedArticleWrappers is bound to the UI, so it is changed only on the dispatcher
-            // thread. _cachedArticles is changed on the calling thread.
+            // thread. _cachedArticles is changed on the calling thread, under its lock, as the
+            // save thread copies it.
             Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
                     var newlyAddedWrapper = new CachedArticleWrapper()
@@ -118,7 +119,7 @@ namespace WelriTia.Braterix.ViewModels
                             CachedArticleWrappers.Remove(cachedArticleWrapper);
                             var articleThread = cachedArticleWrapper.ArticleThread;
                             articleThread.Delete();
-                            _cachedArticles.Remove(articleThread);
+                            lock (_cachedArticles) _cachedArticles.Remove(articleThread);
                         }
 
                         // The save is queued only after every removal, so the file never lists a
@@ -229,6 +230,10 @@ namespace WelriTia.Braterix.ViewModels
 
             Stream file = null;
             TextWriter writer = null;
+            // A copy, taken before the file is truncated, so a thread cached or deleted meanwhile
+            // cannot break the writing half way.
+            OfflineCachedArticleThread[] cachedArticles;
+            lock (_cachedArticles) cachedArticles = _cachedArticles.ToArray();
             try
             {
                 if (!Utilities.DirectoryExists(LOCAL_STORAGE_FOLDER))
@@ -243,7 +248,7 @@ namespace WelriTia.Braterix.ViewModels
 
                     writer.WriteLine("Title\tLink\tStartpage\tEndPage\tCurCachedPage\tTotalSize\tBrowsingMode\tFolderName\tCurReadingPage\tUndefined1\tUndefined2\tUndefined3\tUndefined4");
 
-                    foreach (OfflineCachedArticleThread cachedArticle in _cachedArticles)
+                    foreach (OfflineCachedArticleThread cachedArticle in cachedArticles)
                     {
                         // Column order must match the header and the indexes used by
                         // LoadFromIsolatedStorage. CurCachedPage and the four Undefined columns
@@ -335,7 +340,7 @@ namespace WelriTia.Braterix.ViewModels
 
                                 cachedArticle.LoadStatus();
 
-                                _cachedArticles.Add(cachedArticle);
+                                lock (_cachedArticles) _cachedArticles.Add(cachedArticle);
 
                                 // The wrapper is added later on the dispatcher, so the visible
                                 // list can lag behind _cachedArticles.
@@ -403,7 +408,7 @@ namespace WelriTia.Braterix.ViewModels
                     OfflineCachedArticleThread article = RestoreCachedArticleThreadInfo(articleThreadCacheFolderName);
                     if (article == null) continue;
                     article.LoadStatus();
-                    _cachedArticles.Add(article);
+                    lock (_cachedArticles) _cachedArticles.Add(article);
 
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {

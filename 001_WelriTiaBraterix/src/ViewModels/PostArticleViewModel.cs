@@ -240,10 +240,10 @@ namespace WelriTia.Braterix.ViewModels
                 sb.AppendLine("------WebKitFormBoundaryPecDbym498Re7si2");
                 sb.AppendLine("Content-Disposition: form-data; name=\"content\"");
                 sb.AppendLine();
-                // Normalises every line break to CRLF. Turning "\n" into "\r" first makes "\r\n",
-                // "\n" and "\r" all end up as "\r\n", so "a\r\nb" becomes "a\r\rb" and then
-                // "a\r\n\r\nb".
-                string encodedContent = this.ArticleBody.Replace("\n", "\r");
+                // Normalises every line break to CRLF. Turning "\r\n" and "\n" into "\r" first makes
+                // "\r\n", "\n" and "\r" all end up as "\r\n", so "a\r\nb" becomes "a\rb" and then
+                // "a\r\nb".
+                string encodedContent = this.ArticleBody.Replace("\r\n", "\r").Replace("\n", "\r");
                 encodedContent = encodedContent.Replace("\r", "\r\n");
                 sb.Append(encodedContent);
                 sb.AppendLine();
@@ -263,6 +263,9 @@ namespace WelriTia.Braterix.ViewModels
             catch (Exception ex)
             {
                 Logger.Log(ex.ToString());
+                SetLoadingStatus(false, false);
+
+                Utilities.ShowMessage(" ", "回复文章失败，请重新登录后重试", "确认");
             }
         }
 
@@ -287,7 +290,7 @@ namespace WelriTia.Braterix.ViewModels
                 sb.AppendFormat("subitem={0}&", System.Net.HttpUtility.UrlEncode(subcategory));
                 sb.AppendFormat("title={0}&", System.Net.HttpUtility.UrlEncode(Title));
 
-                string encodedContent = this.ArticleBody.Replace("\n", "\r");
+                string encodedContent = this.ArticleBody.Replace("\r\n", "\r").Replace("\n", "\r");
                 encodedContent = encodedContent.Replace("\r", "\r\n");
                 sb.AppendFormat("content={0}&", System.Net.HttpUtility.UrlEncode(encodedContent + "\r\n"));
                 HttpRequestData httpRequestData = new HttpRequestData(this.NewArticleForm.ActionLink, sb.ToString(), "POST");
@@ -299,6 +302,9 @@ namespace WelriTia.Braterix.ViewModels
             catch (Exception ex)
             {
                 Logger.Log(ex.ToString());
+                SetLoadingStatus(false, false);
+
+                Utilities.ShowMessage(" ", "回复文章失败，请重新登录后重试", "确认");
             }
         }
         #endregion
@@ -371,6 +377,8 @@ namespace WelriTia.Braterix.ViewModels
 
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
+                        // A page without the form (e.g. the board is gone) leaves no categories to show.
+                        if (NewArticleForm == null) return;
                         SubCategories.Clear();
                         for (int i = 0; i < NewArticleForm.SubCategories.Count; i++)
                         {

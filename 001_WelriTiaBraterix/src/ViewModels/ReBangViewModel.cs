@@ -325,6 +325,8 @@ namespace WelriTia.Braterix.ViewModels
                         break;
                 }
 
+                // Each response replaces the rows, so a second load still pending adds none twice.
+                ResetArticleList(category);
                 // Rows are added only when the page type matches the category. On a mismatch
                 // nothing is added, but the category is still marked loaded below.
                 if (articleList != null && !parser.IsTopRankedBoardList)

@@ -33,12 +33,9 @@ namespace WelriTia.Braterix.ViewModels {
 			LoadingStatus = new LoadingStatus();
 		}
 
-		/// <summary>
-		/// Leaves callBack as the value a previous search set, so the board callback calls
-		/// whichever delegate was stored last.
-		/// </summary>
 		public void SearchBoard(LoadDataUICallback callBack) {
 			try {
+				this.callBack = callBack;
 				var link = string.Format("{0}&k={1}&t={2}", BoardSearchLink, HttpUtility.UrlEncode(KeyWords), 0);
 				Deployment.Current.Dispatcher.BeginInvoke(() => this.BoardList.Clear());
 				HttpRequestData data = new HttpRequestData(link);

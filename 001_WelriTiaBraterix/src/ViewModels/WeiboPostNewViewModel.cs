@@ -40,6 +40,7 @@ namespace WelriTia.Braterix.ViewModels
         {
             try
             {
+                this.composeType = composeType;
                 if (link == null)
                 {
                     return;
@@ -111,7 +112,7 @@ namespace WelriTia.Braterix.ViewModels
                 }
 
                 // XXX \r -> \r\n 目的是为了能获取到结果，且发表内容为空行能被保存!!
-                string curContent = this.Content.Replace("\n", "\r");
+                string curContent = this.Content.Replace("\r\n", "\r").Replace("\n", "\r");
                 curContent = curContent.Replace("\r", "\r\n") + "\r\n";
                 this.postForm.InputKeyValues["content"] = curContent;
                 
