@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Net;
+using System.Windows.Controls;
+using System.Windows.Media;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,6 +56,12 @@ namespace Braterix.Tests
                 Assert.Contains(text, screen);
             }
             return screen;
+        }
+
+        /// <summary>The page's text takes the theme's foreground colour (e.g. after night mode was switched in a thread).</summary>
+        public static void ForegroundIsTheThemes(Phone.PhoneDriver phone)
+        {
+            Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
         }
 
         /// <summary>Opens the settings page with the given command and logs in there (SettingsPage's login panel).</summary>

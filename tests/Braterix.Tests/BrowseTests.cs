@@ -4,8 +4,6 @@ using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Controls;
-using System.Windows.Media;
 using BraterixServer;
 using Phone;
 using WelriTia.Braterix;
@@ -176,7 +174,7 @@ namespace Braterix.Tests
                 See(phone, "tap " + thread, "page: ArticleView");
                 phone.Execute("tap 夜间模式");
                 phone.Execute("back");
-                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
+                Screens.ForegroundIsTheThemes(phone);
             }
         }
 

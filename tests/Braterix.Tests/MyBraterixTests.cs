@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Navigation;
 using BraterixServer;
 using Microsoft.Phone.Controls;
@@ -128,7 +126,7 @@ namespace Braterix.Tests
                 Screens.Until(phone, "tap listBox_BookmarkedArticles 0", "page: ArticleView");
                 phone.Execute("tap 夜间模式");
                 phone.Execute("back");
-                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
+                Screens.ForegroundIsTheThemes(phone);
             }
         }
 

@@ -4,8 +4,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using Microsoft.Phone.Shell;
 using Phone;
 using WelriTia.Braterix.Models;
@@ -78,7 +76,7 @@ namespace Braterix.Tests
                 Until(phone, "tap listBox_favoriate 0", "\"2/3\"", "[0] 作者: | bob | 2012-05-02 09:15 | ... | 可以早点去，人少。");
                 phone.Execute("tap 夜间模式");
                 phone.Execute("back");
-                Assert.Equal(((SolidColorBrush)phone.App.Resources["PhoneForegroundBrush"]).Color, ((SolidColorBrush)((Control)phone.CurrentPage).Foreground).Color);
+                Screens.ForegroundIsTheThemes(phone);
                 Assert.Contains("listBox_favoriate: list, 1 item\n    [0] " + Talk + "\n", phone.Execute("tap listBox_favoriate 1 删除"));
                 Assert.Contains("[0] [ ] | " + Talk, phone.Execute("tap 选择"));
                 Assert.Contains("[0] [x] | " + Talk, phone.Execute("tap listBox_favoriate 0 checkBox"));
