@@ -259,8 +259,8 @@ namespace WelriTia.Utility
         public static string ApplyRelativeurl(string baseurl, string relativeUrl)
         {
             Uri uri = new Uri(baseurl, UriKind.Absolute);
-            Uri val1 = new Uri(uri, relativeUrl);
-            string absolutePath = val1.AbsoluteUri;
+            Uri resolvedUri = new Uri(uri, relativeUrl);
+            string absolutePath = resolvedUri.AbsoluteUri;
             return absolutePath;
         }
 
