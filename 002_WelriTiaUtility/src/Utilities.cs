@@ -260,8 +260,7 @@ namespace WelriTia.Utility
         {
             Uri uri = new Uri(baseurl, UriKind.Absolute);
             Uri resolvedUri = new Uri(uri, relativeUrl);
-            string absolutePath = resolvedUri.AbsoluteUri;
-            return absolutePath;
+            return resolvedUri.AbsoluteUri;
         }
 
         /// <summary>
