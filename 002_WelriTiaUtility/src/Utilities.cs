@@ -733,14 +733,14 @@ namespace WelriTia.Utility
             int count = VisualTreeHelper.GetChildrenCount(o);
             for (int i = 0; i < count; i++)
             {
-                DependencyObject val = VisualTreeHelper.GetChild(o, i);
-                if (val.GetType() == type)
+                DependencyObject child = VisualTreeHelper.GetChild(o, i);
+                if (child.GetType() == type)
                 {
-                    controls.Add(val);
+                    controls.Add(child);
                 }
                 else
                 {
-                    List<DependencyObject> matched = FindControls(val, type);
+                    List<DependencyObject> matched = FindControls(child, type);
                     if (matched != null && matched.Count > 0)
                     {
                         controls.AddRange(matched);
@@ -760,13 +760,13 @@ namespace WelriTia.Utility
             int count = VisualTreeHelper.GetChildrenCount(o);
             for (int i = 0; i < count; i++)
             {
-                DependencyObject val = VisualTreeHelper.GetChild(o, i);
-                if (val.GetType() == type)
+                DependencyObject child = VisualTreeHelper.GetChild(o, i);
+                if (child.GetType() == type)
                 {
-                    controls.Add(val);
+                    controls.Add(child);
                 }
 
-                List<DependencyObject> matched = FindControls(val, type);
+                List<DependencyObject> matched = FindControls(child, type);
                 if (matched != null && matched.Count > 0)
                 {
                     controls.AddRange(matched);
@@ -780,26 +780,26 @@ namespace WelriTia.Utility
         /// </summary>
         public static DependencyObject FindControl(DependencyObject o, Type type)
         {
-            DependencyObject val = null;
+            DependencyObject found = null;
             int count = VisualTreeHelper.GetChildrenCount(o);
             for (int i = 0; i < count; i++)
             {
                 DependencyObject child = VisualTreeHelper.GetChild(o, i);
                 if (child.GetType() == type)
                 {
-                    val = child;
+                    found = child;
                     break;
                 }
                 else
                 {
-                    val = FindControl(child, type);
-                    if (val != null)
+                    found = FindControl(child, type);
+                    if (found != null)
                     { 
                         break;
                     }
                 }
             }
-            return val;
+            return found;
         }
 
         public static VisualStateGroup FindVisualState(FrameworkElement element, string name)
@@ -820,26 +820,26 @@ namespace WelriTia.Utility
         /// </summary>
         public static DependencyObject FindScrollerViewer(DependencyObject o)
         {
-            DependencyObject val = null;
+            DependencyObject found = null;
             int count = VisualTreeHelper.GetChildrenCount(o);
             for (int i = 0; i < count; i++)
             {
                 DependencyObject element = VisualTreeHelper.GetChild(o, i);
                 if (element is ScrollViewer)
                 {
-                    val = element;
+                    found = element;
                     break;
                 }
                 else
                 {
-                    val = FindScrollerViewer(element);
-                    if (val != null)
+                    found = FindScrollerViewer(element);
+                    if (found != null)
                     {
                         break;
                     }
                 }
             }
-            return val;
+            return found;
         }
 
         public static string GetImageFileExtension(string link)
