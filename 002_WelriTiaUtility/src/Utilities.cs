@@ -336,7 +336,7 @@ namespace WelriTia.Utility
         //get a rand url
         public static string UniqueUrl(string url)
         {
-            string s1 = "";
+            string uniqueUrl = "";
             DateTime now = DateTime.Now;
             if (url == null)
             {
@@ -347,13 +347,13 @@ namespace WelriTia.Utility
             {
                 // The UTC file time changes every 100 ns tick, so each call usually yields a
                 // different url.
-                s1 = url + "&foodummy=" + now.ToFileTimeUtc().ToString();
-                return s1;
+                uniqueUrl = url + "&foodummy=" + now.ToFileTimeUtc().ToString();
+                return uniqueUrl;
             }
             else
             {
-                s1 = url + "?foodummy=" + now.ToFileTimeUtc().ToString();
-                return s1;
+                uniqueUrl = url + "?foodummy=" + now.ToFileTimeUtc().ToString();
+                return uniqueUrl;
             }
         }
 
