@@ -28,7 +28,7 @@ namespace WelriTia.Braterix
             try
             {
                 InitializeComponent();
-                this.Loaded += new RoutedEventHandler(BoardListView_Loaded);
+                this.Loaded += new RoutedEventHandler(ArticleListView_Loaded);
                 this.Unloaded += new RoutedEventHandler(ArticleListView_Unloaded);
             }
             catch (Exception) { }
@@ -48,7 +48,7 @@ namespace WelriTia.Braterix
             catch (Exception) { }
         }
 
-        void BoardListView_Loaded(object sender, RoutedEventArgs e)
+        void ArticleListView_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {

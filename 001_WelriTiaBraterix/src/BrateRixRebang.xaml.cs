@@ -29,14 +29,14 @@ namespace WelriTia.Braterix
         public BrateRixRebang()
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(BrateRixFocus_Loaded);
+            this.Loaded += new RoutedEventHandler(BrateRixRebang_Loaded);
         }
 
         /// <summary>
         /// Loaded can fire again when the page is returned to, so the view model is bound only on
         /// the first call and kept after that.
         /// </summary>
-        private void BrateRixFocus_Loaded(object sender, RoutedEventArgs e)
+        private void BrateRixRebang_Loaded(object sender, RoutedEventArgs e)
         {
             if (vm == null)
             {

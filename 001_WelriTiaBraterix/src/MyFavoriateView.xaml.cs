@@ -30,7 +30,7 @@ namespace WelriTia.Braterix
             InitializeComponent();
 
             // Data loading waits for Loaded so the list boxes exist before their sources are set.
-            this.Loaded += new RoutedEventHandler(NavigatorView_Loaded);
+            this.Loaded += new RoutedEventHandler(MyFavoriateView_Loaded);
 
             if(null == vm)
             {
@@ -43,7 +43,7 @@ namespace WelriTia.Braterix
             this.DataContext = vm;
         }
 
-        void NavigatorView_Loaded(object sender, RoutedEventArgs e)
+        void MyFavoriateView_Loaded(object sender, RoutedEventArgs e)
         {
             vm.LoadFavoriateData();
 

@@ -17,9 +17,9 @@ namespace WelriTia.Braterix
         public WeiboMyPage()
         {
             InitializeComponent();
-            Loaded += new RoutedEventHandler(BrateRixFocus_Loaded);
+            Loaded += new RoutedEventHandler(WeiboMyPage_Loaded);
         }
-        void BrateRixFocus_Loaded(object sender, RoutedEventArgs e)
+        void WeiboMyPage_Loaded(object sender, RoutedEventArgs e)
         {
         }
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)

@@ -31,10 +31,10 @@ namespace WelriTia.Braterix
         {
             InitializeComponent();
 
-            this.Loaded += new RoutedEventHandler(BrateRixFocus_Loaded);
+            this.Loaded += new RoutedEventHandler(WeiboPaihang_Loaded);
         }
 
-        private void BrateRixFocus_Loaded(object sender, RoutedEventArgs e)
+        private void WeiboPaihang_Loaded(object sender, RoutedEventArgs e)
         {
 
         }
