@@ -242,7 +242,7 @@ namespace WelriTia.Braterix.Control
                     webRequest.Cancel();
                 }
 
-                webRequest = WebRequestManager.Instance.QueueRequest(DownloadingArticlesCallback, requestData, WebRequestPriority.High);
+                webRequest = WebRequestManager.Instance.QueueRequest(PinyinQueryCallback, requestData, WebRequestPriority.High);
             }
             catch (Exception)
             {
@@ -253,7 +253,7 @@ namespace WelriTia.Braterix.Control
         /// Callback method for the pinyin candidate lookup.
         /// </summary>
         /// <param name="request">The request object.</param>
-        private static void DownloadingArticlesCallback(WebRequestHelper request)
+        private static void PinyinQueryCallback(WebRequestHelper request)
         {
             if (request.ResponseData.Response == null)
             {
