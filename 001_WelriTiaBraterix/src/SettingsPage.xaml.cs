@@ -308,13 +308,13 @@ namespace WelriTia.Braterix
                     iso.DeleteFile("help.html");
                 if (!iso.FileExists("help.html"))
                 {
-                    StreamResourceInfo zz = Application.GetResourceStream(new Uri("Resources/help.html", UriKind.Relative));
-                    using (BinaryReader zbin = new BinaryReader(zz.Stream))
+                    StreamResourceInfo helpResource = Application.GetResourceStream(new Uri("Resources/help.html", UriKind.Relative));
+                    using (BinaryReader reader = new BinaryReader(helpResource.Stream))
                     {
                         // Reads the whole resource in one call; the length is cast to int, so the
                         // file must fit in an int.
-                        Byte[] widgetzip = zbin.ReadBytes((int)zz.Stream.Length);
-                        this.SaveToIsoStore("help.html", widgetzip);
+                        Byte[] helpBytes = reader.ReadBytes((int)helpResource.Stream.Length);
+                        this.SaveToIsoStore("help.html", helpBytes);
                     }
                 }
             }
@@ -344,10 +344,10 @@ namespace WelriTia.Braterix
                 {
                     iso.DeleteFile(fileName);
                 }
-                using (BinaryWriter rdr = new BinaryWriter(iso.CreateFile(fileName)))
+                using (BinaryWriter writer = new BinaryWriter(iso.CreateFile(fileName)))
                 {
-                    rdr.Write(data);
-                    rdr.Close();
+                    writer.Write(data);
+                    writer.Close();
                 }
             }
             catch (Exception)
