@@ -147,14 +147,14 @@ namespace WelriTia.Braterix
                 // below throws and is only logged.
                 ArticleThreadInfo selectedThread = box.SelectedItem as ArticleThreadInfo;
 
-                StringBuilder params1 = new StringBuilder();
+                StringBuilder url = new StringBuilder();
 
                 // Title and link are URL-encoded because they can hold '&', '=' or non-ASCII
                 // characters that would break the query string.
-                params1.AppendFormat("/ArticleView.xaml?{0}={1}", "ArticleTitle", HttpUtility.UrlEncode(selectedThread.Title));
-                params1.AppendFormat("&{0}={1}", "ArticleLink", HttpUtility.UrlEncode(selectedThread.Link));
+                url.AppendFormat("/ArticleView.xaml?{0}={1}", "ArticleTitle", HttpUtility.UrlEncode(selectedThread.Title));
+                url.AppendFormat("&{0}={1}", "ArticleLink", HttpUtility.UrlEncode(selectedThread.Link));
 
-                this.NavigationService.Navigate(new Uri(params1.ToString(), UriKind.RelativeOrAbsolute));
+                this.NavigationService.Navigate(new Uri(url.ToString(), UriKind.RelativeOrAbsolute));
             }
             catch (Exception ex)
             {
@@ -388,14 +388,14 @@ namespace WelriTia.Braterix
 
                 var selectedBoard = box.SelectedItem as DiscussionBoard;
 
-                StringBuilder params1 = new StringBuilder();
+                StringBuilder url = new StringBuilder();
 
                 // Board name and link are URL-encoded for the same query-string reasons as the
                 // thread navigation.
-                params1.AppendFormat("/ArticleListView.xaml?{0}={1}", "board", HttpUtility.UrlEncode(selectedBoard.Name));
-                params1.AppendFormat("&{0}={1}", "ArticleLink", HttpUtility.UrlEncode(selectedBoard.Link));
+                url.AppendFormat("/ArticleListView.xaml?{0}={1}", "board", HttpUtility.UrlEncode(selectedBoard.Name));
+                url.AppendFormat("&{0}={1}", "ArticleLink", HttpUtility.UrlEncode(selectedBoard.Link));
 
-                this.NavigationService.Navigate(new Uri(params1.ToString(), UriKind.RelativeOrAbsolute));
+                this.NavigationService.Navigate(new Uri(url.ToString(), UriKind.RelativeOrAbsolute));
             }
             catch (Exception ex)
             {
