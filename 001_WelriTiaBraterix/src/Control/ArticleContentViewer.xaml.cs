@@ -377,13 +377,13 @@ namespace WelriTia.Braterix.Control
         /// </summary>
         private double GetPageHeight()
         {
-            double height = 800;
+            double height = Constants.SCREEN_HEIGHT;
             try
             {
                 //30 is the height of the system tray
                 if (SystemTray.IsVisible)
                 {
-                    height -= 30;
+                    height -= Constants.SYSTEM_TRAY_HEIGHT;
                 }
 
                 //70 is the height of ApplicationBar
@@ -392,7 +392,7 @@ namespace WelriTia.Braterix.Control
                 if (currentPage != null && currentPage.ApplicationBar != null
                     && currentPage.ApplicationBar.IsVisible)
                 {
-                    height -= 70;
+                    height -= Constants.APP_BAR_HEIGHT;
                 }
             }
             catch (Exception)
@@ -541,8 +541,8 @@ namespace WelriTia.Braterix.Control
 
                 // The placeholder is dropped only when its whole span, top plus height, is outside
                 // the window. A tall block that straddles the window stays built.
-                if (spaceHolder.Height + point.Y < 800 * a ||
-                    point.Y > 800 * b)
+                if (spaceHolder.Height + point.Y < Constants.SCREEN_HEIGHT * a ||
+                    point.Y > Constants.SCREEN_HEIGHT * b)
                 {
                     spaceHolder.Child = null;
                 }
@@ -581,7 +581,7 @@ namespace WelriTia.Braterix.Control
 
 
 
-                if (img.ActualHeight + point.Y < -800 || point.Y > 800)
+                if (img.ActualHeight + point.Y < -Constants.SCREEN_HEIGHT || point.Y > Constants.SCREEN_HEIGHT)
                 {
                     if (memoryLimit && !img.ImageUnloaded &&
                         img.ImageCached)

@@ -94,7 +94,7 @@ namespace WelriTia.Braterix.Control
 
                 // Only a fully opaque tray takes layout space, so a translucent or hidden tray
                 // keeps the full 800.
-                this.theBack.Height = (SystemTray.IsVisible && SystemTray.Opacity == 1) ? 800 - SystemTrayHeight : 800;
+                this.theBack.Height = (SystemTray.IsVisible && SystemTray.Opacity == 1) ? Constants.SCREEN_HEIGHT - SystemTrayHeight : Constants.SCREEN_HEIGHT;
                 this.textBlock1.Text = "";
                 this.initialPage = curPage;
 

@@ -79,7 +79,7 @@ namespace WelriTia.Braterix.Control
 
                 // With an opaque tray the backdrop is 768 pixels high (800 - 32); with a hidden or
                 // translucent tray it covers all 800.
-                theBack.Height = (SystemTray.IsVisible && SystemTray.Opacity == 1) ? 800 - SystemTrayHeight : 800;
+                theBack.Height = (SystemTray.IsVisible && SystemTray.Opacity == 1) ? Constants.SCREEN_HEIGHT - SystemTrayHeight : Constants.SCREEN_HEIGHT;
 
                 CurPageNumber = curPage;
                 TotalPageNumber = totalPage;
