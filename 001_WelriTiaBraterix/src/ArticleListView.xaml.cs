@@ -422,7 +422,7 @@ namespace WelriTia.Braterix
                 homeBtn.Text = "首页";
 
                 // remove "search" button first, then insert home button as first item
-                ApplicationBar.Buttons.RemoveAt(3);
+                ApplicationBar.Buttons.RemoveAt((int)IconButton.Search);
                 ApplicationBar.Buttons.Insert(0, homeBtn);
                 homeBtn.Click += new EventHandler(NavigateToHomePage);
 
