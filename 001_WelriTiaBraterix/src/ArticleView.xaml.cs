@@ -214,7 +214,7 @@ namespace WelriTia.Braterix
                 title = vm.ArticleThrd.Title;
                 link = vm.ArticleThrd.Link;
 
-                this._verticalOffset = Utilities.GetValue<double>(State, "VerticalOffset", (double)0);
+                this._verticalOffset = Utilities.GetValue<double>(State, "VerticalOffset", 0);
 
                 // parameters for full text view
                 string fullTextContent = StringUtilities.DecodeFrom64(Utilities.GetValue<string>(State, "FullTextViewText", null));
