@@ -28,7 +28,7 @@ namespace WelriTia.Braterix
             try
             {
                 InitializeComponent();
-                this.Loaded += new RoutedEventHandler(BoardListView_Loaded);
+                this.Loaded += new RoutedEventHandler(ArticleListView_Loaded);
                 this.Unloaded += new RoutedEventHandler(ArticleListView_Unloaded);
             }
             catch (Exception) { }
@@ -48,7 +48,7 @@ namespace WelriTia.Braterix
             catch (Exception) { }
         }
 
-        void BoardListView_Loaded(object sender, RoutedEventArgs e)
+        void ArticleListView_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -422,7 +422,7 @@ namespace WelriTia.Braterix
                 homeBtn.Text = "首页";
 
                 // remove "search" button first, then insert home button as first item
-                ApplicationBar.Buttons.RemoveAt(3);
+                ApplicationBar.Buttons.RemoveAt((int)IconButton.Search);
                 ApplicationBar.Buttons.Insert(0, homeBtn);
                 homeBtn.Click += new EventHandler(NavigateToHomePage);
 
