@@ -259,7 +259,7 @@ namespace WelriTia.Braterix.Models
                 }
                 else
                 {
-                    bool shouldInsert = false;
+                    bool alreadyInList = false;
                     foreach (AbstractArticleThreadInfo ati in FavoriateArticles)
                     {
                         // 尽管用户收藏的一般都是一级链接，考虑到某些极端情况，用户的收藏列表可能收录到了类似http://braterix.cn/publicforum/content/bxj/1/114735.shtml?tl=g_cust_11 的引用链接，所以删除--tl=g_cust_11 参数
@@ -267,12 +267,12 @@ namespace WelriTia.Braterix.Models
                             BrateRixUtility.IsSameUrl(ati.CurrentPageLink, article.CurrentPageLink, "n,v,p,idwriter,key,chk"))
                         {
                             // already there
-                            shouldInsert = true;
+                            alreadyInList = true;
                             break;
                         }
                     }
 
-                    if (shouldInsert == false)
+                    if (alreadyInList == false)
                     {
                         // New favourites go to the front, so the list runs newest first.
                         FavoriateArticles.Insert(0, article);
