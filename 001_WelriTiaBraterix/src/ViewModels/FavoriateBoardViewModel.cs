@@ -96,7 +96,7 @@ namespace WelriTia.Braterix.ViewModels
         /// <param name="board"></param>
         public void AddBoardToFavoriate(DiscussionBoard board)
         {
-            bool add = false;
+            bool alreadyAdded = false;
             try
             {
                 //查看是否之前已经添加过
@@ -105,11 +105,11 @@ namespace WelriTia.Braterix.ViewModels
                     // A board counts as already saved if either its name or its link matches.
                     if (b.Name == board.Name || b.Link == board.Link)
                     {
-                        add = true;
+                        alreadyAdded = true;
                         break;
                     }
                 }
-                if (!add)
+                if (!alreadyAdded)
                 {
                     //添加至内存
                     _favoriateBoards.Add(board);
