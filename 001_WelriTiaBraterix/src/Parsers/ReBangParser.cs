@@ -61,10 +61,10 @@ namespace WelriTia.Braterix.Parsers
 		{
 			// Only the first link in the "p4 lk" paragraph is checked. If it reads "版块排行" the page
 			// is an article ranking; any other first link marks the board ranking list.
-			var headerKilobarLinksNode = doc.DocumentNode.Descendants("p").Where(x => x.Attributes.Contains("class") && x.Attributes["class"].Value == "p4 lk").FirstOrDefault();
-			if (headerKilobarLinksNode != null)
+			var headerLinksNode = doc.DocumentNode.Descendants("p").Where(x => x.Attributes.Contains("class") && x.Attributes["class"].Value == "p4 lk").FirstOrDefault();
+			if (headerLinksNode != null)
 			{
-				var aNode = headerKilobarLinksNode.ChildNodes.Where(x => x.Name == "a" && x.Attributes.Contains("href")).FirstOrDefault();
+				var aNode = headerLinksNode.ChildNodes.Where(x => x.Name == "a" && x.Attributes.Contains("href")).FirstOrDefault();
 				if (aNode != null && aNode.InnerText == "版块排行")
 				{
 					this.Link_Rebang_BoardRank = _curUrl.ApplyRelativeurl(HttpUtility.HtmlDecode(aNode.Attributes["href"].Value));
