@@ -44,7 +44,6 @@ namespace WelriTia.Braterix.Parsers
 
 				doc.LoadHtml(content);
     
-				var symbols = doc.DocumentNode.Descendants("div").ToArray();
 				ArticleList = new List<ArticleThreadInfo>();
 
 				ParseHeaderLinks(doc);
