@@ -311,19 +311,19 @@ namespace WelriTia.Braterix.Parsers
                             var rep = "&p=";
                             // With "?p=" as the first query parameter no "&p=" is found and the
                             // jump link stays null; the sample URL above is such a case.
-                            int returnPageQueryLength = validLink.IndexOf(rep);
-                            if (returnPageQueryLength > 0)
+                            int pageQueryPos = validLink.IndexOf(rep);
+                            if (pageQueryPos > 0)
                             {
-                                int TermPos = validLink.IndexOf("&", returnPageQueryLength + 3);
+                                int TermPos = validLink.IndexOf("&", pageQueryPos + 3);
                                 if (TermPos > 0)
                                 {
                                     // Only the page value is replaced, e.g. "a?x=1&p=3&y=2"
                                     // becomes "a?x=1&p={PGNumber}&y=2".
-                                    jumpToPageLink = validLink.Substring(0, returnPageQueryLength) + rep + "{PGNumber}" + validLink.Substring(TermPos, (validLink.Length - TermPos));
+                                    jumpToPageLink = validLink.Substring(0, pageQueryPos) + rep + "{PGNumber}" + validLink.Substring(TermPos, (validLink.Length - TermPos));
                                 }
                                 else
                                 {
-                                    jumpToPageLink = validLink.Substring(0, returnPageQueryLength) + rep + "{PGNumber}";
+                                    jumpToPageLink = validLink.Substring(0, pageQueryPos) + rep + "{PGNumber}";
                                 }
                             }
                         }
