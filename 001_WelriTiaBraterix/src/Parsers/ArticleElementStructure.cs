@@ -112,10 +112,10 @@ namespace WelriTia.Braterix.Parsers
             // The trailing semicolon is optional, so "&nbsp;" and "&nbsp" both become one space.
             string nbsp = "&nbsp;?";
 
-            string noItalicContent = Regex.Replace(html, brPattern, Environment.NewLine, RegexOptions.IgnoreCase);
-            noItalicContent = Regex.Replace(noItalicContent, nbsp, " ");
+            string cleanContent = Regex.Replace(html, brPattern, Environment.NewLine, RegexOptions.IgnoreCase);
+            cleanContent = Regex.Replace(cleanContent, nbsp, " ");
 
-            return noItalicContent;
+            return cleanContent;
         }
     }
 }
