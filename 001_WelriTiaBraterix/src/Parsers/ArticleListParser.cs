@@ -64,13 +64,13 @@ namespace WelriTia.Braterix.Parsers
 				return;
 
 			var divAuthor = divAuthorList[0];
-			var sech = from n in divAuthor.ChildNodes
+			var threadParagraphs = from n in divAuthor.ChildNodes
 					   where n.Name == "p"
 					   select n;
 			HtmlNode tempc;
 			string thrTitle;
 			string thrLink;
-			foreach (var n in sech)
+			foreach (var n in threadParagraphs)
 			{
 				tempc = n.ChildNodes.FirstOrDefault(x => x.Name == "a");
 				thrTitle = null;
