@@ -76,8 +76,8 @@ namespace WelriTia.Braterix.Utility
                 {
                     themeUri = new Uri(themeSource, UriKind.Relative);
                     ResourceDictionary newThemeDict = new ResourceDictionary();                    
-                    ResourceDictionary lightThemeDict = new ResourceDictionary() { Source = themeUri };
-                    newThemeDict.MergedDictionaries.Add(lightThemeDict);
+                    ResourceDictionary baseThemeDict = new ResourceDictionary() { Source = themeUri };
+                    newThemeDict.MergedDictionaries.Add(baseThemeDict);
 
                     ResourceDictionary appDicts = Application.Current.Resources;
                     // Colours are written into the existing brushes rather than replacing the
