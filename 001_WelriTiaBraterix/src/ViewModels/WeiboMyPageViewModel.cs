@@ -282,11 +282,11 @@ namespace WelriTia.Braterix.ViewModels
 
                 // A forced refresh makes the URL unique, so a cached response is not reused.
                 var requestLink = (forceRefresh == true) ? Utilities.UniqueUrl(url) : url;
-                HttpRequestData tagsRequestData = new HttpRequestData(requestLink);
-                tagsRequestData.AllowRedirect = true;
+                HttpRequestData requestData = new HttpRequestData(requestLink);
+                requestData.AllowRedirect = true;
 
 
-                WebRequestManager.Instance.QueueRequest(callBack, tagsRequestData, WebRequestPriority.Low);
+                WebRequestManager.Instance.QueueRequest(callBack, requestData, WebRequestPriority.Low);
                 ShowNetworkError = true;
 
                 SetLoadingStatus(loadingStatus, false, true);
