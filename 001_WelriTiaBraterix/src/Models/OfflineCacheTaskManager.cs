@@ -115,7 +115,7 @@ namespace WelriTia.Braterix.Models
                     
                     // The final URL from the response is passed on, so the callback gets the
                     // address after redirects rather than the requested one.
-                    callback(allPageContent, pageSize,  task.PageNumber, ((System.Net.WebResponse)request.ResponseData.OriginalResponse).ResponseUri.AbsoluteUri);
+                    callback(allPageContent, pageSize,  task.PageNumber, request.ResponseData.OriginalResponse.ResponseUri.AbsoluteUri);
                 }
             }
             catch (Exception)

@@ -178,7 +178,7 @@ namespace WelriTia.Braterix.ViewModels
         private void UpdateIsolatedStorage()
         {
             // Every add or remove starts a separate save thread; the file written last wins.
-            ThreadUtilty.AsynStartDelegate("Save FavoriateBoard", (ThreadStart)delegate()
+            ThreadUtilty.AsynStartDelegate("Save FavoriateBoard", delegate()
             {
                 FavoriateBoardManager.SaveFavoriateBoardToDisk(_favoriateBoards.ToArray());
             });

@@ -55,7 +55,7 @@ namespace WelriTia.Braterix.ViewModels
                     }
                 }
 
-                string curLink = (string)link;
+                string curLink = link;
                 if (forceRefresh)
                 {
                     // The URL is made unique so that a forced refresh gets a new response instead
