@@ -118,7 +118,7 @@ namespace WelriTia.Braterix.Utility {
 
         private static AdSetting GetDefaultAdSetting() {
             return new AdSetting {
-                DefaultAd = 0,
+                DefaultAd = AdSetting.MicrosoftAdvertising,
                 ClickToStop = true,
                 
                 AdMobAdUnitId ="ADMOB_AD_UNIT_ID",

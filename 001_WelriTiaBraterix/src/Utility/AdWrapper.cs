@@ -67,7 +67,7 @@ namespace WelriTia.Braterix.Utility
                 // Settings are refreshed before DefaultAd is read; only value 0 loads the
                 // Microsoft ad.
                 AdSettingManager.GetDailySettings();
-                if (AdSettingManager.Settings.DefaultAd == 0)
+                if (AdSettingManager.Settings.DefaultAd == AdSetting.MicrosoftAdvertising)
                 {
                     string adid = GetMSAdUnitID(msAdType);
                     // Size is 480 by 80; the rotation interval comes from settings.
