@@ -164,18 +164,18 @@ namespace WelriTia.Braterix.Parsers
         {
             // Both title ("p3") and content ("p") divs are kept in document order, because the
             // pairing below relies on adjacency.
-            var evilDivNodes = divNodes.Where(n => n.Attributes.Contains("class") && (n.Attributes["class"].Value == "p3" || n.Attributes["class"].Value == "p")
+            var sectionDivNodes = divNodes.Where(n => n.Attributes.Contains("class") && (n.Attributes["class"].Value == "p3" || n.Attributes["class"].Value == "p")
                 ).ToArray();
 
-            if (evilDivNodes.Length > 0)
+            if (sectionDivNodes.Length > 0)
             {
                 // When the first "p"/"p3" block on the main page is a "p", it has no title before
                 // it, so its article links form the "热点推荐" group. Links elsewhere in that block,
                 // such as list2.jsp, are ignored.
-                if (evilDivNodes[0].Attributes["class"].Value == "p")
+                if (sectionDivNodes[0].Attributes["class"].Value == "p")
                 {
                     //热点推荐
-                    var divLinkNodes = evilDivNodes[0].Descendants("a").Where(x => x.Attributes.Contains("href")
+                    var divLinkNodes = sectionDivNodes[0].Descendants("a").Where(x => x.Attributes.Contains("href")
                         && x.Attributes["href"].Value.Contains("bbs/art.jsp")).ToArray();
                     MainPageArticleListInCategory hots = new MainPageArticleListInCategory();
                     foreach (var ha in divLinkNodes)
@@ -191,13 +191,13 @@ namespace WelriTia.Braterix.Parsers
                 // Pair each "p3" node with the node right after it, when that one is "p", to form
                 // one section. The bound stops one short of the end so that i + 1 is always in
                 // range. A trailing "p3" with no "p" after it is dropped.
-                for (int i = 0; i < evilDivNodes.Length - 1; i++)
+                for (int i = 0; i < sectionDivNodes.Length - 1; i++)
                 {
-                    if (evilDivNodes[i].Attributes["class"].Value == "p3" &&
-                        evilDivNodes[i + 1].Attributes["class"].Value == "p")
+                    if (sectionDivNodes[i].Attributes["class"].Value == "p3" &&
+                        sectionDivNodes[i + 1].Attributes["class"].Value == "p")
                     {
-                        string category = GetCategoryFromDivP3(evilDivNodes[i]);
-                        MainPageArticleListInCategory articleListInCategory = GetArticleListFromDivP(evilDivNodes[i + 1], category);
+                        string category = GetCategoryFromDivP3(sectionDivNodes[i]);
+                        MainPageArticleListInCategory articleListInCategory = GetArticleListFromDivP(sectionDivNodes[i + 1], category);
                         // Sections with no article links are not added, so the result holds only
                         // non-empty groups. The key is trimmed because the name is built with a
                         // trailing space.
