@@ -246,8 +246,8 @@ namespace WelriTia.Braterix.ViewModels
                 int step = ArticleThrd.BrowsingMode == ArticleBrowseMode.OriginalAuthorOnly ? 5 : 1;
                 if (cachedArticleThrd.HasCachedPage(ArticleThrd.CurPageNumber + step))
                 {
-                    int prePageToLoad = ArticleThrd.CurPageNumber + step;
-                    this.LoadLocalData(prePageToLoad, callBack);
+                    int nextPageToLoad = ArticleThrd.CurPageNumber + step;
+                    this.LoadLocalData(nextPageToLoad, callBack);
                     return;
                 }
             }
